@@ -454,7 +454,7 @@ namespace Eagle_Island
         /// <summary>
         /// When immediately is false, the instances keep playing and UpdateMusic fades them out.
         /// </summary>
-        public static void StopSong(bool immediately)
+        public static void StopSong(bool immediately = false)
         {
             musicPlaying = false;
             if (immediately && songCalm != null) songCalm.Stop();

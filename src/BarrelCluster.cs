@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Eagle_Island.Map;
+using static Eagle_Island.Map;
 
 namespace Eagle_Island
 {

@@ -1,8 +1,9 @@
 using System;
+using SelveNor;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Eagle_Island.Map;
+using static Eagle_Island.Map;
 
 namespace Eagle_Island
 {

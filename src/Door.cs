@@ -37,7 +37,7 @@ namespace Eagle_Island
             {
                 for (int u = bottom; u > top; u--)
                 {
-                    Tile t = room.GetTile(i, u);
+                    Map.Room.Tile t = room.GetTile(i, u);
                     t.PrimaryBackground = true;
                 }
             }

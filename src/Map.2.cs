@@ -6,7 +6,7 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Media;
 using System.Threading;
-using Eagle_Island.Physics;
+using static Eagle_Island.Physics;
 
 namespace Eagle_Island
 {
@@ -432,7 +432,7 @@ namespace Eagle_Island
                 {
                     CMath.Shuffle<Room>(candidates, randomM);
                     // One extra chest per section: life on a 1-in-4 chance, otherwise money.
-                    candidates.First().AddChest(ChanceInM(4) ? Chest.Contents.Life : Chest.Contents.Money);
+                    candidates.First().AddChest(ChanceInM(4) ? Chest.Contents.SuperCoins : Chest.Contents.Coins);
                 }
             }
 

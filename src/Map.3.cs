@@ -4,6 +4,7 @@
 #define WORLDNUMNET
 
 using System;
+using SelveNor;
 using System.Linq;
 using System.Collections.Generic;
 
@@ -12,7 +13,6 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
-using BloomPostprocess;
 
 namespace Eagle_Island
 {

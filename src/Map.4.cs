@@ -2,6 +2,7 @@ using FarseerPhysics.Dynamics;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System;
+using SelveNor;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -24,7 +25,7 @@ namespace Eagle_Island {
 	
 			private void SetPositionTypeTiles() {
 				positionTiles = new Dictionary<TilePositionType, List<Tile>>();
-				foreach (TilePositionType pos in Enum.GetValues(typeof(Map.TilePositionType))) {
+				foreach (TilePositionType pos in Enum.GetValues(typeof(TilePositionType))) {
 					positionTiles[pos] = new List<Tile>();
 				}
 				foreach (Tile t in tiles.Values) {
@@ -102,7 +103,7 @@ namespace Eagle_Island {
 				}
 				// Every list is shuffled with the room's own random source, so taking tiles from
 				// the front of a list picks random spots of that type.
-				foreach (TilePositionType pos in Enum.GetValues(typeof(Map.TilePositionType))) {
+				foreach (TilePositionType pos in Enum.GetValues(typeof(TilePositionType))) {
 					CMath.ThreadLocalShuffle(positionTiles[pos], randomR);
 				}
 			}
@@ -147,7 +148,7 @@ namespace Eagle_Island {
 					tile = tile.upTile;
 					pos.Y -= 16;
 				}
-				while (!tile.Solid || (tile.Solid && tile.Slope != Tile.Slopes.None)) {
+				while (!tile.Solid || (tile.Solid && tile.Slope != Tile.SlopeType.None)) {
 					tile = tile.downTile;
 					pos.Y += 16;
 				}

@@ -1,5 +1,6 @@
 using Microsoft.Xna.Framework;
 using System;
+using SelveNor;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -16,7 +17,7 @@ namespace Eagle_Island
             {
                 // The && terms bind tighter than ||, so a section with no difficulty always skips
                 // enemies, whatever the room size.
-                if (section.Difficulty == Difficulty.None
+                if (section.Difficulty == Section.Difficulties.NoEnemies
                 || exits.Count> 1 && !lockIn && width==1 && height==1
                 && ChanceInR(10))
                
@@ -301,7 +302,7 @@ namespace Eagle_Island
                             scenery.Add(new SmallScenery(k.Value));
                         }
                         if (ChanceInR(30) && positionTiles[TilePositionType.PlatformWide].Contains(k.Value)
-                        && themeName == Theme.ThemeName.Forest
+                        && themeName == Theme.ThemeName.Glade
                         && k.Value.PrimaryPlatform)
                         {
                             scenery.Add(new Fence(k.Value));
@@ -330,7 +331,7 @@ namespace Eagle_Island
                                     scenery.Add(new Lantern(k.Value, this));
                                 }
 
-                                if (!k.Value.OnlyLightScenery && section.Theme.Name == Theme.ThemeName.Forest)
+                                if (!k.Value.OnlyLightScenery && section.Theme.Name == Theme.ThemeName.Glade)
                                 {
                                     if (platformWidth >10 && ChanceInR (50))
                                     {
@@ -342,7 +343,7 @@ namespace Eagle_Island
                                     }
                                 }
 
-                                if (!hasCeiling && section.Theme.Name == Theme.ThemeName.Forest)
+                                if (!hasCeiling && section.Theme.Name == Theme.ThemeName.Glade)
                                 {
                                     if (ChanceInR(100))
                                     {
@@ -363,7 +364,7 @@ namespace Eagle_Island
                                     {
                                         scenery.Add(new SeaWeed(k.Value.Pos + new Vector2(0, -16), this));
                                     }
-                                    if (section.Theme.Name == Theme.ThemeName.Forest && platformWidth > 2 && ChanceInR(15))
+                                    if (section.Theme.Name == Theme.ThemeName.Glade && platformWidth > 2 && ChanceInR(15))
                                     {
                                         scenery.Add(new Crab(k.Value.Pos + new Vector2(8, -8), this));
                                     }
@@ -381,7 +382,7 @@ namespace Eagle_Island
                             // water below (not in water but a tile further down is)
                             Tile belowTile = GetTile(k.Value.TilePos + new Vector2(0, 2 ));
                             Tile belowTile2 = GetTile(k.Value.TilePos + new Vector2(0, 4 ));
-                            if (section.Theme.Name == Theme.ThemeName.Forest && platformWidth >1
+                            if (section.Theme.Name == Theme.ThemeName.Glade && platformWidth >1
                             && !k.Value.Water && k.Value.Platform)
                             {
                                 if (belowTile != null && belowTile.Water || belowTile2 != null

@@ -1,11 +1,9 @@
 #region
 
 using System;
+using SelveNor;
 using System.Collections.Generic;
 using System.Linq;
-using Eagle_Island.Map_Data;
-using Eagle_Island.Projectiles;
-using Eagle_Island.UI;
 using FarseerPhysics.Common;
 using FarseerPhysics.Factories;
 using Microsoft.Xna.Framework;

@@ -1,4 +1,5 @@
 using System;
+using SelveNor;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
@@ -123,7 +124,11 @@ namespace Eagle_Island
             Ice = 6,
             Bubble = 7,
             SmallBubble = 8,
-            Ember = 9
+            Ember = 9,
+            // The fire attack's particles: embers in the air, and in water the bubbles that an
+            // ember turns into.
+            Fire_A = Ember,
+            Fire_F = Bubble
         }
 
         private Layer layer;

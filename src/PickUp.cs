@@ -1,5 +1,5 @@
 using Microsoft.Xna.Framework;
-using Eagle_Island.Map;
+using static Eagle_Island.Map;
 
 namespace Eagle_Island
 {

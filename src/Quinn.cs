@@ -165,7 +165,7 @@ namespace Eagle_Island {
             return false;
         }
 
-        public override HitType Hit(WorldObject by, Vector2 velocity, int damage, AttackType attackType) {
+        public override HitType Hit(WorldObject by, Vector2 velocity, int damage, AttackType attackType = AttackType.Normal) {
             // A hit lands only when the attacker isn't frozen, no invulnerability frames are left,
             // and the player isn't warping. Otherwise it passes through with no effect.
             if (!by.Frozen && invulnerable == 0 && warping == 0) {
@@ -206,7 +206,7 @@ namespace Eagle_Island {
                 // Turns to face the chest, which faces the player.
                 facingRight = !chest.FacingRight;
                 chesting = true;
-                if (chest.GetContents == Chest.Contents.Perk || chest.GetContents == Chest.Contents.Nothing) {
+                if (chest.GetContents == Chest.Contents.Perk || chest.GetContents == Chest.Contents.Key) {
                     Audio.Play("chest_perk");
                     sprite.SetAnimation("chest_full");
                 } else {

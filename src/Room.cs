@@ -1,6 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System;
+using SelveNor;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -125,7 +126,7 @@ namespace Eagle_Island
                     sprites = new List<Sprite>();
                     // pos sits on the last tile column for a right exit or the first for a left
                     // one, and baseHeight tiles up from the bottom of row y of the room.
-                    pos = room.Pos + new Vector2((x * Map.TilesWide + (onRight ? Map.TilesWide - 1 : 0)) * TileSize, (y * Map.TilesHigh + Map.TilesHigh - baseHeight) * TileSize);
+                    pos = room.Pos + new Vector2((x * Map.TilesWide + (onRight ? Map.TilesWide - 1 : 0)) * Tile.Size, (y * Map.TilesHigh + Map.TilesHigh - baseHeight) * Tile.Size);
                     tilePos = room.TilePos + new Vector2((x * Map.TilesWide + (onRight ? Map.TilesWide - 1 : 0)), (y * Map.TilesHigh + Map.TilesHigh - baseHeight));
                     
                     open = true;
@@ -134,22 +135,22 @@ namespace Eagle_Island
                     topSprite = new Sprite(new Rectangle(1296, 0, 16, 16), true, Graphics.Layer.SceneryAboveTiles);
                     // The top sprite is placed passageHeight tiles above the base, i.e. at the
                     // passage's upper edge; glass shares that spot.
-                    topSprite.SetPos(new Vector2((onRight ? room.PosXRight - 16 : room.posX), room.posY + ((y + 1) * Map.TilesHigh - baseHeight - passageHeight) * TileSize));
+                    topSprite.SetPos(new Vector2((onRight ? room.PosXRight - 16 : room.posX), room.posY + ((y + 1) * Map.TilesHigh - baseHeight - passageHeight) * Tile.Size));
                     topSprite.SetOrigin(Vector2.Zero);
 
                     glassSprite = new Sprite(new Rectangle(1408, 0, 16, 16), true, Graphics.Layer.SceneryAboveTiles);
-                    glassSprite.SetPos(new Vector2((onRight ? room.PosXRight - 16 : room.posX), room.posY + ((y + 1) * Map.TilesHigh - baseHeight - passageHeight) * TileSize));
+                    glassSprite.SetPos(new Vector2((onRight ? room.PosXRight - 16 : room.posX), room.posY + ((y + 1) * Map.TilesHigh - baseHeight - passageHeight) * Tile.Size));
                     glassSprite.SetOrigin(Vector2.Zero);
 
                     bottomSprite = new Sprite(new Rectangle(1296, 32, 16, 16), true, Graphics.Layer.SceneryAboveTiles);
                     // The bottom sprite sits one tile below the base, under the passage floor.
-                    bottomSprite.SetPos(new Vector2((onRight ? room.PosXRight - 16 : room.posX), room.posY + ((y + 1) * Map.TilesHigh - baseHeight + 1) * TileSize));
+                    bottomSprite.SetPos(new Vector2((onRight ? room.PosXRight - 16 : room.posX), room.posY + ((y + 1) * Map.TilesHigh - baseHeight + 1) * Tile.Size));
                     bottomSprite.SetOrigin(Vector2.Zero);
 
                     obj = new BlankObject(pos, room);
                     // The unlock box reaches one tile left of pos and three tiles wide, and spans
                     // the passage height plus one extra tile.
-                    unlockBox = new Rectangle((int)pos.X - 16, (int)pos.Y + passageHeight * -16, 48, passageHeight * TileSize + 16);
+                    unlockBox = new Rectangle((int)pos.X - 16, (int)pos.Y + passageHeight * -16, 48, passageHeight * Tile.Size + 16);
                 }
 
                 // METHODS //
@@ -598,11 +599,11 @@ namespace Eagle_Island
                 {
                     if(backdrop != null)
                     {
-                        backdrop.SetSpriteRectX(TileSize / 2 * 63);
-                        backdrop2.SetSpriteRectX(TileSize / 2 * 63);
-                        backdrop3.SetSpriteRectX(TileSize / 2 * 63);
+                        backdrop.SetSpriteRectX(Tile.Size / 2 * 63);
+                        backdrop2.SetSpriteRectX(Tile.Size / 2 * 63);
+                        backdrop3.SetSpriteRectX(Tile.Size / 2 * 63);
                     }
-                    backdrop4.SetSpriteRectX(TileSize / 2 * 63);
+                    backdrop4.SetSpriteRectX(Tile.Size / 2 * 63);
                 }
                 
                 // Nearer layers take less camera shake: half for the back layer, a quarter for the
@@ -615,13 +616,13 @@ namespace Eagle_Island
                 // BACKGROUND //
                 //back Background
                 bgPos.X += (PosX - Camera.DisplayPos.X) / 6;
-                bgPos.Y += (PosY - Camera.DisplayPos.Y) / 10 + TileSize - floorHeight;
+                bgPos.Y += (PosY - Camera.DisplayPos.Y) / 10 + Tile.Size - floorHeight;
                 //middle Background
                 bgPos2.X += (PosX - Camera.DisplayPos.X) / 12;
-                bgPos2.Y += (PosY - Camera.DisplayPos.Y) / 16 + TileSize - floorHeight;
+                bgPos2.Y += (PosY - Camera.DisplayPos.Y) / 16 + Tile.Size - floorHeight;
                 //front Background
                 bgPos3.X += (PosX - Camera.DisplayPos.X) / 20;
-                bgPos3.Y += (PosY - Camera.DisplayPos.Y) / 26 + TileSize - floorHeight;
+                bgPos3.Y += (PosY - Camera.DisplayPos.Y) / 26 + Tile.Size - floorHeight;
 
                 if (backdrop != null)
                 {
@@ -658,11 +659,11 @@ namespace Eagle_Island
                 // The clamp keeps the layer's left edge from going left of the room, and limits
                 // how far right it may go using room width minus the backdrop's width beyond 27
                 // tiles.
-                int roomWidth = (width - 1) * TilesWide * TileSize;
+                int roomWidth = (width - 1) * TilesWide * Tile.Size;
                 if (pos.X < posX)
                     pos.X = posX;
-                if (pos.X > posX + roomWidth - (backdrop.Width - TileSize * 27))
-                    pos.X = posX + roomWidth - (backdrop.Width - TileSize * 27);
+                if (pos.X > posX + roomWidth - (backdrop.Width - Tile.Size * 27))
+                    pos.X = posX + roomWidth - (backdrop.Width - Tile.Size * 27);
                 return pos;
             }
 
@@ -702,16 +703,16 @@ namespace Eagle_Island
                 {
                     // Once the camera top reaches the room's last screen of rows, the area below
                     // the room is covered.
-                    if (Camera.DisplayPos.Y >= (TilePosYBottom - Map.TilesHigh) * TileSize)
+                    if (Camera.DisplayPos.Y >= (TilePosYBottom - Map.TilesHigh) * Tile.Size)
                     {
-                        blackBlocker.SetPos(new Vector2(posX, TilePosYBottom * TileSize));
-                        blackBlocker.SetScale(new Vector2(Map.TilesWide * width * TileSize, Map.TilesHigh * TileSize));
+                        blackBlocker.SetPos(new Vector2(posX, TilePosYBottom * Tile.Size));
+                        blackBlocker.SetScale(new Vector2(Map.TilesWide * width * Tile.Size, Map.TilesHigh * Tile.Size));
                         blackBlocker.AddToQueue();
                     }
                     else if (hasCeiling && Camera.DisplayPos.Y < PosY) //top of camera is above the room's top
                     {
-                        blackBlocker.SetPos(new Vector2(posX, tilePosY * TileSize - Map.TilesHigh * TileSize));
-                        blackBlocker.SetScale(new Vector2(Map.TilesWide * width * TileSize, Map.TilesHigh * TileSize));
+                        blackBlocker.SetPos(new Vector2(posX, tilePosY * Tile.Size - Map.TilesHigh * Tile.Size));
+                        blackBlocker.SetScale(new Vector2(Map.TilesWide * width * Tile.Size, Map.TilesHigh * Tile.Size));
                         blackBlocker.AddToQueue();
                     }
                 }
@@ -720,7 +721,7 @@ namespace Eagle_Island
                     boss.Draw();
             }
 
-            public void ConfigureTiles(List<Map.Room.Tile> specifics)
+            public void ConfigureTiles(List<Map.Room.Tile> specifics = null)
             {
                 if (specifics == null)
                 {
@@ -977,7 +978,7 @@ namespace Eagle_Island
                 }
             }
 
-            public void SaveMap(Validate validate, bool asPlatformSets)
+            public void SaveMap(Validate validate, bool asPlatformSets = false)
             {
             }
             

@@ -22,7 +22,7 @@ namespace Eagle_Island
         {
             sprites = new List<Sprite>();
             flip = CMath.ChanceIn(2) ? SpriteEffects.None : SpriteEffects.FlipHorizontally;
-            layer = CMath.ChanceIn(2) ? Graphics.Layer.BackScenery : Graphics.Layer.MiddleScenery;
+            layer = CMath.ChanceIn(2) ? Graphics.Layer.BackScenery : Graphics.Layer.Scenery;
 
             type = CMath.Random(3);
             int n = 0;

@@ -28,6 +28,7 @@ namespace Eagle_Island
         private bool normalsShouldInvertR = true;
         private bool customTexture;
         private bool onCamera;
+        private bool precision;
         private Graphics.DrawMode drawMode;
 
         private Vector2 scale = Vector2.One;
@@ -82,9 +83,14 @@ namespace Eagle_Island
             Init(baseSpriteRect, onCamera, layer, texture, true);
         }
 
-        public Sprite(Rectangle baseSpriteRect, bool onCamera, Graphics.Layer layer, Texture2D texture, bool normals)
+        /// <summary>
+        /// With precision, Draw places the sprite at its exact position instead of rounding it to
+        /// whole pixels.
+        /// </summary>
+        public Sprite(Rectangle baseSpriteRect, bool onCamera, Graphics.Layer layer, Texture2D texture, bool normals = true, bool precision = false)
         {
             Init(baseSpriteRect, onCamera, layer, texture, normals);
+            this.precision = precision;
         }
 
         private void Init(Rectangle baseSpriteRect, bool onCamera, Graphics.Layer layer, Texture2D texture, bool normals)
@@ -111,7 +117,7 @@ namespace Eagle_Island
         }
 
         //IMPORTANT
-        public void Update(Vector2 pos, bool frozen)
+        public void Update(Vector2 pos, bool frozen = false)
         {
             SetPos(pos);
             Update(frozen);
@@ -141,7 +147,7 @@ namespace Eagle_Island
             animations.Add(name, new Animation(name, rect));
         }
 
-        public void AddAnimation(string name, Rectangle rect, int length, float speed, bool loop)
+        public void AddAnimation(string name, Rectangle rect, int length, float speed, bool loop = true)
         {
             animations.Add(name, new Animation(name, rect, length, speed, loop));
         }
@@ -569,7 +575,7 @@ namespace Eagle_Island
 
         #region ~ Draw ~
 
-        public void Draw(SpriteBatch spriteBatch, bool normals)
+        public void Draw(SpriteBatch spriteBatch, bool normals = false)
         {
             Draw(spriteBatch, normals, false);
         }
@@ -590,6 +596,8 @@ namespace Eagle_Island
                     drawPos.X = (float)Math.Round(pos.X);
                     drawPos.Y = (float)Math.Round(pos.Y);
                 }
+                if (precision)
+                    drawPos = onCamera ? pos - Camera.DisplayPos : pos;
                 // Culls sprites well outside the main render target, with a margin of two sprite
                 // widths or heights. Only the left and top tests use scale.
                 if (drawPos.X > -baseSpriteRect.Width * scale.X * 2 &&

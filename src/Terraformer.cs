@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System;
+using SelveNor;
 using Microsoft.Xna.Framework;
 using static Eagle_Island.Map;
 
@@ -149,7 +150,7 @@ namespace Eagle_Island
 			else type = room.Section.Theme.OutsideBackgroundType;
 
 			// Mines gets the base background too, and then the extra shafts below.
-			if (type == Theme.BackgroundType.None || type == Theme.BackgroundType.Mines)
+			if (type == Theme.BackgroundType.Normal || type == Theme.BackgroundType.Mines)
 			{
 				foreach (KeyValuePair<Coord, Room.Tile> tile in room.Tiles)
 				{

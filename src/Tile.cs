@@ -39,6 +39,11 @@ namespace Eagle_Island
                 public enum SlopeType : byte { None, TopLeft, TopRight, BottomLeft, BottomRight };
                 public enum SpriteType : byte { Primary, PrimaryBackground }
 
+                /// <summary>
+                /// Tiles are 16 pixels square.
+                /// </summary>
+                public const int Size = 16;
+
                 public partial class DestroyableWall : WorldObject
                 {
                     /// <summary>

@@ -113,7 +113,7 @@ namespace Eagle_Island
         {
             SetSize(width, height, 0, false);
         }
-        public void SetSize(byte width, byte height, byte offsetForWater, bool posIsBase)
+        public void SetSize(byte width, byte height, byte offsetForWater, bool posIsBase = false)
         {
             this.width = width;
             this.height = height;
@@ -137,7 +137,7 @@ namespace Eagle_Island
         /// one in progress. Multiplier 1 gives 350 ticks.
         /// </summary>
         public void Freeze(float multiplier) { float f = 350 * multiplier; if (frozen < f) { frozen = f; } }
-        public void SetEnemy(bool enemy) { this.enemy = enemy; }
+        public void SetEnemy(bool enemy = true) { this.enemy = enemy; }
         public void SetHittable(bool hittable) { this.hittable = hittable; }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace Eagle_Island
         /// Weight is divided by 50 and added to vertical velocity each tick, e.g. 10 gives 0.2 per
         /// tick.
         /// </summary>
-        protected void SetPhysics(float weight) { physics = true; this.weight = weight / 50; }
+        protected void SetPhysics(float weight = 0) { physics = true; this.weight = weight / 50; }
         protected void SetWalkSpeed(float acceleration, float speed) { maxWalkSpeed = speed; walkAcceleration = acceleration; }
         /// <summary>
         /// Positive amount walks right, negative left, zero brakes toward a stop at 10 times the
@@ -200,7 +200,7 @@ namespace Eagle_Island
         /// </summary>
         protected void SetNoControl() { this.noControl = Enemy ? 20 : 40; }
 
-        protected void ReadyToRemove(bool andPopSoundAndReward)
+        protected void ReadyToRemove(bool andPopSoundAndReward = true)
         {
             readyToRemove = true;
             if (andPopSoundAndReward)
