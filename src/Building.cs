@@ -284,9 +284,15 @@ namespace Eagle_Island
 
         public override void UpdateUnique()
         {
+            foreach (Light light in lights)
+                light.Update();
         }
         protected override void DrawI()
         {
+            foreach (Light light in lights)
+                Graphics.AddLight(light);
+            foreach (Sprite s in sprites)
+                s.AddToQueue();
         }
     }
 }

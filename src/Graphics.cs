@@ -230,6 +230,9 @@ namespace Eagle_Island
 			if (Input.Tap(Input.Actions.FullScreen))
 				ToggleFullScreen();
 
+			if (Input.Tap(Input.Actions.RenderMode))
+				renderMode = renderMode == RenderMode.Pixel ? RenderMode.Smooth : RenderMode.Pixel;
+
 			if (Input.Held(Input.Actions.TitleScaleDown))
 				titleSafe -= 0.01f;
 			else if (Input.Held(Input.Actions.TitleScaleUp))

@@ -169,11 +169,10 @@ namespace Eagle_Island
 						}
 					}
 
-					// A theme override on the target room takes precedence over its section theme.
-					Theme section = ToRoom.themeOverride == null ? ToRoom.section.Theme : ToRoom.themeOverride;
-
 					if(ToRoom != null)
 					{
+						// A theme override on the target room takes precedence over its section theme.
+						Theme section = ToRoom.themeOverride == null ? ToRoom.section.Theme : ToRoom.themeOverride;
 						// The bottom sprite column is chosen by theme Id, 16 pixels per theme.
 						bottomSprite.SetSpriteRectX(section.Id * 16);
 					}

@@ -43,7 +43,7 @@ namespace Eagle_Island
             : base(pos, room)
         {
             //Look for a nearby non-solid position
-            pos = room.FindNearestClearPos(pos, 8);
+            this.pos = room.FindNearestClearPos(pos, 8);
 
             //Create a random velocity
             if (launch)

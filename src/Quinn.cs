@@ -423,6 +423,10 @@ namespace Eagle_Island {
         }
 
         private void StartGliding() {
+            gliding = true;
+            glidingJumped = false;
+            if (GameState.Chickie.GetState() == Koji.States.Free)
+                GameState.Chickie.SetState(Koji.States.Gliding);
         }
 
         private void StopGliding() {
