@@ -277,7 +277,7 @@ namespace Eagle_Island
 			{
 				sb.Draw(
 					Graphics.Textures["a"],
-					CMath.RoundVector(GameState.Quinn.Pos / 16) - mapOffset + new Vector2(0, 18),
+					CMath.RoundVector(GameState.Quinn.Pos / 16 * Map.MapScaler) - mapOffset,
 					new Rectangle(1000, 8, 8, 8),
 					Color.White,
 					0,
