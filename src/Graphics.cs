@@ -224,13 +224,13 @@ namespace Eagle_Island
 		{
 			spritesDrawn = 0;
 
-			if (Input.Tap(Input.Actions.Debug))
+			if (Input.Tap(Input.Actions.Debug, true))
 				DrawHitboxes = !DrawHitboxes;
 
-			if (Input.Tap(Input.Actions.FullScreen))
+			if (Input.Tap(Input.Actions.FullScreen, true))
 				ToggleFullScreen();
 
-			if (Input.Tap(Input.Actions.RenderMode))
+			if (Input.Tap(Input.Actions.RenderMode, true))
 				renderMode = renderMode == RenderMode.Pixel ? RenderMode.Smooth : RenderMode.Pixel;
 
 			if (Input.Held(Input.Actions.TitleScaleDown))
@@ -261,7 +261,7 @@ namespace Eagle_Island
 			// Stepping the window scale cycles 2, 3, 4, 1. Leaving full screen first sets scale to
 			// 1, so the next step lands on 2. The back buffer is set to a whole multiple of
 			// 432x240.
-			if (Input.Tap(Input.Actions.ScreenScale))
+			if (Input.Tap(Input.Actions.ScreenScale, true))
 			{
                 if (gdm.IsFullScreen)
                 {
