@@ -980,6 +980,17 @@ namespace Eagle_Island
 
             public void SaveMap(Validate validate, bool asPlatformSets = false)
             {
+                // A text dump of a room that failed validation, headed by the reason; each failure
+                // overwrites the last one in the temp folder.
+                System.Text.StringBuilder map = new System.Text.StringBuilder(validate.LastFail + Environment.NewLine);
+                for (int y = TilePosY; y < TilePosYBottom; y++, map.AppendLine())
+                    for (int x = TilePosX; x < TilePosXRight; x++)
+                    {
+                        Tile t = tiles[new Coord(x, y)];
+                        map.Append(asPlatformSets && t.PlatformSet != null ? (char)('0' + t.PlatformSet.Id % 10) : t.Solid || t.Error != Tile.ErrorType.None ? t.GetSaveMapChar() : t.Water ? '~' : ' ');
+                    }
+                lock (typeof(Room))
+                    System.IO.File.WriteAllText(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "EagleIsland-failed-room.txt"), map.ToString());
             }
             
             #endregion

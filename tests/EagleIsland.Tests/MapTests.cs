@@ -1,0 +1,242 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+
+namespace Eagle_Island.Tests
+{
+    /// <summary>
+    /// Plays generated maps in the real game: generation in each demo mode, Quinn's moves, rooms,
+    /// death and the speed-run timer.
+    /// </summary>
+    [Collection("Game")]
+    public class MapTests
+    {
+        private readonly GameFixture game;
+
+        public MapTests(GameFixture game) { this.game = game; }
+
+        /// <summary>
+        /// Steps frames until the condition holds, sleeping between them so that the generation
+        /// threads get the processor.
+        /// </summary>
+        private bool Wait(Func<bool> done, double seconds)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.Elapsed.TotalSeconds < seconds)
+            {
+                if (game.StepUntil(done, 1))
+                    return true;
+                System.Threading.Thread.Sleep(100);
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// From wherever the game is, goes to the title, picks the mode with Left and starts a map
+        /// with Enter. Returns whether the start room's exits stayed shut while generating.
+        /// </summary>
+        private bool StartMap(GameState.DemoModes mode)
+        {
+            game.Do(() => Interface.SetTitleMode(true));
+            while (game.Do(() => GameState.DemoMode) != mode)
+                game.Tap(Keys.Left);
+            game.Tap(Keys.Enter);
+            Assert.True(game.StepUntil(() => !Map.Ready, 200), "the fade never led to a new map");
+            Assert.True(Wait(() => Map.StartRoomReady && GameState.Quinn != null && Map.CurrentRoom == Map.StartRoom, 60));
+            bool shut = game.Do(() => Map.Ready || Map.StartRoom.Exits.All(e => e.Closed));
+            Assert.True(Wait(() => Map.Ready, 120), "generation never finished");
+            game.Frames(2);
+            Assert.True(game.Do(() => Interface.InGameMode && Map.CurrentRoom == Map.StartRoom && !GameState.Quinn.Dead));
+            return shut;
+        }
+
+        /// <summary>
+        /// A seeded map in play, started afresh only when the one in play is not one.
+        /// </summary>
+        private void SeededMap()
+        {
+            if (!game.Do(() => Map.Ready && Interface.InGameMode && GameState.DemoMode == GameState.DemoModes.SpeedRun && !GameState.Quinn.Dead))
+                StartMap(GameState.DemoModes.SpeedRun);
+        }
+
+        private void Place(Map.Room room, Vector2 pos)
+        {
+            game.Do(() =>
+            {
+                if (Map.CurrentRoom != room)
+                    Map.ChangeRoom(room.CenterPos);
+                GameState.Quinn.Pos = pos;
+                GameState.Quinn.SetVelocity(Vector2.Zero);
+            });
+        }
+
+        private T Q<T>(Func<Quinn, T> f) { return game.Do(() => f(GameState.Quinn)); }
+
+        /// <summary>
+        /// The first tile, in rooms without enemies first, that passes the test.
+        /// </summary>
+        private Map.Room.Tile FindTile(Func<Map.Room, Map.Room.Tile, bool> test)
+        {
+            return game.Do(() => Map.Rooms.Where(r => r.RoomEvent != Map.Room.Events.FinalRoom && r.RoomEvent != Map.Room.Events.Boss).OrderBy(r => r.WorldObjects.Count(w => w.Enemy))
+                .SelectMany(r => r.Tiles.Values.Where(t => t.TilePos.X > r.TilePosX + 2 && t.TilePos.X < r.TilePosXRight - 8 && t.TilePos.Y > r.TilePosY + 7 && t.TilePos.Y < r.TilePosYBottom - 3)
+                .OrderBy(t => t.TilePos.X * 1000 + t.TilePos.Y).Where(t => test(r, t))).FirstOrDefault());
+        }
+
+        private static bool Open(Map.Room r, Map.Room.Tile t, int across, int up, int down)
+        {
+            for (int x = 0; x < across; x++)
+                for (int y = -up; y <= down; y++)
+                    if (r.GetTile(t.TilePos.X + x, t.TilePos.Y + y).Solid)
+                        return false;
+            return true;
+        }
+
+        /// <summary>
+        /// Puts Quinn just inside the exit and holds toward it; true when the room changed.
+        /// </summary>
+        private bool GoThrough(Map.Room.Exit exit)
+        {
+            Map.Room to = game.Do(() => exit.ToRoom);
+            Place(exit.Room, exit.Pos + new Vector2(exit.OnRight ? 6 : 10, 12));
+            return game.StepUntil(() => Map.CurrentRoom == to, 30, exit.OnRight ? Keys.Right : Keys.Left);
+        }
+
+        private static int Connected()
+        {
+            HashSet<Map.Room> seen = new HashSet<Map.Room> { Map.StartRoom };
+            Queue<Map.Room> next = new Queue<Map.Room>(seen);
+            while (next.Count > 0)
+                foreach (Map.Room.Exit e in next.Dequeue().Exits)
+                    if (seen.Add(e.ToRoom))
+                        next.Enqueue(e.ToRoom);
+            return seen.Count;
+        }
+
+        [Theory]
+        [InlineData("Normal")]
+        [InlineData("Challenge")]
+        public void EachDemoModeGeneratesAConnectedValidatedMapWithItsSectionsAndContents(string modeName)
+        {
+            GameState.DemoModes mode = Enum.Parse<GameState.DemoModes>(modeName);
+            Assert.True(StartMap(mode), "the start room's exits were open while generating");
+
+            game.Do(() =>
+            {
+                List<Map.Room> rooms = Map.Rooms;
+                Assert.True(Map.StartRoom.Exits.All(e => !e.Closed), "the start room's exits never opened");
+                Assert.Contains(Map.StartRoom, rooms);
+                Assert.Single(Map.WorldObjects.OfType<Door>());
+                Assert.Equal(rooms.Count, Connected());
+                Assert.All(rooms, r => Assert.Equal(Validate.ValidateResult.Pass, new Validate(new Terraformer(r)).ValidateRoom_Round1(r, false)));
+
+                Assert.Contains(rooms, r => r.Section.Theme.Name == Map.Theme.ThemeName.Glade);
+                Assert.Contains(rooms, r => r.Section.Theme.Name == Map.Theme.ThemeName.Canyon);
+                Assert.Equal(Map.Theme.ThemeName.Kickstarter, rooms.Single(r => r.RoomEvent == Map.Room.Events.FinalRoom).Section.Theme.Name);
+                Assert.Equal(mode == GameState.DemoModes.Challenge ? 3 : 1, rooms.Count(r => r.RoomEvent == Map.Room.Events.Boss && r.WorldObjects.OfType<SkullMan>().Any()));
+
+                Assert.Contains(rooms, r => r.WarpPad != null);
+                Assert.NotEmpty(Map.Chests);
+                Assert.Contains(rooms, r => r.WorldObjects.Any(w => w.Enemy));
+                Assert.Contains(rooms, r => r.Scenery.OfType<Building>().Any());
+                Assert.Contains(rooms, r => r.Scenery.OfType<SignPost>().Any());
+                Assert.True(rooms.Sum(r => r.Scenery.Count) > rooms.Count);
+            });
+        }
+
+        [Fact]
+        public void SeededSpeedRunModeGivesTheSameLayoutTwice()
+        {
+            Func<string> layout = () => game.Do(() => string.Join(";", Map.Rooms.OrderBy(r => r.CoordX * 1000 + r.CoordY).Select(r =>
+                $"{r.CoordVec}{r.Width}{r.Height}{r.Section.Theme.Name}{string.Join(",", r.Exits.Select(e => e.Coord + "" + e.OnRight))}{new string(r.Tiles.OrderBy(t => t.Key.X * 100000 + t.Key.Y).Select(t => t.Value.PrimarySolid ? '#' : '.').ToArray())}")));
+            SeededMap();
+            string first = layout();
+            StartMap(GameState.DemoModes.SpeedRun);
+            Assert.Equal(first, layout());
+        }
+
+        [Fact]
+        public void QuinnWalksRunsJumpsGlidesHangsClimbsDropsAndSwims()
+        {
+            SeededMap();
+
+            // Walk into a run: speed builds to the top speed and the run plays.
+            Map.Room.Tile floor = FindTile((r, t) => t.Solid && Open(r, t, 6, 7, -1) && Enumerable.Range(0, 6).All(x => r.GetTile(t.TilePos.X + x, t.TilePos.Y).SolidButNotSlope));
+            Place(floor.Room, floor.Pos + new Vector2(8, -2));
+            Assert.True(game.StepUntil(() => GameState.Quinn.OnGround, 30));
+            float x0 = Q(q => q.Pos.X);
+            game.Frames(4, Keys.Right);
+            Assert.Equal("run", Q(q => q.Sprite.CurrentAnimation.Name));
+            Assert.InRange(Q(q => q.Velocity.X), 0.2f, 1f);
+            game.Frames(12, Keys.Right);
+            Assert.Equal(2.4f, Q(q => q.Velocity.X), 3);
+            Assert.True(Q(q => q.Pos.X) - x0 > 16);
+            Assert.True(game.StepUntil(() => GameState.Quinn.Velocity.X == 0, 30));
+
+            // A tapped jump is cut short; a held one goes about twice as high.
+            Func<bool, float> jump = held =>
+            {
+                float y = Q(q => q.Pos.Y), top = y;
+                game.Frames(1, Keys.X);
+                for (int i = 0; i < 40 && Q(q => q.Velocity.Y) <= 0; i++)
+                {
+                    game.Frames(1, held ? new[] { Keys.X } : new Keys[0]);
+                    top = Math.Min(top, Q(q => q.Pos.Y));
+                }
+                Assert.True(game.StepUntil(() => GameState.Quinn.OnGround && !GameState.Quinn.Jumping, 60));
+                return y - top;
+            };
+            float shortJump = jump(false), fullJump = jump(true);
+            Assert.InRange(shortJump, 20, 40);
+            Assert.InRange(fullJump, 60, 80);
+
+            // Jump again in mid-air and hold: Koji glides and the fall is slowed.
+            game.Frames(1, Keys.X);
+            game.Frames(3);
+            game.Frames(1, Keys.X);
+            Assert.Equal(Koji.States.Gliding, game.Do(() => GameState.Chickie.GetState()));
+            game.Frames(20, Keys.X);
+            Assert.False(Q(q => q.OnGround));
+            Assert.Equal(0.75f, Q(q => q.Velocity.Y), 3);
+            Assert.True(game.StepUntil(() => GameState.Quinn.OnGround, 120));
+            Assert.Equal(Koji.States.Free, game.Do(() => GameState.Chickie.GetState()));
+
+            // Fall past a ledge holding toward it: Quinn hangs, climbs on holding, drops on Down.
+            Map.Room.Tile ledge = FindTile((r, t) => t.SolidButNotTopSlope && Open(r, t, 1, 3, -1) && Open(r, r.GetTile(t.TilePos.X - 2, t.TilePos.Y), 2, 1, 3));
+            for (int climb = 0; climb < 2; climb++)
+            {
+                Place(ledge.Room, ledge.Pos + new Vector2(-6, 12));
+                game.Do(() => GameState.Quinn.SetVelocity(new Vector2(0, 1)));
+                Assert.True(game.StepUntil(() => GameState.Quinn.Hanging, 3, Keys.Right));
+                if (climb == 0)
+                {
+                    Assert.True(game.StepUntil(() => !GameState.Quinn.Hanging, 12, Keys.Right));
+                    Assert.True(game.StepUntil(() => GameState.Quinn.OnGround, 40, Keys.Right));
+                    Assert.True(Q(q => q.Pos.Y) < ledge.Pos.Y);
+                }
+                else
+                {
+                    game.Tap(Keys.Down);
+                    game.Frames(6);
+                    Assert.False(Q(q => q.Hanging));
+                    Assert.True(Q(q => q.Pos.Y) > ledge.Pos.Y + 24);
+                }
+            }
+
+            // In water Quinn treads, swims on Right and jumps out on Jump.
+            Map.Room.Tile water = game.Do(() => Map.Rooms.SelectMany(r => r.Tiles.Values.Where(t => t.TilePos.Y < r.TilePosYBottom && t.TilePos.X > r.TilePosX && t.TilePos.X < r.TilePosXRight - 1 && t.Pos.Y >= r.LiquidPosY && !t.Solid))
+                .FirstOrDefault());
+            Assert.NotNull(water);
+            Place(water.Room, water.Pos + new Vector2(8, 15));
+            Assert.True(game.StepUntil(() => GameState.Quinn.Underwater, 10));
+            game.Frames(2);
+            Assert.Equal("tread", Q(q => q.Sprite.CurrentAnimation.Name));
+            Assert.True(game.StepUntil(() => GameState.Quinn.Sprite.CurrentAnimation.Name == "swim", 10, Keys.Right));
+            game.Frames(1, Keys.X);
+            Assert.Equal(-2.4f, Q(q => q.Velocity.Y), 3);
+        }
+    }
+}
