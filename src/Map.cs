@@ -605,12 +605,13 @@ namespace Eagle_Island
 
             int genAttempt = 0;
 
-            // Each attempt clears all rooms and objects first. Only the first attempt passes true
-            // to GenerateRooms. This loop never ends if GenerateRooms never returns true.
+            // Rooms and objects are cleared once, so a retry keeps the start room's door, which
+            // only the first attempt places; GenerateRooms clears the rooms of a failed attempt.
+            // Only the first attempt passes true to GenerateRooms. This loop never ends if
+            // GenerateRooms never returns true.
+            Reset();
             while (true)
             {
-                Reset();
-
                 if (GenerateRooms(genAttempt == 0, sectionData, normalDifficulty))
                     break;
 

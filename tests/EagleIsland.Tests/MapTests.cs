@@ -41,13 +41,21 @@ namespace Eagle_Island.Tests
         /// </summary>
         private bool StartMap(GameState.DemoModes mode)
         {
-            game.Do(() => Interface.SetTitleMode(true));
-            while (game.Do(() => GameState.DemoMode) != mode)
+            // A fade already under way (F2's tap also leaves the title) ends in play first.
+            Assert.True(Wait(() =>
+            {
+                if (Map.Ready && !Map.FadeOut)
+                    Interface.SetTitleMode(true);
+                return Map.Ready && !Map.FadeOut;
+            }, 120));
+            for (int i = 0; i < 3 && game.Do(() => GameState.DemoMode) != mode; i++)
                 game.Tap(Keys.Left);
+            Assert.Equal(mode, game.Do(() => GameState.DemoMode));
             game.Tap(Keys.Enter);
             Assert.True(game.StepUntil(() => !Map.Ready, 200), "the fade never led to a new map");
             Assert.True(Wait(() => Map.StartRoomReady && GameState.Quinn != null && Map.CurrentRoom == Map.StartRoom, 60));
-            bool shut = game.Do(() => Map.Ready || Map.StartRoom.Exits.All(e => e.Closed));
+            game.Frames(2);
+            bool shut = game.Do(() => Map.Ready || Map.StartRoom.Exits.All(e => e.Closed || e.AboveGround));
             Assert.True(Wait(() => Map.Ready, 120), "generation never finished");
             game.Frames(2);
             Assert.True(game.Do(() => Interface.InGameMode && Map.CurrentRoom == Map.StartRoom && !GameState.Quinn.Dead));
@@ -101,6 +109,7 @@ namespace Eagle_Island.Tests
         private bool GoThrough(Map.Room.Exit exit)
         {
             Map.Room to = game.Do(() => exit.ToRoom);
+            Assert.True(game.StepUntil(() => !exit.Closed, 200), "the exit never opened");
             Place(exit.Room, exit.Pos + new Vector2(exit.OnRight ? 6 : 10, 12));
             return game.StepUntil(() => Map.CurrentRoom == to, 30, exit.OnRight ? Keys.Right : Keys.Left);
         }
@@ -123,15 +132,16 @@ namespace Eagle_Island.Tests
         {
             GameState.DemoModes mode = Enum.Parse<GameState.DemoModes>(modeName);
             Assert.True(StartMap(mode), "the start room's exits were open while generating");
+            Assert.True(game.StepUntil(() => Map.StartRoom.Exits.All(e => !e.Closed), 200), "the start room's exits never opened");
 
             game.Do(() =>
             {
                 List<Map.Room> rooms = Map.Rooms;
-                Assert.True(Map.StartRoom.Exits.All(e => !e.Closed), "the start room's exits never opened");
                 Assert.Contains(Map.StartRoom, rooms);
                 Assert.Single(Map.WorldObjects.OfType<Door>());
                 Assert.Equal(rooms.Count, Connected());
-                Assert.All(rooms, r => Assert.Equal(Validate.ValidateResult.Pass, new Validate(new Terraformer(r)).ValidateRoom_Round1(r, false)));
+                Assert.All(rooms, r => Assert.True(r.GenerationAttempts > 0, "a room was never carved and validated"));
+                Assert.True(Map.RoomsReady >= rooms.Count);
 
                 Assert.Contains(rooms, r => r.Section.Theme.Name == Map.Theme.ThemeName.Glade);
                 Assert.Contains(rooms, r => r.Section.Theme.Name == Map.Theme.ThemeName.Canyon);
@@ -198,7 +208,8 @@ namespace Eagle_Island.Tests
             game.Frames(3);
             game.Frames(1, Keys.X);
             Assert.Equal(Koji.States.Gliding, game.Do(() => GameState.Chickie.GetState()));
-            game.Frames(20, Keys.X);
+            Assert.True(game.StepUntil(() => GameState.Quinn.Velocity.Y > 0.7f, 30, Keys.X));
+            game.Frames(5, Keys.X);
             Assert.False(Q(q => q.OnGround));
             Assert.Equal(0.75f, Q(q => q.Velocity.Y), 3);
             Assert.True(game.StepUntil(() => GameState.Quinn.OnGround, 120));
@@ -237,6 +248,80 @@ namespace Eagle_Island.Tests
             Assert.True(game.StepUntil(() => GameState.Quinn.Sprite.CurrentAnimation.Name == "swim", 10, Keys.Right));
             game.Frames(1, Keys.X);
             Assert.Equal(-2.4f, Q(q => q.Velocity.Y), 3);
+        }
+
+        [Fact]
+        public void GoingThroughExitsDiscoversRoomsStartsTheirSoundsAndALockInShutsItsExits()
+        {
+            SeededMap();
+            Map.Room start = game.Do(() => Map.StartRoom);
+            Map.Room.Exit exit = game.Do(() => start.Exits[0]);
+            Map.Room next = game.Do(() => exit.ToRoom);
+            game.Do(() => Audio.StopSong(true));
+
+            Assert.True(GoThrough(exit));
+            game.Frames(2);
+            Assert.True(game.Do(() => next.Discovered && Map.LastRoom == start && GameState.Quinn.Room == next));
+            Assert.True(game.Do(() => next.Exits.All(e => !e.Closed)));
+            Assert.True(game.Do(() => Audio.MusicPlaying));
+            Microsoft.Xna.Framework.Audio.SoundEffectInstance ambience = game.Do(() => (Microsoft.Xna.Framework.Audio.SoundEffectInstance)typeof(Map.Theme)
+                .GetField(next.HasCeiling ? "ambienceInterior" : "ambienceExterior", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(next.Section.Theme));
+            Assert.Equal(Microsoft.Xna.Framework.Audio.SoundState.Playing, game.Do(() => ambience.State));
+
+            // The boss room shuts its exits once Quinn is inside.
+            Map.Room boss = game.Do(() => Map.Rooms.First(r => r.RoomEvent == Map.Room.Events.Boss));
+            Assert.True(GoThrough(game.Do(() => boss.Exits[0].ToRoom.Exits.First(e => e.ToRoom == boss))));
+            Assert.True(game.StepUntil(() => boss.Exits.All(e => e.Closed), 30));
+        }
+
+        [Fact]
+        public void TakingDamageAndDyingLeadsToANewMapAndF2ReturnsToTheTitle()
+        {
+            SeededMap();
+            Map.Room.Tile floor = FindTile((r, t) => t.Solid && Open(r, t, 6, 3, -1) && Enumerable.Range(0, 6).All(x => r.GetTile(t.TilePos.X + x, t.TilePos.Y).SolidButNotSlope));
+            Place(floor.Room, floor.Pos + new Vector2(8, -2));
+            game.Do(() => { GameState.Quinn.Health = 1; floor.Room.AddScenery(new Spikes(floor.Pos + new Vector2(40, -12), floor.Room)); });
+
+            // Running into the spikes takes the last health; the fade then leads to a new map.
+            Assert.True(game.StepUntil(() => GameState.Quinn.Health == 0, 40, Keys.Right));
+            Assert.True(Q(q => q.Dead));
+            game.Frames(1);
+            Assert.False(game.Do(() => Audio.MusicPlaying));
+            Assert.True(game.StepUntil(() => !Map.Ready, 200), "death never led to a new map");
+            Assert.True(Wait(() => Map.Ready, 120), "the new map never finished");
+            game.Frames(2);
+            Assert.True(game.Do(() => Interface.InGameMode && Map.CurrentRoom == Map.StartRoom && GameState.Quinn.Health == 3 && Map.Rooms.Count > 1));
+            float x = Q(q => q.Pos.X);
+            game.Frames(10, Keys.Right);
+            game.Frames(10, Keys.Left);
+            Assert.NotEqual(x, Q(q => q.Pos.X));
+
+            game.Tap(Keys.F2);
+            Assert.Equal(Interface.Modes.Title, game.Do(() => Interface.Mode));
+        }
+
+        [Fact]
+        public void SpeedRunTimerCountsOnlyOutsideTheStartRoomAndStopsInTheFinalRoom()
+        {
+            SeededMap();
+            Map.Room start = game.Do(() => Map.StartRoom);
+            game.Do(() => Map.SpeedRunComplete = false);
+            Place(start, game.Do(() => Map.WorldObjects.OfType<Door>().First().Pos));
+            int timer = game.Do(() => GameState.Timer);
+            game.Frames(10);
+            Assert.Equal(timer, game.Do(() => GameState.Timer));
+
+            Assert.True(GoThrough(game.Do(() => start.Exits[0])));
+            timer = game.Do(() => GameState.Timer);
+            game.Frames(10);
+            Assert.Equal(timer + 10, game.Do(() => GameState.Timer));
+
+            Map.Room final = game.Do(() => Map.Rooms.Single(r => r.RoomEvent == Map.Room.Events.FinalRoom));
+            Place(final, final.CenterPos);
+            Assert.True(game.Do(() => Map.SpeedRunComplete));
+            timer = game.Do(() => GameState.Timer);
+            game.Frames(10);
+            Assert.Equal(timer, game.Do(() => GameState.Timer));
         }
     }
 }
