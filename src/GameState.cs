@@ -361,7 +361,7 @@ namespace Eagle_Island
 
             if (Map.Ready)
             {
-                if (Input.Tap(Input.Actions.Reset))
+                if (Input.Tap(Input.Actions.Reset, true))
                 {
                     Interface.SetTitleMode(true);
                 }

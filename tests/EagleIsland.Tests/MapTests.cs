@@ -41,7 +41,7 @@ namespace Eagle_Island.Tests
         /// </summary>
         private bool StartMap(GameState.DemoModes mode)
         {
-            // A fade already under way (F2's tap also leaves the title) ends in play first.
+            // A fade already under way ends in play first.
             Assert.True(Wait(() =>
             {
                 if (Map.Ready && !Map.FadeOut)
@@ -297,7 +297,8 @@ namespace Eagle_Island.Tests
             Assert.NotEqual(x, Q(q => q.Pos.X));
 
             game.Tap(Keys.F2);
-            Assert.Equal(Interface.Modes.Title, game.Do(() => Interface.Mode));
+            game.Frames(10);
+            Assert.True(game.Do(() => Interface.Mode == Interface.Modes.Title && !Map.FadeOut), "F2 did not stay on the title");
         }
 
         [Fact]
