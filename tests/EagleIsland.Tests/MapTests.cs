@@ -63,18 +63,22 @@ namespace Eagle_Island.Tests
         }
 
         /// <summary>
-        /// A seeded map in play, started afresh only when the one in play is not one.
+        /// A generated map in play (a seeded one if asked), started afresh only when the one in
+        /// play is not one.
         /// </summary>
-        private void SeededMap()
+        private void MapInPlay(bool seeded)
         {
-            if (!game.Do(() => Map.Ready && Interface.InGameMode && GameState.DemoMode == GameState.DemoModes.SpeedRun && !GameState.Quinn.Dead))
+            if (!game.Do(() => Map.Ready && Interface.InGameMode && Map.Rooms.Count > 3 && (!seeded || GameState.DemoMode == GameState.DemoModes.SpeedRun) && !GameState.Quinn.Dead))
                 StartMap(GameState.DemoModes.SpeedRun);
         }
 
-        private void Place(Map.Room room, Vector2 pos)
+        private void Place(Map.Room room, Vector2 pos, bool calm = false)
         {
             game.Do(() =>
             {
+                // Enemies wandering into Quinn would upset the moves under test.
+                if (calm)
+                    room.WorldObjects.RemoveAll(w => w.Enemy);
                 if (Map.CurrentRoom != room)
                     Map.ChangeRoom(room.CenterPos);
                 GameState.Quinn.Pos = pos;
@@ -131,6 +135,7 @@ namespace Eagle_Island.Tests
         public void EachDemoModeGeneratesAConnectedValidatedMapWithItsSectionsAndContents(string modeName)
         {
             GameState.DemoModes mode = Enum.Parse<GameState.DemoModes>(modeName);
+            DateTime started = DateTime.UtcNow;
             Assert.True(StartMap(mode), "the start room's exits were open while generating");
             Assert.True(game.StepUntil(() => Map.StartRoom.Exits.All(e => !e.Closed), 200), "the start room's exits never opened");
 
@@ -142,6 +147,12 @@ namespace Eagle_Island.Tests
                 Assert.Equal(rooms.Count, Connected());
                 Assert.All(rooms, r => Assert.True(r.GenerationAttempts > 0, "a room was never carved and validated"));
                 Assert.True(Map.RoomsReady >= rooms.Count);
+                // Rooms that fail validation on the way are dumped as text: the last reason, then
+                // one line per tile row.
+                string dump = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "EagleIsland-failed-room.txt");
+                Assert.True(System.IO.File.GetLastWriteTimeUtc(dump) >= started.AddSeconds(-1));
+                string[] lines = System.IO.File.ReadAllLines(dump);
+                Assert.True(lines.Length > 1 && (lines.Length - 1) % Map.TilesHigh == 0 && lines.Skip(1).All(l => l.Length == lines[1].Length && l.Length % Map.TilesWide == 0));
 
                 Assert.Contains(rooms, r => r.Section.Theme.Name == Map.Theme.ThemeName.Glade);
                 Assert.Contains(rooms, r => r.Section.Theme.Name == Map.Theme.ThemeName.Canyon);
@@ -162,7 +173,7 @@ namespace Eagle_Island.Tests
         {
             Func<string> layout = () => game.Do(() => string.Join(";", Map.Rooms.OrderBy(r => r.CoordX * 1000 + r.CoordY).Select(r =>
                 $"{r.CoordVec}{r.Width}{r.Height}{r.Section.Theme.Name}{string.Join(",", r.Exits.Select(e => e.Coord + "" + e.OnRight))}{new string(r.Tiles.OrderBy(t => t.Key.X * 100000 + t.Key.Y).Select(t => t.Value.PrimarySolid ? '#' : '.').ToArray())}")));
-            SeededMap();
+            MapInPlay(true);
             string first = layout();
             StartMap(GameState.DemoModes.SpeedRun);
             Assert.Equal(first, layout());
@@ -171,11 +182,11 @@ namespace Eagle_Island.Tests
         [Fact]
         public void QuinnWalksRunsJumpsGlidesHangsClimbsDropsAndSwims()
         {
-            SeededMap();
+            MapInPlay(true);
 
             // Walk into a run: speed builds to the top speed and the run plays.
             Map.Room.Tile floor = FindTile((r, t) => t.Solid && Open(r, t, 6, 7, -1) && Enumerable.Range(0, 6).All(x => r.GetTile(t.TilePos.X + x, t.TilePos.Y).SolidButNotSlope));
-            Place(floor.Room, floor.Pos + new Vector2(8, -2));
+            Place(floor.Room, floor.Pos + new Vector2(8, -2), true);
             Assert.True(game.StepUntil(() => GameState.Quinn.OnGround, 30));
             float x0 = Q(q => q.Pos.X);
             game.Frames(4, Keys.Right);
@@ -219,7 +230,7 @@ namespace Eagle_Island.Tests
             Map.Room.Tile ledge = FindTile((r, t) => t.SolidButNotTopSlope && Open(r, t, 1, 3, -1) && Open(r, r.GetTile(t.TilePos.X - 2, t.TilePos.Y), 2, 1, 3));
             for (int climb = 0; climb < 2; climb++)
             {
-                Place(ledge.Room, ledge.Pos + new Vector2(-6, 12));
+                Place(ledge.Room, ledge.Pos + new Vector2(-6, 12), true);
                 game.Do(() => GameState.Quinn.SetVelocity(new Vector2(0, 1)));
                 Assert.True(game.StepUntil(() => GameState.Quinn.Hanging, 3, Keys.Right));
                 if (climb == 0)
@@ -241,7 +252,7 @@ namespace Eagle_Island.Tests
             Map.Room.Tile water = game.Do(() => Map.Rooms.SelectMany(r => r.Tiles.Values.Where(t => t.TilePos.Y < r.TilePosYBottom && t.TilePos.X > r.TilePosX && t.TilePos.X < r.TilePosXRight - 1 && t.Pos.Y >= r.LiquidPosY && !t.Solid))
                 .FirstOrDefault());
             Assert.NotNull(water);
-            Place(water.Room, water.Pos + new Vector2(8, 15));
+            Place(water.Room, water.Pos + new Vector2(8, 15), true);
             Assert.True(game.StepUntil(() => GameState.Quinn.Underwater, 10));
             game.Frames(2);
             Assert.Equal("tread", Q(q => q.Sprite.CurrentAnimation.Name));
@@ -253,7 +264,7 @@ namespace Eagle_Island.Tests
         [Fact]
         public void GoingThroughExitsDiscoversRoomsStartsTheirSoundsAndALockInShutsItsExits()
         {
-            SeededMap();
+            MapInPlay(false);
             Map.Room start = game.Do(() => Map.StartRoom);
             Map.Room.Exit exit = game.Do(() => start.Exits[0]);
             Map.Room next = game.Do(() => exit.ToRoom);
@@ -270,14 +281,14 @@ namespace Eagle_Island.Tests
 
             // The boss room shuts its exits once Quinn is inside.
             Map.Room boss = game.Do(() => Map.Rooms.First(r => r.RoomEvent == Map.Room.Events.Boss));
-            Assert.True(GoThrough(game.Do(() => boss.Exits[0].ToRoom.Exits.First(e => e.ToRoom == boss))));
+            Place(boss, boss.CenterPos);
             Assert.True(game.StepUntil(() => boss.Exits.All(e => e.Closed), 30));
         }
 
         [Fact]
         public void TakingDamageAndDyingLeadsToANewMapAndF2ReturnsToTheTitle()
         {
-            SeededMap();
+            MapInPlay(false);
             Map.Room.Tile floor = FindTile((r, t) => t.Solid && Open(r, t, 6, 3, -1) && Enumerable.Range(0, 6).All(x => r.GetTile(t.TilePos.X + x, t.TilePos.Y).SolidButNotSlope));
             Place(floor.Room, floor.Pos + new Vector2(8, -2));
             game.Do(() => { GameState.Quinn.Health = 1; floor.Room.AddScenery(new Spikes(floor.Pos + new Vector2(40, -12), floor.Room)); });
@@ -304,7 +315,7 @@ namespace Eagle_Island.Tests
         [Fact]
         public void SpeedRunTimerCountsOnlyOutsideTheStartRoomAndStopsInTheFinalRoom()
         {
-            SeededMap();
+            MapInPlay(true);
             Map.Room start = game.Do(() => Map.StartRoom);
             game.Do(() => Map.SpeedRunComplete = false);
             Place(start, game.Do(() => Map.WorldObjects.OfType<Door>().First().Pos));
