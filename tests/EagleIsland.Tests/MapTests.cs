@@ -41,6 +41,7 @@ namespace Eagle_Island.Tests
         /// </summary>
         private bool StartMap(GameState.DemoModes mode)
         {
+            Play.Settle(game);
             // A fade already under way ends in play first.
             Assert.True(Wait(() =>
             {
@@ -68,6 +69,7 @@ namespace Eagle_Island.Tests
         /// </summary>
         private void MapInPlay(bool seeded)
         {
+            Play.Settle(game);
             if (!game.Do(() => Map.Ready && Interface.InGameMode && Map.Rooms.Count > 3 && (!seeded || GameState.DemoMode == GameState.DemoModes.SpeedRun) && !GameState.Quinn.Dead))
                 StartMap(GameState.DemoModes.SpeedRun);
         }

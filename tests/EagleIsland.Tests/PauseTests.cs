@@ -15,14 +15,22 @@ namespace Eagle_Island.Tests
     {
         public static void InPlay(GameFixture game)
         {
+            Settle(game);
+            if (!game.Do(() => Interface.InGameMode))
+                StartMap(game);
+            WaitUntilReady(game);
+        }
+
+        /// <summary>
+        /// Closes the pause menu and any dialogue that an earlier test left open, on the arrow keys.
+        /// </summary>
+        public static void Settle(GameFixture game)
+        {
             game.Do(() => { if (Input.KeyboardMode != Input.KeyboardModes.Arrows) Input.SwitchKeyboardMode(); });
             for (int i = 0; i < 3 && game.Do(() => Pause.IsPaused); i++)
                 game.Tap(Keys.Escape);
             for (int i = 0; i < 3 && game.Do(() => Dialogue.Open); i++)
                 game.Tap(Keys.X);
-            if (!game.Do(() => Interface.InGameMode))
-                StartMap(game);
-            WaitUntilReady(game);
         }
 
         /// <summary>
