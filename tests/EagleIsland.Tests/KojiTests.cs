@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+
+namespace Eagle_Island.Tests
+{
+    [Collection("Game")]
+    public class KojiTests : IDisposable
+    {
+        private readonly GameFixture game;
+
+        public KojiTests(GameFixture game) { this.game = game; MapPlay.Play(game); }
+
+        public void Dispose() { MapPlay.Leave(game); }
+
+        /// <summary>
+        /// Waits for Koji to be ready, holds Attack with the aim keys, then lets go of Attack and
+        /// returns Koji's velocity on the frame it leaves Quinn's hands.
+        /// </summary>
+        private Vector2 Throw(params Keys[] aim)
+        {
+            Assert.True(MapPlay.Until(game, () => GameState.Chickie.State == Koji.States.Free && GameState.Chickie.ThrowCooldown == 0, 300));
+            MapPlay.Run(game, 10, aim.Concat(new[] { Keys.C }).ToArray());
+            Assert.True(game.Do(() => GameState.Quinn.Grabbed && GameState.Chickie.State == Koji.States.Held));
+            Assert.True(MapPlay.Until(game, () => GameState.Chickie.State == Koji.States.Thrown, 20, aim));
+            return game.Do(() => GameState.Chickie.Velocity);
+        }
+
+        [Fact]
+        public void AttackGrabsKojiAndReleasingThrowsHerInEightDirections()
+        {
+            MapPlay.Stand(game, MapPlay.QuietRoom(game));
+            // A straight throw is 8 and a diagonal 5.6 a side, both scaled by 1.2 and by Normal's 0.5.
+            var aims = new List<(Keys[] keys, Vector2 velocity)>
+            {
+                (new[] { Keys.Up }, new Vector2(0, -4.8f)),
+                (new[] { Keys.Up, Keys.Right }, new Vector2(3.36f, -3.36f)),
+                (new[] { Keys.Right }, new Vector2(4.8f, 0)),
+                (new[] { Keys.Down, Keys.Right }, new Vector2(3.36f, 3.36f)),
+                (new[] { Keys.Down }, new Vector2(0, 4.8f)),
+                (new[] { Keys.Down, Keys.Left }, new Vector2(-3.36f, 3.36f)),
+                (new[] { Keys.Left }, new Vector2(-4.8f, 0)),
+                (new[] { Keys.Up, Keys.Left }, new Vector2(-3.36f, -3.36f)),
+            };
+            foreach (var aim in aims)
+                Assert.True(Vector2.Distance(aim.velocity, Throw(aim.keys)) < 0.01f, string.Join("+", aim.keys));
+        }
+
+        [Fact]
+        public void FeatherRingAndTogglesPickTheAttackTypeAndEachElementalThrowSpendsAGem()
+        {
+            MapPlay.Stand(game, MapPlay.QuietRoom(game));
+            game.Do(() => GameState.Quinn.Gems = 2);
+
+            // Hold Z, turn one notch with Left, let go: Lightning, thrown at 0.8 instead of 0.5.
+            MapPlay.Run(game, 5, Keys.Z);
+            MapPlay.Run(game, 2, Keys.Z, Keys.Left);
+            MapPlay.Run(game, 5, Keys.Z);
+            MapPlay.Run(game, 40);
+            Assert.Equal(7.68f, Throw(Keys.Right).X, 2);
+            Assert.True(MapPlay.Until(game, () => GameState.Chickie.State == Koji.States.Free, 120));
+            Assert.Equal(1, game.Do(() => GameState.Quinn.Gems));
+
+            // D turns back to Normal, which costs nothing.
+            MapPlay.Run(game, 1, Keys.D);
+            MapPlay.Run(game, 80);
+            Assert.Equal(4.8f, Throw(Keys.Right).X, 2);
+            Assert.True(MapPlay.Until(game, () => GameState.Chickie.State == Koji.States.Free, 120));
+            Assert.Equal(1, game.Do(() => GameState.Quinn.Gems));
+
+            // Two taps of D reach Fire (0.6). Its throw spends the last gem, and Koji turns Normal.
+            MapPlay.Run(game, 1, Keys.D);
+            MapPlay.Run(game, 2);
+            MapPlay.Run(game, 1, Keys.D);
+            MapPlay.Run(game, 80);
+            Assert.Equal(5.76f, Throw(Keys.Right).X, 2);
+            Assert.True(MapPlay.Until(game, () => GameState.Chickie.State == Koji.States.Free, 120));
+            Assert.Equal(0, game.Do(() => GameState.Quinn.Gems));
+            Assert.Equal(4.8f, Throw(Keys.Right).X, 2);
+
+            // Without gems the ring refuses every feather but Normal.
+            MapPlay.Run(game, 60);
+            MapPlay.Run(game, 1, Keys.A);
+            MapPlay.Run(game, 80);
+            Assert.Equal(4.8f, Throw(Keys.Right).X, 2);
+        }
+
+        [Fact]
+        public void KojiFollowsQuinnThroughAnExitIntoTheNextRoom()
+        {
+            var (room, exit) = game.Do(() => Map.Rooms.Where(r => MapPlay.IsQuiet(r)).SelectMany(r => r.Exits.Select(e => (r, e)))
+                .First(x => x.e.ToRoom != null && !x.e.ToRoom.StartRoom && x.e.ToRoom.RoomEvent != Map.Room.Events.Boss && !MapPlay.LockIn(x.e.ToRoom)));
+            game.Do(() =>
+            {
+                Map.ChangeRoom(room.CenterPos);
+                GameState.Quinn.Pos = room.FindNearestClearPos(exit.Pos + new Vector2(exit.OnRight ? -40 : 40, -8), 8);
+            });
+            MapPlay.Run(game, 30);
+            Assert.True(MapPlay.Until(game, () => Map.CurrentRoom == exit.ToRoom, 200, exit.OnRight ? Keys.Right : Keys.Left));
+            MapPlay.Run(game, 2);
+            Assert.Same(exit.ToRoom, game.Do(() => GameState.Chickie.Room));
+            MapPlay.Run(game, 150);
+            Assert.True(game.Do(() => Vector2.Distance(GameState.Chickie.Pos, GameState.Quinn.Pos)) < 100);
+        }
+    }
+
+    /// <summary>
+    /// Brings the shared game into a generated map and steps it. Drawing with software GL takes
+    /// most of a frame's time, so only the last frame of each run is drawn.
+    /// </summary>
+    internal static class MapPlay
+    {
+        private static readonly MethodInfo setKeys = typeof(Keyboard).GetMethod("SetKeys", BindingFlags.NonPublic | BindingFlags.Static);
+
+        public static void Run(GameFixture game, int frames, params Keys[] held)
+        {
+            Until(game, () => false, frames, held);
+        }
+
+        /// <summary>
+        /// Steps frames with the keys held until done holds, and draws the last frame stepped.
+        /// </summary>
+        public static bool Until(GameFixture game, Func<bool> done, int maxFrames, params Keys[] held)
+        {
+            return game.Do(() =>
+            {
+                bool reached = false;
+                setKeys.Invoke(null, new object[] { new List<Keys>(held) });
+                for (int i = 0; i < maxFrames && !(reached = done()); i++)
+                {
+                    if (i < maxFrames - 1)
+                        game.Game.SuppressDraw();
+                    game.Game.RunOneFrame();
+                }
+                setKeys.Invoke(null, new object[] { new List<Keys>() });
+                return reached || done();
+            });
+        }
+
+        /// <summary>
+        /// Plays in the generated map already loaded, or starts one from the title (Enter), and
+        /// clears what other tests may have left: an open box or menu, perks, gems, Koji's type.
+        /// </summary>
+        public static void Play(GameFixture game)
+        {
+            bool generated = game.Do(() => Map.Ready && Map.Rooms.Any(r => r.RoomEvent == Map.Room.Events.Boss) && !GameState.Quinn.GameOvered);
+            if (!generated)
+            {
+                game.Do(() => Interface.SetTitleMode(true));
+                Run(game, 2);
+                Run(game, 1, Keys.Enter);
+                // The map is built on a thread of its own, so this waits on the clock.
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                while (!Until(game, () => Interface.InGameMode && Map.Ready && Map.Fade == 0, 20) && clock.Elapsed.TotalSeconds < 120)
+                    System.Threading.Thread.Sleep(20);
+                Assert.True(game.Do(() => Map.Ready && Map.Fade == 0), "no map was generated");
+            }
+            for (int i = 0; i < 4 && game.Do(() => Pause.IsPaused); i++)
+                Run(game, 2, Keys.Escape);
+            game.Do(() =>
+            {
+                if (Dialogue.Open || Interface.Mode == Interface.Modes.Title)
+                    Interface.SetGameplayMode();
+                Array.Clear(GameState.Quinn.Perks, 0, GameState.Quinn.Perks.Length);
+                GameState.Quinn.Gems = 0;
+                GameState.Quinn.Health = 3;
+                Interface.FeatherRing.ResetToDefault();
+                GameState.Chickie.SetNextType(AttackType.Normal);
+            });
+            Run(game, 30);
+            Assert.True(Until(game, () => Interface.InGameMode && !Dialogue.Open && GameState.Chickie.State == Koji.States.Free, 300));
+        }
+
+        /// <summary>
+        /// Hands the title back to the tests that expect it.
+        /// </summary>
+        public static void Leave(GameFixture game)
+        {
+            game.Do(() => Interface.SetTitleMode(true));
+        }
+
+        /// <summary>
+        /// A plain room: no enemies, lock-in, chest, sign, door or warp pad.
+        /// </summary>
+        public static bool IsQuiet(Map.Room r)
+        {
+            return !r.StartRoom && r.RoomEvent == Map.Room.Events.None && r.CountEnemies == 0 && r.WarpPad == null && r.Chests.Count == 0
+                && !r.Scenery.OfType<SignPost>().Any() && !LockIn(r);
+        }
+
+        public static bool LockIn(Map.Room r)
+        {
+            return (bool)typeof(Map.Room).GetField("lockIn", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(r);
+        }
+
+        public static Map.Room QuietRoom(GameFixture game)
+        {
+            return game.Do(() => Map.Rooms.First(IsQuiet));
+        }
+
+        /// <summary>
+        /// Moves into the room and puts Quinn on the ground in its middle.
+        /// </summary>
+        public static void Stand(GameFixture game, Map.Room room)
+        {
+            game.Do(() =>
+            {
+                if (Map.CurrentRoom != room)
+                    Map.ChangeRoom(room.CenterPos);
+                GameState.Quinn.Pos = room.GetSurfacePos(room.FindNearestClearPos(room.CenterPos, 8));
+            });
+            Assert.True(Until(game, () => GameState.Quinn.OnGround, 200));
+            Run(game, 30);
+        }
+
+        /// <summary>
+        /// Puts Quinn in the target's room, offset from it.
+        /// </summary>
+        public static void Near(GameFixture game, WorldObject target, Vector2 offset)
+        {
+            game.Do(() =>
+            {
+                if (Map.CurrentRoom != target.Room)
+                    Map.ChangeRoom(target.Pos);
+                GameState.Quinn.Pos = target.Pos + offset;
+            });
+        }
+    }
+}
