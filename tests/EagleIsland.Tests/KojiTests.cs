@@ -33,7 +33,7 @@ namespace Eagle_Island.Tests
         [Fact]
         public void AttackGrabsKojiAndReleasingThrowsHerInEightDirections()
         {
-            MapPlay.Stand(game, MapPlay.QuietRoom(game));
+            MapPlay.StandQuiet(game);
             // A straight throw is 8 and a diagonal 5.6 a side, both scaled by 1.2 and by Normal's 0.5.
             var aims = new List<(Keys[] keys, Vector2 velocity)>
             {
@@ -53,7 +53,7 @@ namespace Eagle_Island.Tests
         [Fact]
         public void FeatherRingAndTogglesPickTheAttackTypeAndEachElementalThrowSpendsAGem()
         {
-            MapPlay.Stand(game, MapPlay.QuietRoom(game));
+            MapPlay.StandQuiet(game);
             game.Do(() => GameState.Quinn.Gems = 2);
 
             // Hold Z, turn one notch with Left, let go: Lightning, thrown at 0.8 instead of 0.5.
@@ -94,11 +94,7 @@ namespace Eagle_Island.Tests
         {
             var (room, exit) = game.Do(() => Map.Rooms.Where(r => MapPlay.IsQuiet(r)).SelectMany(r => r.Exits.Select(e => (r, e)))
                 .First(x => x.e.ToRoom != null && !x.e.ToRoom.StartRoom && x.e.ToRoom.RoomEvent != Map.Room.Events.Boss && !MapPlay.LockIn(x.e.ToRoom)));
-            game.Do(() =>
-            {
-                Map.ChangeRoom(room.CenterPos);
-                GameState.Quinn.Pos = room.FindNearestClearPos(exit.Pos + new Vector2(exit.OnRight ? -40 : 40, -8), 8);
-            });
+            MapPlay.Put(game, game.Do(() => room.FindNearestClearPos(exit.Pos + new Vector2(exit.OnRight ? -40 : 40, -8), 8)));
             MapPlay.Run(game, 30);
             Assert.True(MapPlay.Until(game, () => Map.CurrentRoom == exit.ToRoom, 200, exit.OnRight ? Keys.Right : Keys.Left));
             MapPlay.Run(game, 2);
@@ -184,12 +180,12 @@ namespace Eagle_Island.Tests
         }
 
         /// <summary>
-        /// A plain room: no enemies, lock-in, chest, sign, door or warp pad.
+        /// A plain room: no enemies, lock-in, boss, door or warp pad.
         /// </summary>
         public static bool IsQuiet(Map.Room r)
         {
-            return !r.StartRoom && r.RoomEvent == Map.Room.Events.None && r.CountEnemies == 0 && r.WarpPad == null && r.Chests.Count == 0
-                && !r.Scenery.OfType<SignPost>().Any() && !LockIn(r);
+            return !r.StartRoom && r.RoomEvent != Map.Room.Events.Boss && r.RoomEvent != Map.Room.Events.FinalRoom
+                && r.CountEnemies == 0 && r.WarpPad == null && !LockIn(r);
         }
 
         public static bool LockIn(Map.Room r)
@@ -197,37 +193,40 @@ namespace Eagle_Island.Tests
             return (bool)typeof(Map.Room).GetField("lockIn", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(r);
         }
 
-        public static Map.Room QuietRoom(GameFixture game)
+        /// <summary>
+        /// Stands Quinn in the middle of a long flat platform, open above, in a quiet room, with
+        /// Koji come back to her. A spot the camera can't reach keeps Koji away, so such a spot is
+        /// passed over.
+        /// </summary>
+        public static Map.Room StandQuiet(GameFixture game)
         {
-            return game.Do(() => Map.Rooms.First(IsQuiet));
+            var spots = game.Do(() => Map.Rooms.Where(IsQuiet).SelectMany(r => r.PositionTiles[TilePositionType.PlatformLong].Select(t => (r, t)))
+                .Where(x => Enumerable.Range(-10, 21).All(i => !x.r.IsPosSolid(x.t.Pos + new Vector2(8 + i * 4, -24)))).ToList());
+            var spot = spots.FirstOrDefault(x =>
+            {
+                Put(game, x.t.Pos + new Vector2(8, -1));
+                Run(game, 30);
+                return Until(game, () => GameState.Quinn.OnGround && GameState.Chickie.State == Koji.States.Free
+                    && Vector2.Distance(GameState.Chickie.Pos, GameState.Quinn.Pos) < 64, 200);
+            });
+            Assert.True(spot.r != null, game.Do(() => $"no quiet spot of {spots.Count}: quinn {GameState.Quinn.Pos} {GameState.Quinn.OnGround} {GameState.Quinn.Health} koji {GameState.Chickie.State} {GameState.Chickie.Pos} {GameState.Chickie.Room?.RoomId}/{Map.CurrentRoom.RoomId} mode {Interface.Mode} {Dialogue.Open} {Pause.IsPaused} {Map.FadeOut}"));
+            return spot.r;
         }
 
         /// <summary>
-        /// Moves into the room and puts Quinn on the ground in its middle.
+        /// Puts Quinn at pos, moving into its room first when needed, with the camera on her.
         /// </summary>
-        public static void Stand(GameFixture game, Map.Room room)
+        public static void Put(GameFixture game, Vector2 pos)
         {
             game.Do(() =>
             {
-                if (Map.CurrentRoom != room)
-                    Map.ChangeRoom(room.CenterPos);
-                GameState.Quinn.Pos = room.GetSurfacePos(room.FindNearestClearPos(room.CenterPos, 8));
+                GameState.Quinn.Pos = pos;
+                if (Map.GetRoomAtPos(pos) != Map.CurrentRoom)
+                    Map.ChangeRoom(pos);
+                Camera.ForcePos(pos);
+                Camera.ForceInRoom();
             });
-            Assert.True(Until(game, () => GameState.Quinn.OnGround, 200));
-            Run(game, 30);
         }
 
-        /// <summary>
-        /// Puts Quinn in the target's room, offset from it.
-        /// </summary>
-        public static void Near(GameFixture game, WorldObject target, Vector2 offset)
-        {
-            game.Do(() =>
-            {
-                if (Map.CurrentRoom != target.Room)
-                    Map.ChangeRoom(target.Pos);
-                GameState.Quinn.Pos = target.Pos + offset;
-            });
-        }
     }
 }

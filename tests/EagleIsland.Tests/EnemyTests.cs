@@ -1,0 +1,157 @@
+using System;
+using System.Linq;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+
+namespace Eagle_Island.Tests
+{
+    [Collection("Game")]
+    public class EnemyTests : IDisposable
+    {
+        private readonly GameFixture game;
+
+        public EnemyTests(GameFixture game) { this.game = game; MapPlay.Play(game); }
+
+        public void Dispose() { MapPlay.Leave(game); }
+
+        /// <summary>
+        /// Long flat platforms with open air above, in rooms where no other enemy is near them.
+        /// </summary>
+        private static System.Collections.Generic.List<(Map.Room room, Map.Room.Tile tile)> Platforms()
+        {
+            return Map.Rooms.Where(r => !r.StartRoom && !MapPlay.LockIn(r) && r.RoomEvent != Map.Room.Events.Boss && r.RoomEvent != Map.Room.Events.FinalRoom && r.WarpPad == null)
+                .SelectMany(r => r.PositionTiles[TilePositionType.PlatformLong].Select(t => (r, t)))
+                .Where(x => Enumerable.Range(-10, 21).All(i => !x.r.IsPosSolid(x.t.Pos + new Vector2(8 + i * 4, -20)) && !x.r.IsPosSolid(x.t.Pos + new Vector2(8 + i * 4, -4)))
+                    && x.r.WorldObjects.All(w => !w.Enemy || Vector2.Distance(w.Pos, x.t.Pos) > 240))
+                .ToList();
+        }
+
+        [Fact]
+        public void ThrownKojiKillsMushroomsAndSnappersWhichDropSeeds()
+        {
+            foreach (Type kind in new[] { typeof(Mushroom), typeof(PlantSnapper) })
+            {
+                // Quinn stands at one end of the platform and the enemy is set 80 away at the
+                // other, out of reach of its gas or bite. A spot the camera can't reach keeps
+                // Koji away, so that platform is passed over.
+                var (room, tile) = game.Do(Platforms).First(p =>
+                {
+                    MapPlay.Put(game, p.tile.Pos + new Vector2(-32, -1));
+                    game.Do(() => GameState.Quinn.Health = 3);
+                    MapPlay.Run(game, 30);
+                    return MapPlay.Until(game, () => GameState.Chickie.State == Koji.States.Free && GameState.Chickie.ThrowCooldown == 0
+                        && Vector2.Distance(GameState.Chickie.Pos, GameState.Quinn.Pos) < 64 && GameState.Chickie.ComboTimer <= 0, 200);
+                });
+                var (enemy, before) = game.Do(() =>
+                {
+                    var e = (WorldObject)Activator.CreateInstance(kind, tile.Pos + new Vector2(48, -16), room);
+                    room.WorldObjects.Add(e);
+                    return (e, room.PickUps.ToList());
+                });
+                MapPlay.Run(game, 10, Keys.C, Keys.Right);
+                Assert.True(MapPlay.Until(game, () => enemy.ToRemove, 60, Keys.Right), kind.Name);
+                // A combo of one gives no seeds of its own, so these are the enemy's own drop.
+                Assert.Equal(1, game.Do(() => GameState.Chickie.LastCombo));
+                Assert.Equal(kind == typeof(Mushroom) ? 3 : 2, game.Do(() => room.PickUps.Except(before).OfType<GoldSeed>().Count()));
+            }
+        }
+
+        [Fact]
+        public void AttackTypesFreezeShockOrKillAndArmouredEnemiesStunKoji()
+        {
+            game.Do(() =>
+            {
+                Map.Room room = Map.CurrentRoom;
+                Vector2 pos = room.CenterPos;
+                foreach (Func<WorldObject> make in new Func<WorldObject>[] { () => new Mushroom(pos, room), () => new PlantSnapper(pos, room), () => new ForestFlyer(pos, room) })
+                {
+                    WorldObject ice = make(), lightning = make(), fire = make();
+                    Assert.Equal(HitType.Hit, ice.Hit(GameState.Chickie, Vector2.UnitX, 1, AttackType.Ice));
+                    Assert.True(ice.Frozen);
+                    Assert.Equal(HitType.Hit, lightning.Hit(GameState.Chickie, Vector2.UnitX, 1, AttackType.Lightning));
+                    Assert.True(lightning.Electricing && !lightning.Frozen);
+                    Assert.Equal(HitType.Hit, fire.Hit(GameState.Chickie, Vector2.UnitX, 1, AttackType.Fire));
+                    // A second hit while it dies passes through.
+                    Assert.Equal(HitType.PassThrough, fire.Hit(GameState.Chickie, Vector2.UnitX, 1, AttackType.Fire));
+                }
+
+                // A bear that is not stomping turns the hit into a stun, and still freezes.
+                WorldObject bear = new StompBear(pos, room);
+                Assert.Equal(HitType.Stun, bear.Hit(GameState.Chickie, Vector2.UnitX, 1, AttackType.Ice));
+                Assert.True(bear.Frozen);
+
+                // A SkullMan is out of reach underground, and a mole trio only through its moles.
+                Assert.Equal(HitType.PassThrough, new SkullMan(pos, room, false).Hit(GameState.Chickie, Vector2.UnitX, 1, AttackType.Normal));
+                WorldObject trio = new MoleTrio(pos, room);
+                Assert.Equal(HitType.PassThrough, trio.Hit(GameState.Chickie, Vector2.UnitX, 1, AttackType.Normal));
+            });
+        }
+
+        [Fact]
+        public void ComboRewardsSeedsAGemAboveOneAndHealthOnEveryThird()
+        {
+            // (combo, scavenger perk) -> (seeds, gems, health); the mushroom adds 3 seeds of its own.
+            var cases = new[] { (1, false, 3, 0, 0), (2, false, 4, 1, 0), (3, false, 5, 1, 1), (2, true, 5, 1, 0) };
+            foreach (var (combo, scavenger, seeds, gems, health) in cases)
+            {
+                var (mushroom, before) = game.Do(() =>
+                {
+                    Map.Room room = Map.CurrentRoom;
+                    GameState.Quinn.Perks[0] = scavenger ? new Perk(Perk.Names.Scavenger) : null;
+                    var m = new Mushroom(GameState.Quinn.Pos + new Vector2(0, -40), room);
+                    room.WorldObjects.Add(m);
+                    m.SetLastCombo(combo);
+                    m.Hit(GameState.Chickie, Vector2.UnitX, 1, AttackType.Normal);
+                    return (m, room.PickUps.ToList());
+                });
+                Assert.True(MapPlay.Until(game, () => mushroom.ToRemove, 40));
+                var after = game.Do(() => Map.CurrentRoom.PickUps.Except(before).ToList());
+                Func<Type, int> added = t => after.Count(a => a.GetType() == t);
+                Assert.Equal((seeds, gems, health), (added(typeof(GoldSeed)), added(typeof(Gem)), added(typeof(Health))));
+            }
+            game.Do(() => GameState.Quinn.Perks[0] = null);
+        }
+
+        [Fact]
+        public void LockInAndBossRoomsShutTheirExitsUntilNoEnemyIsLeft()
+        {
+            foreach (bool boss in new[] { false, true })
+            {
+                // Bears only take damage mid-stomp, so a lock-in room without one is taken first.
+                Map.Room room = game.Do(() => Map.Rooms.OrderBy(r => r.WorldObjects.OfType<StompBear>().Count()).First(r => boss ? r.RoomEvent == Map.Room.Events.Boss
+                    : MapPlay.LockIn(r) && r.CountEnemies > 0 && !(bool)typeof(Map.Room).GetField("lockInBegun", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(r)));
+                Vector2 spot = room.CenterPos;
+                if (boss)
+                {
+                    // A SkullMan only comes up more than 64 from Quinn.
+                    WorldObject skull = game.Do(() => room.WorldObjects.OfType<SkullMan>().Single());
+                    spot = skull.Pos + new Vector2(skull.Pos.X < spot.X ? 128 : -128, -16);
+                }
+                MapPlay.Put(game, game.Do(() => room.FindNearestClearPos(spot, 8)));
+                Assert.True(MapPlay.Until(game, () => room.Exits.All(e => e.Closed), 120));
+                MapPlay.Run(game, 60);
+                Assert.True(game.Do(() => room.Exits.All(e => e.Closed)));
+
+                // Buried SkullMen and moles can't be hit, so the hits go on until each has come up.
+                for (int i = 0; i < 30 && game.Do(() => room.CountEnemies > 0); i++)
+                {
+                    game.Do(() =>
+                    {
+                        foreach (WorldObject enemy in room.WorldObjects.Where(w => w.Enemy).ToList())
+                        {
+                            enemy.Hit(GameState.Chickie, Vector2.UnitX, 8, AttackType.Normal);
+                            enemy.Hit(GameState.Chickie, -Vector2.UnitX, 8, AttackType.Normal);
+                            foreach (WorldObject child in enemy.Children.ToList())
+                                child.Hit(GameState.Chickie, Vector2.UnitX, 8, AttackType.Normal);
+                        }
+                    });
+                    MapPlay.Run(game, 30);
+                    Assert.True(game.Do(() => room.CountEnemies == 0 || room.Exits.All(e => e.Closed)));
+                }
+                Assert.Equal("", game.Do(() => string.Join(",", room.WorldObjects.Where(w => w.Enemy).Select(w => w.GetType().Name))));
+                Assert.True(MapPlay.Until(game, () => room.Exits.All(e => !e.Closed), 120));
+            }
+        }
+    }
+}
