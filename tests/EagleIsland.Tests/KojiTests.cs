@@ -146,9 +146,13 @@ namespace Eagle_Island.Tests
         /// Plays in the generated map already loaded, or starts one from the title (Enter), and
         /// clears what other tests may have left: an open box or menu, perks, gems, Koji's type.
         /// </summary>
+        private static Map.Room started;
+
         public static void Play(GameFixture game)
         {
-            bool generated = game.Do(() => Map.Ready && Map.Rooms.Any(r => r.RoomEvent == Map.Room.Events.Boss) && !GameState.Quinn.GameOvered);
+            // Another test file's map may have been changed under these tests, so only one
+            // started here is played again.
+            bool generated = game.Do(() => Map.StartRoom == started && Map.Ready && Map.Rooms.Any(r => r.RoomEvent == Map.Room.Events.Boss) && !GameState.Quinn.GameOvered);
             if (!generated)
             {
                 game.Do(() => Interface.SetTitleMode(true));
@@ -159,6 +163,7 @@ namespace Eagle_Island.Tests
                 while (!Until(game, () => Interface.InGameMode && Map.Ready && Map.Fade == 0, 20) && clock.Elapsed.TotalSeconds < 120)
                     System.Threading.Thread.Sleep(20);
                 Assert.True(game.Do(() => Map.Ready && Map.Fade == 0), "no map was generated");
+                started = game.Do(() => Map.StartRoom);
             }
             for (int i = 0; i < 4 && game.Do(() => Pause.IsPaused); i++)
                 Run(game, 2, Keys.Escape);
