@@ -102,7 +102,7 @@ namespace Eagle_Island
                     Audio.Play("warp_rise", woForSound);
                 }
 
-                if (coolOff == 0 && Input.Tap(Input.Actions.Up) && GameState.Quinn.OnGround && !GameState.Quinn.Grabbed)
+                if (coolOff == 0 && Input.Tap(Input.Actions.Up, true) && GameState.Quinn.OnGround && !GameState.Quinn.Grabbed)
                     Dialogue.SayOnce("In the full game, these will be quick-warp statues.");
             }
 

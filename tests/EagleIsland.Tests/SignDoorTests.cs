@@ -60,8 +60,10 @@ namespace Eagle_Island.Tests
         [Fact]
         public void UpReadsASignWhoseLettersTypeOutUntilAttackRevealsThemAndJumpCloses()
         {
-            SignPost sign = game.Do(() => Map.Rooms.SelectMany(r => r.Scenery).OfType<SignPost>().First());
-            ReadWithUp(sign.Pos + new Vector2(4, -4), "Keep attack held down to launch Koji in different directions.", sign.Room);
+            SignPost sign = game.Do(() => Map.Rooms.OrderBy(r => r.CountEnemies).SelectMany(r => r.Scenery).OfType<SignPost>().First());
+            // A sign in a room with the fewest enemies, so that none knocks Quinn off her feet.
+            string text = (string)typeof(SignPost).GetField("text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sign);
+            ReadWithUp(sign.Pos + new Vector2(4, -4), text, sign.Room);
             var early = Box();
             MapPlay.Run(game, 20);
             var later = Box();
@@ -75,16 +77,7 @@ namespace Eagle_Island.Tests
         [Fact]
         public void TheDoorAndAWarpPadSayWhatTheyWillBeAndThePadRisesWithRewards()
         {
-            // A map whose generation needed a retry has lost its door (Map.Reset empties the list
-            // the first attempt put it in), so one is set where the generator puts it.
-            WorldObject door = game.Do(() => Map.WorldObjects.OfType<Door>().FirstOrDefault());
-            while (door == null)
-                game.Do(() =>
-                {
-                    Map.Room.Tile tile = Map.StartRoom.FindAGoodTilePos(Map.Room.FromHor.Random, Map.Room.FromVert.Random, Map.Room.WidthTest.Four, true, 4);
-                    if (tile != null)
-                        Map.AddWorldObject(door = new Door(tile.Pos + new Vector2(0, 16), Map.StartRoom, Door.Destination.IslandForest));
-                });
+            WorldObject door = game.Do(() => Map.WorldObjects.OfType<Door>().Single());
             ReadWithUp(door.Pos + new Vector2(4, -4), "In the full game, this door will return to the hub world.", Map.StartRoom);
             Close();
 
@@ -100,7 +93,12 @@ namespace Eagle_Island.Tests
             var rewards = game.Do(() => pad.Room.PickUps.Except(before).ToList());
             Assert.Equal((2, 2), (rewards.OfType<Health>().Count(), rewards.OfType<Gem>().Count()));
             ReadWithUp(pad.Pos + new Vector2(16, -4), "In the full game, these will be quick-warp statues.", pad.Room);
-            Close();
+            // The pad takes the Up tap, so a box closed at once doesn't open again.
+            MapPlay.Run(game, 1, Keys.C);
+            MapPlay.Run(game, 1);
+            MapPlay.Run(game, 1, Keys.X);
+            MapPlay.Run(game, 3);
+            Assert.False(game.Do(() => Dialogue.Open));
         }
     }
 }
