@@ -88,7 +88,12 @@ namespace Eagle_Island.Tests
                 Chest chest = ClosedChest(c => c.GetContents == Chest.Contents.Perk);
                 GoTo(chest);
                 Earn(game.Do(() => chest.GetCost()));
-                MapPlay.Run(game, 1, Keys.Up);
+                // Up is tapped again if Quinn wasn't settled by the chest on the first tap.
+                for (int i = 0; i < 3 && !game.Do(() => chest.IsOpen); i++)
+                {
+                    MapPlay.Run(game, 1, Keys.Up);
+                    MapPlay.Run(game, 6);
+                }
                 Assert.True(MapPlay.Until(game, () => Dialogue.Open, 300), game.Do(() => $"open {chest.IsOpen} coins {GameState.Quinn.Coins}/{chest.GetCost()} mode {Interface.Mode} anim {GameState.Quinn.Sprite.CurrentAnimation.Name} ring {Interface.FeatherRing.Open} grabbed {GameState.Quinn.Grabbed} range {chest.InRange()}"));
                 Assert.Equal(Interface.Modes.Dialogue, game.Do(() => Interface.Mode));
                 MapPlay.Run(game, 1, Keys.C);
