@@ -586,7 +586,9 @@ namespace Eagle_Island
             // pass draws every sprite.
             if (!normals || normals && this.normals)
             {
-                if (onCamera)
+                if (precision)
+                    drawPos = onCamera ? pos - Camera.DisplayPos : pos;
+                else if (onCamera)
                 {
                     drawPos.X = (float)Math.Round(pos.X - Camera.DisplayPos.X);
                     drawPos.Y = (float)Math.Round(pos.Y - Camera.DisplayPos.Y);
@@ -596,8 +598,6 @@ namespace Eagle_Island
                     drawPos.X = (float)Math.Round(pos.X);
                     drawPos.Y = (float)Math.Round(pos.Y);
                 }
-                if (precision)
-                    drawPos = onCamera ? pos - Camera.DisplayPos : pos;
                 // Culls sprites well outside the main render target, with a margin of two sprite
                 // widths or heights. Only the left and top tests use scale.
                 if (drawPos.X > -baseSpriteRect.Width * scale.X * 2 &&

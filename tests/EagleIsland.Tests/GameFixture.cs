@@ -68,11 +68,19 @@ namespace Eagle_Island.Tests
         {
             Do(() =>
             {
-                setKeys.Invoke(null, new object[] { new List<Keys>(held) });
+                Hold(held);
                 for (int i = 0; i < count; i++)
                     Game.RunOneFrame();
-                setKeys.Invoke(null, new object[] { new List<Keys>() });
+                Hold();
             });
+        }
+
+        /// <summary>
+        /// Sets the keys that MonoGame's keyboard reports held; call it on the game's thread.
+        /// </summary>
+        public static void Hold(params Keys[] held)
+        {
+            setKeys.Invoke(null, new object[] { new List<Keys>(held) });
         }
 
         /// <summary>

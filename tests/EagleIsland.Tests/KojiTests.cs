@@ -115,8 +115,6 @@ namespace Eagle_Island.Tests
     /// </summary>
     internal static class MapPlay
     {
-        private static readonly MethodInfo setKeys = typeof(Keyboard).GetMethod("SetKeys", BindingFlags.NonPublic | BindingFlags.Static);
-
         public static void Run(GameFixture game, int frames, params Keys[] held)
         {
             Until(game, () => false, frames, held);
@@ -130,14 +128,14 @@ namespace Eagle_Island.Tests
             return game.Do(() =>
             {
                 bool reached = false;
-                setKeys.Invoke(null, new object[] { new List<Keys>(held) });
+                GameFixture.Hold(held);
                 for (int i = 0; i < maxFrames && !(reached = done()); i++)
                 {
                     if (i < maxFrames - 1)
                         game.Game.SuppressDraw();
                     game.Game.RunOneFrame();
                 }
-                setKeys.Invoke(null, new object[] { new List<Keys>() });
+                GameFixture.Hold();
                 return reached || done();
             });
         }
