@@ -503,12 +503,14 @@ namespace Eagle_Island
             if (fade < 1f)
                 return;
 
-            Reset();
-
-            GameState.AfterMap();
-
+            // Death calls this every frame until the new Quinn is made, so the room is only left
+            // and the lists cleared when no generation thread is filling them.
             if (!generating)
             {
+                Reset();
+
+                GameState.AfterMap();
+
                 currentRoom = null;
                 lastRoom = null;
                 startRoom = null;

@@ -293,8 +293,11 @@ namespace Eagle_Island
                 if (canGoUnderwater == false)
                     BlockUnderwater();
 
+                // Each room counts once, from whichever thread carved it: the start room may be
+                // carved again for its door, and a warp room for its pad.
+                if (!carved)
+                    Interlocked.Increment(ref roomsReady);
                 carved = true;
-                roomsReady++;
             }
 
             private void BlockUnderwater()
