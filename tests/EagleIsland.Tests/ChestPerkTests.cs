@@ -22,10 +22,11 @@ namespace Eagle_Island.Tests
         }
 
         /// <summary>
-        /// Stands Quinn on the ground in front of the chest.
+        /// Stands Quinn on the ground in front of the chest, in its room cleared of enemies.
         /// </summary>
         private void GoTo(Chest chest)
         {
+            MapPlay.Calm(game, chest.Room);
             MapPlay.Put(game, chest.Pos + new Vector2(0, -8), chest.Room);
             Assert.True(MapPlay.Until(game, () => chest.InRange(), 100), game.Do(() => $"quinn {GameState.Quinn.Pos} {GameState.Quinn.OnGround} {GameState.Quinn.Velocity} {GameState.Quinn.Grabbed} {Interface.Mode} chest {chest.Pos}"));
             MapPlay.Run(game, 10);
@@ -88,12 +89,8 @@ namespace Eagle_Island.Tests
                 Chest chest = ClosedChest(c => c.GetContents == Chest.Contents.Perk);
                 GoTo(chest);
                 Earn(game.Do(() => chest.GetCost()));
-                // Up is tapped again if Quinn wasn't settled by the chest on the first tap.
-                for (int i = 0; i < 3 && !game.Do(() => chest.IsOpen); i++)
-                {
-                    MapPlay.Run(game, 1, Keys.Up);
-                    MapPlay.Run(game, 6);
-                }
+                MapPlay.Run(game, 1, Keys.Up);
+                Assert.True(MapPlay.Until(game, () => chest.IsOpen, 6));
                 Assert.True(MapPlay.Until(game, () => Dialogue.Open, 300), game.Do(() => $"open {chest.IsOpen} coins {GameState.Quinn.Coins}/{chest.GetCost()} mode {Interface.Mode} anim {GameState.Quinn.Sprite.CurrentAnimation.Name} ring {Interface.FeatherRing.Open} grabbed {GameState.Quinn.Grabbed} range {chest.InRange()}"));
                 Assert.Equal(Interface.Modes.Dialogue, game.Do(() => Interface.Mode));
                 MapPlay.Run(game, 1, Keys.C);

@@ -16,14 +16,14 @@ namespace Eagle_Island.Tests
         public void Dispose() { MapPlay.Leave(game); }
 
         /// <summary>
-        /// Long flat platforms with open air above, in rooms where no other enemy is near them.
+        /// Long flat platforms with open air above, in plain rooms; the one taken is cleared of its
+        /// own enemies.
         /// </summary>
         private static System.Collections.Generic.List<(Map.Room room, Map.Room.Tile tile)> Platforms()
         {
             return Map.Rooms.Where(r => !r.StartRoom && !MapPlay.LockIn(r) && r.RoomEvent != Map.Room.Events.Boss && r.RoomEvent != Map.Room.Events.FinalRoom && r.WarpPad == null)
                 .SelectMany(r => r.PositionTiles[TilePositionType.PlatformLong].Select(t => (r, t)))
-                .Where(x => Enumerable.Range(-10, 21).All(i => !x.r.IsPosSolid(x.t.Pos + new Vector2(8 + i * 4, -20)) && !x.r.IsPosSolid(x.t.Pos + new Vector2(8 + i * 4, -4)))
-                    && x.r.WorldObjects.All(w => !w.Enemy || Vector2.Distance(w.Pos, x.t.Pos) > 240))
+                .Where(x => Enumerable.Range(-10, 21).All(i => !x.r.IsPosSolid(x.t.Pos + new Vector2(8 + i * 4, -20)) && !x.r.IsPosSolid(x.t.Pos + new Vector2(8 + i * 4, -4))))
                 .ToList();
         }
 
@@ -37,6 +37,7 @@ namespace Eagle_Island.Tests
                 // Koji away, so that platform is passed over.
                 var (room, tile) = game.Do(Platforms).First(p =>
                 {
+                    MapPlay.Calm(game, p.room);
                     MapPlay.Put(game, p.tile.Pos + new Vector2(-32, -1));
                     game.Do(() => GameState.Quinn.Health = 3);
                     MapPlay.Run(game, 30);
@@ -118,8 +119,9 @@ namespace Eagle_Island.Tests
         {
             foreach (bool boss in new[] { false, true })
             {
-                // Bears only take damage mid-stomp, so a lock-in room without one is taken first.
-                Map.Room room = game.Do(() => Map.Rooms.OrderBy(r => r.WorldObjects.OfType<StompBear>().Count()).First(r => boss ? r.RoomEvent == Map.Room.Events.Boss
+                // Bears only take damage mid-stomp, and moles only once up near Quinn, so a lock-in
+                // room without either is taken first.
+                Map.Room room = game.Do(() => Map.Rooms.OrderBy(r => r.WorldObjects.Count(w => w is StompBear || w is MoleTrio)).First(r => boss ? r.RoomEvent == Map.Room.Events.Boss
                     : MapPlay.LockIn(r) && r.CountEnemies > 0 && !(bool)typeof(Map.Room).GetField("lockInBegun", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(r)));
                 Vector2 spot = room.CenterPos;
                 if (boss)
@@ -128,7 +130,7 @@ namespace Eagle_Island.Tests
                     WorldObject skull = game.Do(() => room.WorldObjects.OfType<SkullMan>().Single());
                     spot = skull.Pos + new Vector2(skull.Pos.X < spot.X ? 128 : -128, -16);
                 }
-                MapPlay.Put(game, game.Do(() => room.FindNearestClearPos(spot, 8)));
+                MapPlay.Put(game, game.Do(() => MapPlay.GroundNear(room, spot)), room);
                 Assert.True(MapPlay.Until(game, () => room.Exits.All(e => e.Closed), 120));
                 MapPlay.Run(game, 60);
                 Assert.True(game.Do(() => room.Exits.All(e => e.Closed)));

@@ -98,6 +98,7 @@ namespace Eagle_Island.Tests
                 .Where(x => x.e.ToRoom != null && !x.e.ToRoom.StartRoom && x.e.ToRoom.RoomEvent != Map.Room.Events.Boss && !MapPlay.LockIn(x.e.ToRoom)).ToList());
             var (room, exit) = ways.First(x =>
             {
+                MapPlay.Calm(game, x.r);
                 MapPlay.Put(game, game.Do(() => x.r.FindNearestClearPos(x.e.Pos + new Vector2(x.e.OnRight ? -40 : 40, -8), 8)));
                 MapPlay.Run(game, 30);
                 return MapPlay.Until(game, () => Map.CurrentRoom == x.e.ToRoom, 200, x.e.OnRight ? Keys.Right : Keys.Left);
@@ -153,7 +154,7 @@ namespace Eagle_Island.Tests
             bool generated = game.Do(() => Map.StartRoom == started && Map.Ready && Map.Rooms.Any(r => r.RoomEvent == Map.Room.Events.Boss) && !GameState.Quinn.GameOvered);
             if (!generated)
             {
-                game.Do(() => Interface.SetTitleMode(true));
+                Eagle_Island.Tests.Play.ToTitle(game);
                 Run(game, 2);
                 Run(game, 1, Keys.Enter);
                 // The map is built on a thread of its own, so this waits on the clock.
@@ -192,16 +193,25 @@ namespace Eagle_Island.Tests
         /// </summary>
         public static void Leave(GameFixture game)
         {
-            game.Do(() => Interface.SetTitleMode(true));
+            Eagle_Island.Tests.Play.ToTitle(game);
         }
 
         /// <summary>
-        /// A plain room: no enemies, lock-in, boss, door or warp pad.
+        /// A plain room: no lock-in, boss, door or warp pad.
         /// </summary>
         public static bool IsQuiet(Map.Room r)
         {
             return !r.StartRoom && r.RoomEvent != Map.Room.Events.Boss && r.RoomEvent != Map.Room.Events.FinalRoom
-                && r.CountEnemies == 0 && r.WarpPad == null && !LockIn(r);
+                && r.WarpPad == null && !LockIn(r);
+        }
+
+        /// <summary>
+        /// Clears the room of its enemies, so that none wanders into Quinn and upsets the moves
+        /// under test.
+        /// </summary>
+        public static void Calm(GameFixture game, Map.Room room)
+        {
+            game.Do(() => room.WorldObjects.RemoveAll(w => w.Enemy));
         }
 
         public static bool LockIn(Map.Room r)
@@ -210,9 +220,9 @@ namespace Eagle_Island.Tests
         }
 
         /// <summary>
-        /// Stands Quinn in the middle of a long flat platform, open above, in a quiet room, with
-        /// Koji come back to her. A spot the camera can't reach keeps Koji away, so such a spot is
-        /// passed over.
+        /// Stands Quinn in the middle of a long flat platform, open above, in a quiet room cleared
+        /// of enemies, with Koji come back to her. A spot the camera can't reach keeps Koji away,
+        /// so such a spot is passed over.
         /// </summary>
         public static Map.Room StandQuiet(GameFixture game)
         {
@@ -220,6 +230,7 @@ namespace Eagle_Island.Tests
                 .Where(x => Enumerable.Range(-10, 21).All(i => !x.r.IsPosSolid(x.t.Pos + new Vector2(8 + i * 4, -24)))).ToList());
             var spot = spots.FirstOrDefault(x =>
             {
+                Calm(game, x.r);
                 Put(game, x.t.Pos + new Vector2(8, -1));
                 Run(game, 30);
                 return Until(game, () => GameState.Quinn.OnGround && GameState.Chickie.State == Koji.States.Free
@@ -230,18 +241,36 @@ namespace Eagle_Island.Tests
         }
 
         /// <summary>
-        /// Puts Quinn at pos, moving into its room first when needed, with the camera on her.
+        /// The top of the platform nearest to the point, with open air above it.
+        /// </summary>
+        public static Vector2 GroundNear(Map.Room room, Vector2 near)
+        {
+            return room.PositionTiles[TilePositionType.Platform].Where(t => !room.IsPosSolid(t.Pos + new Vector2(8, -24)))
+                .OrderBy(t => Vector2.Distance(t.Pos, near)).First().Pos + new Vector2(8, -1);
+        }
+
+        /// <summary>
+        /// Puts Quinn at pos, at rest, moving into its room first when needed, with the camera on
+        /// her. A hang is let go with Down and a chest's opening plays out first, since either
+        /// holds her where she is.
         /// </summary>
         public static void Put(GameFixture game, Vector2 pos, Map.Room room = null)
         {
+            FieldInfo chesting = typeof(Quinn).GetField("chesting", BindingFlags.NonPublic | BindingFlags.Instance);
+            if (game.Do(() => GameState.Quinn.Hanging))
+                Run(game, 1, Keys.Down);
+            Assert.True(Until(game, () => !GameState.Quinn.Hanging && !(bool)chesting.GetValue(GameState.Quinn), 300), "Quinn stayed busy");
             game.Do(() =>
             {
                 GameState.Quinn.Pos = pos;
+                GameState.Quinn.SetVelocity(Vector2.Zero);
                 if ((room ?? Map.GetRoomAtPos(pos)) != Map.CurrentRoom)
                     Map.ChangeRoom(room == null ? pos : room.CenterPos);
                 Camera.ForcePos(pos);
                 Camera.ForceInRoom();
             });
+            // One frame at the new spot, so that OnGround no longer tells of the last one.
+            Run(game, 1);
         }
 
     }

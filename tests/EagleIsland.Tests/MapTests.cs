@@ -137,7 +137,6 @@ namespace Eagle_Island.Tests
         public void EachDemoModeGeneratesAConnectedValidatedMapWithItsSectionsAndContents(string modeName)
         {
             GameState.DemoModes mode = Enum.Parse<GameState.DemoModes>(modeName);
-            DateTime started = DateTime.UtcNow;
             Assert.True(StartMap(mode), "the start room's exits were open while generating");
             Assert.True(game.StepUntil(() => Map.StartRoom.Exits.All(e => !e.Closed), 200), "the start room's exits never opened");
 
@@ -149,12 +148,6 @@ namespace Eagle_Island.Tests
                 Assert.Equal(rooms.Count, Connected());
                 Assert.All(rooms, r => Assert.True(r.GenerationAttempts > 0, "a room was never carved and validated"));
                 Assert.True(Map.RoomsReady >= rooms.Count);
-                // Rooms that fail validation on the way are dumped as text: the last reason, then
-                // one line per tile row.
-                string dump = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "EagleIsland-failed-room.txt");
-                Assert.True(System.IO.File.GetLastWriteTimeUtc(dump) >= started.AddSeconds(-1));
-                string[] lines = System.IO.File.ReadAllLines(dump);
-                Assert.True(lines.Length > 1 && (lines.Length - 1) % Map.TilesHigh == 0 && lines.Skip(1).All(l => l.Length == lines[1].Length && l.Length % Map.TilesWide == 0));
 
                 Assert.Contains(rooms, r => r.Section.Theme.Name == Map.Theme.ThemeName.Glade);
                 Assert.Contains(rooms, r => r.Section.Theme.Name == Map.Theme.ThemeName.Canyon);
@@ -164,7 +157,6 @@ namespace Eagle_Island.Tests
                 Assert.Contains(rooms, r => r.WarpPad != null);
                 Assert.NotEmpty(Map.Chests);
                 Assert.Contains(rooms, r => r.WorldObjects.Any(w => w.Enemy));
-                Assert.Contains(rooms, r => r.Scenery.OfType<Building>().Any());
                 Assert.Contains(rooms, r => r.Scenery.OfType<SignPost>().Any());
                 Assert.True(rooms.Sum(r => r.Scenery.Count) > rooms.Count);
             });
@@ -177,8 +169,18 @@ namespace Eagle_Island.Tests
                 $"{r.CoordVec}{r.Width}{r.Height}{r.Section.Theme.Name}{string.Join(",", r.Exits.Select(e => e.Coord + "" + e.OnRight))}{new string(r.Tiles.OrderBy(t => t.Key.X * 100000 + t.Key.Y).Select(t => t.Value.PrimarySolid ? '#' : '.').ToArray())}")));
             MapInPlay(true);
             string first = layout();
+            DateTime started = DateTime.UtcNow;
             StartMap(GameState.DemoModes.SpeedRun);
             Assert.Equal(first, layout());
+
+            // The seeded map has buildings, which other maps have only by chance, and rooms that
+            // fail validation on the way, each dumped as text: the last reason, then one line per
+            // tile row.
+            Assert.True(game.Do(() => Map.Rooms.Any(r => r.Scenery.OfType<Building>().Any())));
+            string dump = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "EagleIsland-failed-room.txt");
+            Assert.True(System.IO.File.GetLastWriteTimeUtc(dump) >= started.AddSeconds(-1));
+            string[] lines = System.IO.File.ReadAllLines(dump);
+            Assert.True(lines.Length > 1 && (lines.Length - 1) % Map.TilesHigh == 0 && lines.Skip(1).All(l => l.Length == lines[1].Length && l.Length % Map.TilesWide == 0));
         }
 
         [Fact]
@@ -303,7 +305,7 @@ namespace Eagle_Island.Tests
             Assert.True(game.StepUntil(() => !Map.Ready, 200), "death never led to a new map");
             Assert.True(Wait(() => Map.Ready, 120), "the new map never finished");
             game.Frames(2);
-            Assert.True(game.Do(() => Interface.InGameMode && Map.CurrentRoom == Map.StartRoom && GameState.Quinn.Health == 3 && Map.Rooms.Count > 1));
+            Assert.True(game.Do(() => Interface.InGameMode && Map.CurrentRoom == Map.StartRoom && GameState.Quinn.Health == 3 && Map.Rooms.Count > 1 && Map.Rooms.Contains(Map.StartRoom)));
             float x = Q(q => q.Pos.X);
             game.Frames(10, Keys.Right);
             game.Frames(10, Keys.Left);

@@ -38,9 +38,18 @@ namespace Eagle_Island.Tests
         /// </summary>
         public static void StartMap(GameFixture game)
         {
-            game.Do(() => Interface.SetTitleMode(true));
+            ToTitle(game);
             game.Tap(Keys.Enter);
             Assert.True(game.StepUntil(() => Interface.InGameMode && Map.StartRoomReady && Map.CurrentRoom != null, 300), "no map started");
+        }
+
+        /// <summary>
+        /// Goes to the title as F2 does, which the game offers only once the map is ready.
+        /// </summary>
+        public static void ToTitle(GameFixture game)
+        {
+            WaitUntilReady(game);
+            game.Do(() => Interface.SetTitleMode(true));
         }
 
         /// <summary>

@@ -60,8 +60,9 @@ namespace Eagle_Island.Tests
         [Fact]
         public void UpReadsASignWhoseLettersTypeOutUntilAttackRevealsThemAndJumpCloses()
         {
-            SignPost sign = game.Do(() => Map.Rooms.OrderBy(r => r.CountEnemies).SelectMany(r => r.Scenery).OfType<SignPost>().First());
-            // A sign in a room with the fewest enemies, so that none knocks Quinn off her feet.
+            SignPost sign = game.Do(() => Map.Rooms.SelectMany(r => r.Scenery).OfType<SignPost>().First());
+            // The sign's room is cleared of enemies, so that none knocks Quinn off her feet.
+            MapPlay.Calm(game, sign.Room);
             string text = (string)typeof(SignPost).GetField("text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sign);
             ReadWithUp(sign.Pos + new Vector2(4, -4), text, sign.Room);
             var early = Box();
@@ -83,7 +84,7 @@ namespace Eagle_Island.Tests
 
             WarpPad pad = game.Do(() => Map.Rooms.Select(r => r.WarpPad).First(w => w != null && !w.Activated));
             var before = game.Do(() => pad.Room.PickUps.ToList());
-            game.Do(() => GameState.Quinn.Health = 1);
+            MapPlay.Calm(game, pad.Room);
             MapPlay.Put(game, pad.Pos + new Vector2(16, -4), pad.Room);
             MapPlay.Run(game, 2);
             Assert.True(game.Do(() => pad.Activated));
