@@ -31,7 +31,8 @@ namespace Eagle_Island.Tests
         }
 
         /// <summary>
-        /// Stands Quinn by the thing, taps Up and checks the box that opens says the text.
+        /// Stands Quinn by the thing, taps Up and checks the box that opens says the text. She is put
+        /// where she rests, 1 above the ground, since on the way down she could catch a ledge.
         /// </summary>
         private void ReadWithUp(Vector2 pos, string text, Map.Room room = null)
         {
@@ -64,7 +65,8 @@ namespace Eagle_Island.Tests
             // The sign's room is cleared of enemies, so that none knocks Quinn off her feet.
             MapPlay.Calm(game, sign.Room);
             string text = (string)typeof(SignPost).GetField("text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sign);
-            ReadWithUp(sign.Pos + new Vector2(4, -4), text, sign.Room);
+            // A sign, like a warp pad, stands in the tile above the ground; a door's foot is on it.
+            ReadWithUp(sign.Pos + new Vector2(4, 15), text, sign.Room);
             var early = Box();
             MapPlay.Run(game, 20);
             var later = Box();
@@ -79,13 +81,13 @@ namespace Eagle_Island.Tests
         public void TheDoorAndAWarpPadSayWhatTheyWillBeAndThePadRisesWithRewards()
         {
             WorldObject door = game.Do(() => Map.WorldObjects.OfType<Door>().Single());
-            ReadWithUp(door.Pos + new Vector2(4, -4), "In the full game, this door will return to the hub world.", Map.StartRoom);
+            ReadWithUp(door.Pos + new Vector2(4, -1), "In the full game, this door will return to the hub world.", Map.StartRoom);
             Close();
 
             WarpPad pad = game.Do(() => Map.Rooms.Select(r => r.WarpPad).First(w => w != null && !w.Activated));
             var before = game.Do(() => pad.Room.PickUps.ToList());
             MapPlay.Calm(game, pad.Room);
-            MapPlay.Put(game, pad.Pos + new Vector2(16, -4), pad.Room);
+            MapPlay.Put(game, pad.Pos + new Vector2(16, 15), pad.Room);
             MapPlay.Run(game, 2);
             Assert.True(game.Do(() => pad.Activated));
             // The statue rises over about 63 frames, then drops two healths and two gems.
@@ -93,7 +95,7 @@ namespace Eagle_Island.Tests
             MapPlay.Run(game, 70);
             var rewards = game.Do(() => pad.Room.PickUps.Except(before).ToList());
             Assert.Equal((2, 2), (rewards.OfType<Health>().Count(), rewards.OfType<Gem>().Count()));
-            ReadWithUp(pad.Pos + new Vector2(16, -4), "In the full game, these will be quick-warp statues.", pad.Room);
+            ReadWithUp(pad.Pos + new Vector2(16, 15), "In the full game, these will be quick-warp statues.", pad.Room);
             // The pad takes the Up tap, so a box closed at once doesn't open again.
             MapPlay.Run(game, 1, Keys.C);
             MapPlay.Run(game, 1);
