@@ -76,11 +76,11 @@ namespace Eagle_Island.Tests
 
         private void Place(Map.Room room, Vector2 pos, bool calm = false)
         {
+            // Enemies wandering into Quinn would upset the moves under test.
+            if (calm)
+                MapPlay.Calm(game, room);
             game.Do(() =>
             {
-                // Enemies wandering into Quinn would upset the moves under test.
-                if (calm)
-                    room.WorldObjects.RemoveAll(w => w.Enemy);
                 if (Map.CurrentRoom != room)
                     Map.ChangeRoom(room.CenterPos);
                 GameState.Quinn.Pos = pos;
