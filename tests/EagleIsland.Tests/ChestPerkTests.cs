@@ -24,12 +24,15 @@ namespace Eagle_Island.Tests
         /// <summary>
         /// Stands Quinn on the ground in front of the chest, in its room cleared of enemies. A chest
         /// sits 2 into the ground and Quinn rests 1 above it, so she is put there: on the way down
-        /// she could catch a ledge.
+        /// she could catch a ledge. The pickups that earlier tests left in the chest's room, and in
+        /// the room she came from, which goes on updating, are cleared too: Quinn collects any
+        /// that come within her reach, which would change her seed count under the checks.
         /// </summary>
         private void GoTo(Chest chest)
         {
             MapPlay.Calm(game, chest.Room);
             MapPlay.Put(game, chest.Pos + new Vector2(0, -3), chest.Room);
+            game.Do(() => { chest.Room.PickUps.Clear(); Map.LastRoom?.PickUps.Clear(); });
             Assert.True(MapPlay.Until(game, () => chest.InRange(), 100), game.Do(() => $"quinn {GameState.Quinn.Pos} {GameState.Quinn.OnGround} {GameState.Quinn.Velocity} {GameState.Quinn.Grabbed} {Interface.Mode} chest {chest.Pos}"));
             MapPlay.Run(game, 10);
         }
