@@ -21,7 +21,7 @@ namespace Eagle_Island.Tests
         /// </summary>
         private static System.Collections.Generic.List<(Map.Room room, Map.Room.Tile tile)> Platforms()
         {
-            return Map.Rooms.Where(r => !r.StartRoom && !MapPlay.LockIn(r) && r.RoomEvent != Map.Room.Events.Boss && r.RoomEvent != Map.Room.Events.FinalRoom && r.WarpPad == null)
+            return Map.Rooms.Where(MapPlay.IsQuiet)
                 .SelectMany(r => r.PositionTiles[TilePositionType.PlatformLong].Select(t => (r, t)))
                 .Where(x => Enumerable.Range(-10, 21).All(i => !x.r.IsPosSolid(x.t.Pos + new Vector2(8 + i * 4, -20)) && !x.r.IsPosSolid(x.t.Pos + new Vector2(8 + i * 4, -4))))
                 .ToList();
