@@ -12,7 +12,7 @@ namespace Eagle_Island
 
 		private List<Sprite> sprites;
 		private int pieceOffset;
-		private bool first;
+		private bool first = true;
 
 		#endregion
 
@@ -53,7 +53,7 @@ namespace Eagle_Island
 				if (first)
 				{
 					sprites.Add(new Sprite(new Rectangle(400, 0, 16, 16), true, Graphics.Layer.ForeScenery, Graphics.Textures["scenery"]));
-					first = true;
+					first = false;
 				}
 				else
 				{

@@ -317,6 +317,20 @@ namespace Eagle_Island.Tests
         }
 
         [Fact]
+        public void AFenceBeginsWithItsStartPiece()
+        {
+            MapInPlay(true);
+            // A run of five platform tiles, in a room with no fence yet, away from its right side.
+            Map.Room.Tile start = game.Do(() => Map.Rooms.Where(r => !r.Scenery.OfType<Fence>().Any())
+                .SelectMany(r => r.Tiles.Values.Where(t => t.TilePos.X < r.TilePosXRight - 8 && Enumerable.Range(0, 5).All(x => r.GetTile(t.TilePos.X + x, t.TilePos.Y) is Map.Room.Tile p && p.PrimaryPlatform && !p.Water)))
+                .First());
+            List<Sprite> pieces = game.Do(() => (List<Sprite>)typeof(Fence).GetField("sprites", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(new Fence(start)));
+            Assert.True(pieces.Count >= 3);
+            Assert.Equal(400, pieces[0].BaseSpriteRect.X);
+            Assert.All(pieces.Skip(1), p => Assert.Equal(416, p.BaseSpriteRect.X));
+        }
+
+        [Fact]
         public void SpeedRunTimerCountsOnlyOutsideTheStartRoomAndStopsInTheFinalRoom()
         {
             MapInPlay(true);
