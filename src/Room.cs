@@ -512,9 +512,7 @@ namespace Eagle_Island
                 foreach (Map.Room room in rooms)
                 {
                     Rectangle roomRect = new Rectangle((int)room.coordX, (int)room.coordY, room.width, room.height);
-                    // Comparing rectangles skips this room itself, but also any other room with an
-                    // identical footprint.
-                    if (thisRect != roomRect)
+                    if (room != this)
                         if (thisRect.Intersects(roomRect))
                             return true;
                 }
