@@ -46,7 +46,7 @@ namespace Eagle_Island
 
                     if (!closedList.Contains(neighbour) || tentativeGScore < gScore[neighbour])
                     {
-                        if (!closedList.Contains(neighbour) || tentativeGScore < gScore[neighbour])
+                        if (!gScore.ContainsKey(neighbour) || tentativeGScore < gScore[neighbour])
                         {
                             if (cameFrom.Keys.Contains(neighbour))
                                 cameFrom[neighbour] = current;
