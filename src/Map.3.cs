@@ -525,9 +525,9 @@ namespace Eagle_Island
                     if (TopMost != null)
                     {
                         // The vertical parallax is divided by a third of the map's height in coord
-                        // rows, measured between TopMost and BottomMost. When both are on the same
-                        // row the ratio is 0, so the Y offset becomes infinite or NaN.
-                        float ratio = ((BottomMost.CoordY - TopMost.CoordY) / 3.0f);
+                        // rows, measured between TopMost and BottomMost; a map on a single row
+                        // counts as one row high.
+                        float ratio = (Math.Max(BottomMost.CoordY - TopMost.CoordY, 1) / 3.0f);
                         sprite.SetPos(
                             offset
                             +
