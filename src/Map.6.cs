@@ -718,8 +718,10 @@ namespace Eagle_Island
 								{
 									leftTile.splash[3] += splashLeftDelta[i];
 								}
+								splash[i + 1] += splashRightDelta[i];
 								break;
 							case 3:
+								splash[i - 1] += splashLeftDelta[i];
 								if(rightTile != null && !rightTile.Solid)
 								{
 									rightTile.splash[0] += splashRightDelta[i];
