@@ -42,7 +42,7 @@ namespace Eagle_Island {
                 // units, then "key:value" header lines up to a line that is just "=", then the
                 // tile rows.
                 var sb = new System.Text.StringBuilder();
-                var reader = new StreamReader(TitleContainer.OpenStream("Maps\\Island\\" + file + ".txt"));
+                using var reader = new StreamReader(TitleContainer.OpenStream("Maps\\Island\\" + file + ".txt"));
                 var line = reader.ReadLine().Split(',');
                 pos = new Vector2(Convert.ToInt16(line[0]), Convert.ToInt16(line[1]));
                 width = Convert.ToInt16(line[2]);
