@@ -130,14 +130,13 @@ namespace Eagle_Island
             {
                 currentAnimation.Update(frozen);
                 drawSpriteRect = currentAnimation.Rectangle;
+                baseSpriteRect = drawSpriteRect;
             }
 
             if (worldObject != null)
             {
                 pos = worldObject.Pos;
             }
-
-            baseSpriteRect = drawSpriteRect;
         }
 
         #region ~ ~ ~ ANIMATION CONTROL ~ ~ ~
@@ -359,7 +358,8 @@ namespace Eagle_Island
                     {
                         if (loop)
                         {
-                            anim += length;
+                            // Wraps below length, so a counter of exactly 0 stays on frame 0.
+                            anim = (anim + length) % length;
                         }
                         else
                         {
