@@ -196,6 +196,7 @@ namespace Eagle_Island
             turnsToBubbleUnderwater = false;
             sprite.SetLayer(Graphics.Layer.ForeScenery);
             sprite.SetColor(Color.White);
+            sprite.SetSpriteRectX(0);
         }
 
         public void Init(Vector2 pos, Type type, Map.Room room, int scatter)
@@ -298,10 +299,16 @@ namespace Eagle_Island
                                 sprite.SetSpriteRectX(CMath.Random(2) * 2);
                                 weight = -0.00001f;
                                 // Embers last about 67 to 100 frames, because lifeSpeed is
-                                // 0.01..0.02499 and life grows to 1. Other types have lifeSpeed 0
-                                // and end only through collisions or bounds.
+                                // 0.01..0.02499 and life grows to 1. Other types but PixelFade have
+                                // lifeSpeed 0 and end only through collisions or bounds.
                                 lifeSpeed = 0.01f + (float)(CMath.Random(1500)) / 100000f;
                                 turnsToBubbleUnderwater = true;
+                                break;
+
+                            case Type.PixelFade:
+                                sprite.SetBaseSpriteRect(new Rectangle(21, 0, 2, 2));
+                                // Fades from white to its colour over the same span as an ember.
+                                lifeSpeed = 0.01f + (float)(CMath.Random(1500)) / 100000f;
                                 break;
 
                             default:
