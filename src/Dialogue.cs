@@ -256,11 +256,13 @@ namespace Eagle_Island
                         // Skips '[', the code letter and the character after it, matching the
                         // three that NextCharacter skips.
                         charNum += 3;
+                        continue;
                     }
                     else if (current[charNum] == '<' || current[charNum] == '^' ||
                              current[charNum] == '>' || current[charNum] == '~')
                     {
                         charNum += 1;
+                        continue;
                     }
 
                     // Leading spaces at the start of a line are not drawn or measured.
