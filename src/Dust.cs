@@ -24,9 +24,8 @@ namespace Eagle_Island
             : base(pos, room)
         {
             this.type = type;
-            // This changes only the parameter; the object's stored position was set by the base
-            // constructor before the shift.
-            pos.Y -= 4;
+            // The puff starts 4 pixels above the given position.
+            this.pos.Y -= 4;
 
             if (type == Type.Canyon)
             {
@@ -37,7 +36,7 @@ namespace Eagle_Island
                 animSpeed = 0.08f + CMath.Random(100)/1000f;
             }
 
-            sprite.SetPos(pos);
+            sprite.SetPos(this.pos);
         }
 
 
