@@ -22,7 +22,7 @@ namespace Eagle_Island
         {
             chatters = new Dictionary<string, Chatter>();
 
-            System.IO.StreamReader reader = new System.IO.StreamReader(TitleContainer.OpenStream("Dialogue\\dialogue.txt"));
+            using System.IO.StreamReader reader = new System.IO.StreamReader(TitleContainer.OpenStream("Dialogue\\dialogue.txt"));
             while (!reader.EndOfStream)
             {
                 // A line with fewer than four fields, or an option without '~', throws here; a
