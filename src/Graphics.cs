@@ -113,6 +113,8 @@ namespace Eagle_Island
 			// at the back buffer size.
 			scale = (int)Math.Round(gdm.PreferredBackBufferWidth / 432f);
 
+			rtFullRes?.Dispose();
+			rtInterfaceFullRes?.Dispose();
 			rtFullRes = new RenderTarget2D(graphicsDevice, gdm.PreferredBackBufferWidth, gdm.PreferredBackBufferHeight);
 			rtInterfaceFullRes = new RenderTarget2D(graphicsDevice, gdm.PreferredBackBufferWidth, gdm.PreferredBackBufferHeight);
 		}
@@ -541,10 +543,6 @@ namespace Eagle_Island
 
             effectNormals.Parameters["AmbientColor"].SetValue(ambientHighlight);
             effectNormals.Parameters["AmbientShadow"].SetValue(ambientShadow);
-            // The pass is applied before the light parameters are set below, and the spritebatch
-            // is Immediate. The draw of rtMain therefore takes whatever values are on the effect
-            // when Draw is called.
-            effectNormals.CurrentTechnique.Passes[0].Apply();
 
             // sort lights by distance, up to 10 lights
             int lightCount = 0;
@@ -570,6 +568,9 @@ namespace Eagle_Island
                 lightCount++;
             }
 
+            // The pass is applied once the light parameters are set, so that the Immediate draw of
+            // rtMain takes this frame's lights.
+            effectNormals.CurrentTechnique.Passes[0].Apply();
                 spriteBatch.Draw(rtMain, Vector2.Zero, null, Color.White, 0f, Vector2.Zero, 1, SpriteEffects.None, 0);
 
             spriteBatch.End();
