@@ -235,11 +235,11 @@ namespace Eagle_Island
                     }
                     else
                     {
-                        if (pos.X > leader.pos.X + xInShoal - 4)
+                        if (pos.X > leader.pos.X + xInShoal + 4)
                         {
                             desiredSpeed = -normalSpeed * 1.5f;
                         }
-                        else if (pos.X < leader.pos.X + xInShoal + 4)
+                        else if (pos.X < leader.pos.X + xInShoal - 4)
                         {
                             desiredSpeed = -normalSpeed * 0.5f;
                         }
@@ -295,6 +295,7 @@ namespace Eagle_Island
             {
                 sprite.SetSpriteEffect(speed > 0 ? SpriteEffects.FlipHorizontally : SpriteEffects.None);
             }
+            sprite.AddToQueue();
         }
     }
 }
