@@ -92,7 +92,7 @@ namespace Eagle_Island
             // The run animation speed tracks the horizontal speed: at the 0.3 cap it advances 0.03
             // per frame.
             anim += 0.02f * (Math.Abs(velocity.X) * 5);
-            Walk(pos.X > GameState.Quinn.Pos.X ? -1 : 1);
+            Walk(pos.X > GameState.Quinn.Pos.X ? 1 : -1);
             if (anim > 5)
                 anim -= 5;
             sprite.SetSpriteRectX(432 + (int)anim * 48);
@@ -123,11 +123,13 @@ namespace Eagle_Island
             else
             {
                 SetNoControl();
-                // hp starts at 0, so the first hit drops it below zero; it flashes but dead is
-                // never set here.
+                // hp starts at 0, so the first hit drops it below zero and kills it.
                 hp -= damage;
                 if (hp <= 0)
+                {
                     Flash();
+                    dead = true;
+                }
                 return HitType.Hit;
             }
         }
@@ -140,6 +142,7 @@ namespace Eagle_Island
 
         protected override void DrawI()
         {
+            sprite.AddToQueue(Graphics.GetDrawMode(Flashing, FrozenForEffect, Electricing));
         }
     }
 }
