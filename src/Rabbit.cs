@@ -43,9 +43,8 @@ namespace Eagle_Island
             sprite.SetOriginBottom();
             // When no spot is found the rabbit is invalid and never updates or draws.
             valid = PositionRandomly();
-            // Stores the constructor argument, so a reset returns it to the spawn point, not the
-            // randomised spot.
-            originalPos = pos;
+            // Stores the randomised spot, so a reset returns it there.
+            originalPos = this.pos;
             escapeSpeed = 1f + CMath.Random(50) / 50f;
         }
 
