@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
@@ -25,6 +27,16 @@ namespace Eagle_Island.Tests
                 .SelectMany(r => r.PositionTiles[TilePositionType.PlatformLong].Select(t => (r, t)))
                 .Where(x => Enumerable.Range(-10, 21).All(i => !x.r.IsPosSolid(x.t.Pos + new Vector2(8 + i * 4, -20)) && !x.r.IsPosSolid(x.t.Pos + new Vector2(8 + i * 4, -4))))
                 .ToList();
+        }
+
+        /// <summary>
+        /// Whether the object's sprite is among those queued in the frame last drawn.
+        /// </summary>
+        private static bool Queued(WorldObject wo)
+        {
+            object sprite = wo.GetType().GetField("sprite", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wo);
+            var queued = (Dictionary<Graphics.Layer, List<Sprite>>)typeof(Graphics).GetField("spritesToDraw", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return queued.Values.Any(l => l.Contains(sprite));
         }
 
         [Fact]
@@ -154,6 +166,39 @@ namespace Eagle_Island.Tests
                 Assert.Equal("", game.Do(() => string.Join(",", room.WorldObjects.Where(w => w.Enemy).Select(w => w.GetType().Name))));
                 Assert.True(MapPlay.Until(game, () => room.Exits.All(e => !e.Closed), 120));
             }
+        }
+    
+
+        [Fact]
+        public void FishAndPigsAreDrawnPigsRunFromQuinnAndDieOnAHitAndRabbitsKeepTheirGround()
+        {
+            var (room, tile) = game.Do(Platforms).First();
+            MapPlay.Calm(game, room);
+            MapPlay.Put(game, tile.Pos + new Vector2(-24, -1));
+            var (pig, fish, x) = game.Do(() =>
+            {
+                var p = new Pig(tile.Pos + new Vector2(8, -1), room);
+                var f = new Fish(tile.Pos + new Vector2(8, -24), room, Fish.NewShoal(), true, Fish.Type.Yellow, true);
+                room.WorldObjects.Add(p);
+                room.AddScenery(f);
+                return (p, f, p.Pos.X);
+            });
+            // A pig within 64 of Quinn runs away from her.
+            MapPlay.Run(game, 60);
+            Assert.True(game.Do(() => pig.Velocity.X > 0 && pig.Pos.X > x && Queued(pig) && Queued(fish)));
+            Assert.Equal(HitType.Hit, game.Do(() => pig.Hit(GameState.Chickie, Vector2.UnitX, 1, AttackType.Normal)));
+            Assert.True(MapPlay.Until(game, () => pig.ToRemove, 40));
+
+            // Rabbits are reset to the ground each chose when Quinn comes into the room again.
+            var (rabbits, spots) = game.Do(() =>
+            {
+                var r = Enumerable.Range(0, 3).Select(_ => new Rabbit(tile.Pos, room)).ToList();
+                room.Scenery.AddRange(r);
+                return (r, r.Select(b => b.Pos).ToList());
+            });
+            game.Do(() => room.EnterRoom());
+            Assert.Equal(spots, game.Do(() => rabbits.Select(b => b.Pos).ToList()));
+            game.Do(() => room.Scenery.RemoveAll(s => s == fish || rabbits.Contains(s)));
         }
     }
 }
