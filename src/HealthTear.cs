@@ -26,6 +26,7 @@ namespace Eagle_Island
             SetPhysics(6);
             SetBounce(0.66f);
             SetSize(6, 6);
+            time = 600;
         }
 
 
@@ -34,14 +35,13 @@ namespace Eagle_Island
         {
             if (!collected)
             {
-                // time starts at 0, so the first decrement gives -1 and the equality check below
-                // is only reached if time is set positive elsewhere.
+                // time starts at 600, so an uncollected tear lasts 600 frames.
                 time--;
                 if (time == 0)
                 {
                     // A tear that times out uncollected bursts and is removed.
                     room.AddScenery(new EnemyBurst(pos, room, 16, true));
-                    ReadyToRemove(false);
+                    destroy = true;
                 }
             }
 

@@ -238,6 +238,8 @@ namespace Eagle_Island.Tests
             });
             MapPlay.Run(game, 60);
             Assert.Contains(far, game.Do(() => room.PickUps.ToList()));
+            // Left there, a tear bursts and goes 600 frames after it fell.
+            Assert.True(MapPlay.Until(game, () => !room.PickUps.Contains(far), 560));
         }
     }
 }
