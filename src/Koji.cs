@@ -700,9 +700,10 @@ namespace Eagle_Island
 				{
 					EndThrow(successfulHit ? 0 : 30, false);
 				}
-				// A wall, floor or ceiling impact ends the throw through Impact, with a cooldown
-				// of 60 on a miss. Enemies are only checked when no wall was hit this frame.
-				if (HitWall || HitFloor || HitCeiling)
+				// Otherwise a wall, floor or ceiling impact ends the throw through Impact, with a
+				// cooldown of 60 on a miss. Enemies are only checked while the throw goes on and no
+				// wall was hit this frame.
+				else if (HitWall || HitFloor || HitCeiling)
 				{
 					Impact(true);
 				}

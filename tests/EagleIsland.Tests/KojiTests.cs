@@ -90,6 +90,26 @@ namespace Eagle_Island.Tests
         }
 
         [Fact]
+        public void ARangeRunningOutAsTheThrowMeetsAnEnemyEndsItOnce()
+        {
+            Map.Room room = MapPlay.StandQuiet(game, 150);
+            game.Do(() => GameState.Quinn.Gems = 3);
+            // Two taps of D reach Fire, thrown at 5.76: it spends 11.52 of its 250 range a frame,
+            // so the range runs out on the throw's 22nd frame.
+            MapPlay.Run(game, 1, Keys.D);
+            MapPlay.Run(game, 2);
+            MapPlay.Run(game, 1, Keys.D);
+            MapPlay.Run(game, 80);
+            Assert.Equal(5.76f, Throw(Keys.Right).X, 2);
+            MapPlay.Run(game, 20);
+            // A mushroom where Koji comes on that frame.
+            game.Do(() => room.WorldObjects.Add(new Mushroom(GameState.Chickie.Pos + GameState.Chickie.Velocity, room)));
+            Assert.Equal(Koji.States.Thrown, game.Do(() => GameState.Chickie.State));
+            MapPlay.Run(game, 1);
+            Assert.Equal((Koji.States.Free, 2), game.Do(() => (GameState.Chickie.State, GameState.Quinn.Gems)));
+        }
+
+        [Fact]
         public void KojiFollowsQuinnThroughAnExitIntoTheNextRoom()
         {
             // Quinn walks out from 40 inside the exit; an exit with a wall or a drop on the way
@@ -220,14 +240,14 @@ namespace Eagle_Island.Tests
         }
 
         /// <summary>
-        /// Stands Quinn in the middle of a long flat platform, open above, in a quiet room cleared
-        /// of enemies, with Koji come back to her. A spot the camera can't reach keeps Koji away,
-        /// so such a spot is passed over.
+        /// Stands Quinn in the middle of a long flat platform, open above for 40 behind her and
+        /// ahead to the right within the room, in a quiet room cleared of enemies, with Koji come
+        /// back to her. A spot the camera can't reach keeps Koji away, so such a spot is passed over.
         /// </summary>
-        public static Map.Room StandQuiet(GameFixture game)
+        public static Map.Room StandQuiet(GameFixture game, int ahead = 40)
         {
             var spots = game.Do(() => Map.Rooms.Where(IsQuiet).SelectMany(r => r.PositionTiles[TilePositionType.PlatformLong].Select(t => (r, t)))
-                .Where(x => Enumerable.Range(-10, 21).All(i => !x.r.IsPosSolid(x.t.Pos + new Vector2(8 + i * 4, -24)))).ToList());
+                .Where(x => Enumerable.Range(-10, 11 + ahead / 4).All(i => !x.r.IsPosSolid(x.t.Pos + new Vector2(8 + i * 4, -24)) && !x.r.IsPosOutside(x.t.Pos + new Vector2(8 + i * 4, -24)))).ToList());
             var spot = spots.FirstOrDefault(x =>
             {
                 Calm(game, x.r);
