@@ -38,8 +38,8 @@ namespace Eagle_Island
 
             public void Update(int yOffset)
                 {
-                // This wraps the 8-frame cycle. The wall advances anim here, and pieces cannot set
-                // it themselves.
+                // This advances and wraps the 8-frame cycle.
+                anim += 0.1f;
                 if (anim >= 8)
                     anim -= 8;
 
@@ -131,29 +131,28 @@ namespace Eagle_Island
                 anim += 0.1f;
                 anim2 += 0.1f;
 
-                // Death does not return early, so this update still moves the pieces and can still
-                // hit the player.
                 if (dead)
                     {
                     ReadyToRemove(true);
                     room.AddWorldObjectWithDelay(new Explosion(Explosion.Type.Explosion, pos + new Vector2(0, -16), room));
                     room.AddPickUp(2, PickUp.Types.Seed, pos + PickupCreationOffset);
+                    return;
                     }
 
                 active = CMath.RectangleContains(detectZone, GameState.Quinn.CenterPos);
                 // The wall lowers at 0.05 per update, about 20 updates, and rises at 0.02, about
                 // 50 updates.
-                if (!active)
+                if (active)
                     {
                     if (lerpDown < 1)
-                        lerpDown += 0.02f;
+                        lerpDown += 0.05f;
                     if (lerpDown > 1)
                         lerpDown = 1f;
                     }
                 else
                     {
                     if (lerpDown > 0)
-                        lerpDown -= 0.05f;
+                        lerpDown -= 0.02f;
                     if (lerpDown < 0)
                         lerpDown = 0;
                     }
@@ -169,8 +168,8 @@ namespace Eagle_Island
                     if (GameState.Quinn.Velocity.X > 0 && GameState.Quinn.Pos.X > attackBox.X - 8)
                         GameState.Quinn.Pos = new Vector2(attackBox.X - 8, GameState.Quinn.Pos.Y);
 
-                    if (GameState.Quinn.Velocity.X < 0 && GameState.Quinn.Pos.X > attackBox.X + 16)
-                        GameState.Quinn.Pos = new Vector2(attackBox.X + 16, GameState.Quinn.Pos.Y);
+                    if (GameState.Quinn.Velocity.X < 0 && GameState.Quinn.Pos.X < attackBox.X + 24)
+                        GameState.Quinn.Pos = new Vector2(attackBox.X + 24, GameState.Quinn.Pos.Y);
 
                     GameState.Quinn.Hit(this, Vector2.Zero, 1, AttackType.Normal);
                     }

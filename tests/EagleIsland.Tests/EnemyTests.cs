@@ -115,6 +115,45 @@ namespace Eagle_Island.Tests
         }
 
         [Fact]
+        public void PlantWallSinksWhileQuinnIsNearAndHoldsHerOnHerSideOfTheStalk()
+        {
+            // A wall on flat ground, open and dry 40 high from 128 left of it to 56 right within
+            // its room, where Quinn can stand out of its reach or within 64 of it.
+            var (room, tile) = game.Do(() => Map.Rooms.Where(MapPlay.IsQuiet).SelectMany(r => r.PositionTiles[TilePositionType.Platform].Select(t => (r, t)))
+                .First(x => x.t.PassageHeight >= 3 && Enumerable.Range(-16, 24).Select(i => x.t.Pos + new Vector2(i * 8, 0)).All(p => Map.GetRoomAtPos(p) == x.r
+                    && x.r.IsPosSolid(p + new Vector2(0, 4)) && !x.r.IsPosSolid(p + new Vector2(0, -4), false, true) && !x.r.IsPosSolid(p + new Vector2(0, -40), false, true))));
+            MapPlay.Calm(game, room);
+            MapPlay.Put(game, tile.Pos + new Vector2(-120, -1), room);
+            var wall = game.Do(() => { var w = new PlantWall(tile, room); room.WorldObjects.Add(w); return w; });
+            var lerpDown = typeof(PlantWall).GetField("lerpDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Func<float> down = () => (float)lerpDown.GetValue(wall);
+
+            // It stands while she is away, sinks in about 20 updates once she is near and grows
+            // back in about 50 after she leaves.
+            MapPlay.Run(game, 30);
+            Assert.Equal(0f, game.Do(down));
+            MapPlay.Put(game, tile.Pos + new Vector2(-40, -1));
+            Assert.True(MapPlay.Until(game, () => down() == 1, 25));
+            MapPlay.Put(game, tile.Pos + new Vector2(-120, -1));
+            MapPlay.Run(game, 25);
+            Assert.True(game.Do(down) > 0);
+            Assert.True(MapPlay.Until(game, () => down() == 0, 40));
+
+            // Walking into the stalk from either side hurts her once and puts her back clear of
+            // it on the side she came from, so standing there hurts no more.
+            foreach (bool fromRight in new[] { false, true })
+            {
+                MapPlay.Put(game, tile.Pos + new Vector2(fromRight ? 48 : -32, -1));
+                game.Do(() => GameState.Quinn.Health = 3);
+                MapPlay.Run(game, 90, fromRight ? Keys.Left : Keys.Right);
+                MapPlay.Run(game, 150);
+                float x = game.Do(() => GameState.Quinn.Pos.X) - tile.Pos.X;
+                Assert.True(fromRight ? x >= 21 : x <= -5, $"{x} from the wall");
+                Assert.Equal(2, game.Do(() => GameState.Quinn.Health));
+            }
+        }
+
+        [Fact]
         public void LockInAndBossRoomsShutTheirExitsUntilNoEnemyIsLeft()
         {
             foreach (bool boss in new[] { false, true })
