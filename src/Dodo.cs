@@ -69,6 +69,7 @@ namespace Eagle_Island
                     {
                         action = Actions.Hiding;
                         anim = 0;
+                        hideCount = 0;
                     }
                     else if (Vector2.Distance(GameState.Quinn.Pos, pos) > 160)
                     {
