@@ -370,7 +370,7 @@ namespace Eagle_Island
 	            if (!alreadyOnSolid && room.IsPosSolid(pos))
 		            Explode();
 
-	            if (GameState.Quinn.Collision(HitBoxFromPos))
+	            else if (GameState.Quinn.Collision(HitBoxFromPos))
                 {
                     GameState.Quinn.Hit(this, Vector2.Zero, 1);
 		            Explode();

@@ -39,8 +39,8 @@ namespace Eagle_Island
                 if (attackType == AttackType.Ice)
                     {
                     Freeze(5f);
-                    // Only the velocity parameter is zeroed here, not the rock's own velocity.
-                    velocity.X = 0;
+                    // The rock loses its sideways flight.
+                    this.velocity.X = 0;
                     return HitType.Hit;
                     }
 
@@ -64,7 +64,7 @@ namespace Eagle_Island
                     Destroy();
 
                 // A hit the player passes through does not break the rock.
-                if (GameState.Quinn.Collision(HitBoxFromPos) && GameState.Quinn.Hit(this, Vector2.Zero, 1, AttackType.Normal) != HitType.PassThrough)
+                else if (GameState.Quinn.Collision(HitBoxFromPos) && GameState.Quinn.Hit(this, Vector2.Zero, 1, AttackType.Normal) != HitType.PassThrough)
                     Destroy();
                 }
 
