@@ -194,7 +194,7 @@ namespace Eagle_Island
                         }
 
                         // A full row ends here, after the spike at offset 80.
-                        if (attack == 96)
+                        if (attack == 88)
                         {
                             attack = 0;
                         }
