@@ -156,9 +156,9 @@ namespace Eagle_Island
             activated = true;
 
             direction = CMath.ChanceIn(2);
-            // Starting the orbit at the angle from the player toward the flyer keeps the current
-            // position on the circle's edge.
-            angle = CMath.AngleVectors(GameState.Quinn.Pos, pos);
+            // Starting the orbit at the angle from the spawn point toward the flyer keeps the
+            // current position on the circle's edge.
+            angle = CMath.AngleVectors(idlePos, pos);
             facingRight = GameState.Quinn.Pos.X > pos.X;
             sprite.SetSpriteEffect(facingRight ? SpriteEffects.FlipHorizontally : SpriteEffects.None);
         }
