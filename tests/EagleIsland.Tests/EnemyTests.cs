@@ -206,7 +206,6 @@ namespace Eagle_Island.Tests
                 Assert.True(MapPlay.Until(game, () => room.Exits.All(e => !e.Closed), 120));
             }
         }
-    
 
         [Fact]
         public void FishAndPigsAreDrawnPigsRunFromQuinnAndDieOnAHitAndRabbitsKeepTheirGround()
