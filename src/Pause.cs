@@ -105,7 +105,7 @@ namespace Eagle_Island
 			// Buttons must update before their Clicked flags are read below, since Update clears
 			// and sets them each frame.
 			foreach (InterfaceItem button in menuButtons)
-				((Button)button).Update();
+				button.Update();
 
 			if (Input.Tap(Input.Actions.Down, true))
 				SetMenuItem(menuItem + 1);
@@ -237,7 +237,7 @@ namespace Eagle_Island
 			if (graphicsOrWaterMask) // don't draw text in mask
 			{
 				foreach (InterfaceItem button in menuButtons)
-					((Button)button).Draw(spriteBatch, new Vector2(pos.X, pos.Y));
+					button.Draw(spriteBatch, new Vector2(pos.X, pos.Y));
 			}
 		}
 
