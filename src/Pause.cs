@@ -273,7 +273,7 @@ namespace Eagle_Island
 				Map.DrawRoomMap(Map.StartRoom, mapOffset, sb, false);
 
 			// The player marker blinks, showing only while the blink phase is below pi/2.
-			if (Map.Blink < 1.5707964f)
+			if (Map.Blink < MathHelper.PiOver2)
 			{
 				sb.Draw(
 					Graphics.Textures["a"],
