@@ -296,16 +296,14 @@ namespace Eagle_Island
             // Run an update while the accumulator is at or below the speed, and add one each time.
             // Otherwise pay the speed back and skip. With speed 0.5 and count 1, this loop skips
             // and leaves 0.5, so the next one runs.
-            float sp = updateSpeed;
-
-            if (updateCount <= sp)
+            if (updateCount <= updateSpeed)
             {
                 updateCount++;
                 return true;
             }
             else
             {
-                updateCount -= sp;
+                updateCount -= updateSpeed;
                 return false;
             }
         }
