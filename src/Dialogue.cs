@@ -230,7 +230,7 @@ namespace Eagle_Island
                 Vector2 pos = new Vector2(82, 186);
                 int charNum = 0;
                 bool waving = false;
-                Color theText = colors['n'];
+                Color textColor = colors['n'];
 
                 // Draws only the characters revealed so far. characters counts code characters
                 // too, so codes consume it like letters.
@@ -244,7 +244,7 @@ namespace Eagle_Island
                             case 'r':
                             case 'g':
                             case 'b':
-                                theText = colors[current[charNum + 1]];
+                                textColor = colors[current[charNum + 1]];
                                 break;
                             case 'w':
                                 waving = true;
@@ -284,7 +284,7 @@ namespace Eagle_Island
                         Graphics.DrawString(sb, Graphics.SfClassified,
                                             current[charNum].ToString(),
                                             pos + wave + addY, Graphics.TextAlign.Left,
-                                            theText);
+                                            textColor);
 
                         pos.X += Graphics.SfClassified.MeasureString(current[charNum].ToString()).X;
                     }
@@ -301,7 +301,7 @@ namespace Eagle_Island
                     // nextBlink runs 0 to 2, so the arrow shows for the first half of each cycle.
                     if ((int)nextBlink % 2 == 0)
                     {
-                        spriteNext.SetColor(theText);
+                        spriteNext.SetColor(textColor);
                         spriteNext.SetPos(new Vector2(357, 222));
                         spriteNext.Draw(sb, false);
                     }
