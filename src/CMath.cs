@@ -208,8 +208,8 @@ namespace Eagle_Island
 
         public static Vector2 SinCosPos(Vector2 origin, float angle, float distance)
         {
-            float x = origin.X + ((float)Math.Cos((double)angle) * distance);
-            float y = origin.Y + ((float)Math.Sin((double)angle) * distance);
+            float x = origin.X + ((float)Math.Cos(angle) * distance);
+            float y = origin.Y + ((float)Math.Sin(angle) * distance);
 
             return new Vector2(x, y);
         }

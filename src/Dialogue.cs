@@ -273,7 +273,7 @@ namespace Eagle_Island
                         {
                             // Rounded sine gives -1, 0 or 1 pixels; adding charNum offsets the
                             // phase letter by letter.
-                            wave.Y = (float)Math.Round(Math.Sin((double)((float)GameState.CountFramesAndPaused / 7.0f + charNum)));
+                            wave.Y = (float)Math.Round(Math.Sin(GameState.CountFramesAndPaused / 7.0f + charNum));
                         }
                         if (charNum == (characters - 1))
                         {
