@@ -315,25 +315,25 @@ namespace Eagle_Island
 
 					// This runs to MaxPerks inclusive, so Perks needs at least MaxPerks+1 entries.
 					// The extra index gets no frame, only its perk if one is set.
-					for (int i2 = 0; i2 < GameState.Quinn.MaxPerks + 1; i2++) {
-						int bounce = GameState.Quinn.Perks [i2] != null ? (int)GameState.Quinn.Perks [i2].BounceDown : 0;
-						var perkOff = new Vector2 (perkStart + i2 * 22, 1);
+					for (int slot = 0; slot < GameState.Quinn.MaxPerks + 1; slot++) {
+						int bounce = GameState.Quinn.Perks [slot] != null ? (int)GameState.Quinn.Perks [slot].BounceDown : 0;
+						var perkOff = new Vector2 (perkStart + slot * 22, 1);
 						var pos = perkOff + new Vector2 (0, rnd.Next (3) + bounce);
 
-						if (i2 == 0)
+						if (slot == 0)
 							sb.Draw (Graphics.Textures ["interface"], new Vector2 (perkStart - 9, bounce / 2), new Rectangle (24, 256, 9, 18), mask);
 
-						if (i2 < GameState.Quinn.MaxPerks) {
+						if (slot < GameState.Quinn.MaxPerks) {
 							sb.Draw (Graphics.Textures ["interface"], pos, new Rectangle (count * 32, 224, 21, 26), mask);
 							// The 1-pixel link between slots follows the average bounce of this
 							// slot and the one before.
-							if (i2 > 0)
+							if (slot > 0)
 								sb.Draw (Graphics.Textures ["interface"], perkOff + new Vector2 (-1, 11 + bounce / 2 + prevBounce / 2), new Rectangle (21, 256, 1, 4), mask);
 						}
 
-						if (i == 0 && GameState.Quinn.Perks [i2] != null) {
-							GameState.Quinn.Perks [i2].SetPos (pos + new Vector2 (11, 12));
-							GameState.Quinn.Perks [i2].Draw (sb, true);
+						if (i == 0 && GameState.Quinn.Perks [slot] != null) {
+							GameState.Quinn.Perks [slot].SetPos (pos + new Vector2 (11, 12));
+							GameState.Quinn.Perks [slot].Draw (sb, true);
 						}
 
 						// Slot frames cycle through three sprite variants.
@@ -343,9 +343,9 @@ namespace Eagle_Island
 
 						prevBounce = bounce;
 					}
-					for (int i2 = 0; i2 < GameState.Quinn.MaxPerks; i2++)
-						if (i == 0 && GameState.Quinn.Perks [i2] != null)
-							GameState.Quinn.Perks [i2].DrawEffect (sb);
+					for (int slot = 0; slot < GameState.Quinn.MaxPerks; slot++)
+						if (i == 0 && GameState.Quinn.Perks [slot] != null)
+							GameState.Quinn.Perks [slot].DrawEffect (sb);
 
 					Pause.Draw (gameTime, sb, i == 0);
 
