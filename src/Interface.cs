@@ -744,14 +744,14 @@ namespace Eagle_Island
 				{
 					// The ring centre is kept at least 48 pixels inside the 432x240 view, then
 					// blended from the player's centre by openLerp, so it grows out of the player.
-					var miscPos = GameState.Quinn.CenterPos;
+					var clampedPos = GameState.Quinn.CenterPos;
 					{
-						if (miscPos.X < Camera.Pos.X + 48) miscPos.X = Camera.Pos.X + 48;
-						if (miscPos.Y < Camera.Pos.Y + 48) miscPos.Y = Camera.Pos.Y + 48;
-						if (miscPos.X > Camera.Pos.X + 432 - 48) miscPos.X = Camera.Pos.X + 432 - 48;
-						if (miscPos.Y > Camera.Pos.Y + 240 - 48) miscPos.Y = Camera.Pos.Y + 240 - 48;
+						if (clampedPos.X < Camera.Pos.X + 48) clampedPos.X = Camera.Pos.X + 48;
+						if (clampedPos.Y < Camera.Pos.Y + 48) clampedPos.Y = Camera.Pos.Y + 48;
+						if (clampedPos.X > Camera.Pos.X + 432 - 48) clampedPos.X = Camera.Pos.X + 432 - 48;
+						if (clampedPos.Y > Camera.Pos.Y + 240 - 48) clampedPos.Y = Camera.Pos.Y + 240 - 48;
 					}
-					var lerpPos = Vector2.Lerp (GameState.Quinn.CenterPos, miscPos, openLerp);
+					var lerpPos = Vector2.Lerp (GameState.Quinn.CenterPos, clampedPos, openLerp);
 
 					box.SetPos (lerpPos + new Vector2 (-4, -40));
 
