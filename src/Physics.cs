@@ -38,7 +38,7 @@ namespace Eagle_Island
 
 		public class Axis
 		{
-			private Body b;
+			private Body body;
 
 			private Vector2 pos;
 
@@ -46,7 +46,7 @@ namespace Eagle_Island
 
 			private int height;
 
-			public float Rotate { get { return b.Rotation; } }
+			public float Rotate { get { return body.Rotation; } }
 			public Vector2 Pos { get { return pos; } }
 			/// <summary>
 			/// The far end lies half the height from the centre, at a right angle to the body's
@@ -60,17 +60,17 @@ namespace Eagle_Island
 
 				this.height = height;
 
-				b = BodyFactory.CreateRectangle(room.Physics.world, width, height, density);
-				b.BodyType = BodyType.Dynamic;
-				b.LinearDamping = 0.2f;
-				b.Position = pos;
+				body = BodyFactory.CreateRectangle(room.Physics.world, width, height, density);
+				body.BodyType = BodyType.Dynamic;
+				body.LinearDamping = 0.2f;
+				body.Position = pos;
 
-				joint = JointFactory.CreateRevoluteJoint(room.Physics.world, room.Physics.HiddenBody, b, anchor);
+				joint = JointFactory.CreateRevoluteJoint(room.Physics.world, room.Physics.HiddenBody, body, anchor);
 			}
 
 			public void Push(Vector2 force)
 			{
-				b.ApplyForce(force);
+				body.ApplyForce(force);
 			}
 		}
 
