@@ -549,7 +549,7 @@ namespace Eagle_Island
             // Lights are ordered by distance from the camera centre so the shader's ten slots go
             // to the nearest ones. The loop writes slots 0 to 9 and stops after slot 9; every
             // light past the tenth is dropped.
-            foreach (Light l in lights.OrderBy(marker => Vector2.Distance(marker.Pos, Camera.DisplayPosCenter)))
+            foreach (Light l in lights.OrderBy(light => Vector2.Distance(light.Pos, Camera.DisplayPosCenter)))
             {
                 Vector2 pos = l.Pos;
                 pos -= Camera.DisplayPos;
