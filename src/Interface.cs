@@ -167,10 +167,10 @@ namespace Eagle_Island
 		/// </summary>
 		static int PosOfFirstPerk()
 		{
-			int perksOnHud = GameState.Quinn != null ? GameState.Quinn.TotalMaxGems : 1;
+			int gemsOnHud = GameState.Quinn != null ? GameState.Quinn.TotalMaxGems : 1;
 			int maxPerks = GameState.Quinn != null ? GameState.Quinn.MaxPerks : 1;
 			int middleScreen = 216;
-			int hudWidthPerks = 10 * perksOnHud + 76;
+			int hudWidthPerks = 10 * gemsOnHud + 76;
 			int hudPerksMiddle = middleScreen + hudWidthPerks / 2 - 36;
 
 			float sliderPos = maxPerks / 2f;
