@@ -440,8 +440,8 @@ namespace Eagle_Island
 			{
 				// Each frame the perk covers a third of the remaining distance to its slot centre,
 				// and to y 45 in GetPerkY.
-				float enabledPerkFirst = PosOfFirstPerk () + 11 + newPerkSlot * 22;
-				return newPerk.Pos.X + (enabledPerkFirst - newPerk.Pos.X) / 3;
+				float slotCenterX = PosOfFirstPerk () + 11 + newPerkSlot * 22;
+				return newPerk.Pos.X + (slotCenterX - newPerk.Pos.X) / 3;
 				
 			}
 			public static float GetPerkY()
