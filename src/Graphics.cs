@@ -447,7 +447,7 @@ namespace Eagle_Island
 				if (!n)
 					foreach (StringToDraw s in stringsToDraw)
 						s.Draw(spriteBatch);
-				if (Interface.Mode != default(Interface.Modes) && Map.CurrentRoom == Map.StartRoom)
+				if (Interface.Mode != Interface.Modes.Title && Map.CurrentRoom == Map.StartRoom)
 				{
 					if (!Map.Ready)
 					{
