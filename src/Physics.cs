@@ -128,26 +128,26 @@ namespace Eagle_Island
 
 			public void AddEndWeight(int width, int height, float density)
 			{
-				Body b = BodyFactory.CreateRectangle(physics.world, width, height, density);
-				b.BodyType = BodyType.Dynamic;
+				Body weight = BodyFactory.CreateRectangle(physics.world, width, height, density);
+				weight.BodyType = BodyType.Dynamic;
 
-				b.Position = bodies.Last().Position + new Vector2(0, height + 4);
-				b.LinearDamping = 0.2f;
+				weight.Position = bodies.Last().Position + new Vector2(0, height + 4);
+				weight.LinearDamping = 0.2f;
 
 				List<Body> pathBodies = new List<Body>();
 				pathBodies.Add(bodies.Last());
-				pathBodies.Add(b);
+				pathBodies.Add(weight);
 
 				// The weight ignores collisions with every segment so it can't knock against its
 				// own rope.
 				foreach (Body body in bodies)
-					b.IgnoreCollisionWith(body);
+					weight.IgnoreCollisionWith(body);
 
 				PathManager.AttachBodiesWithRevoluteJoint(physics.World, pathBodies, new Vector2(0, -height), Vector2.Zero, false, true);
 
 				// The weight is added to the bodies list but gets no sprite; Update only walks the
 				// sprites, so it isn't drawn.
-				bodies.Add(b);
+				bodies.Add(weight);
 			}
 
 			public void Push(Vector2 force)
