@@ -226,24 +226,24 @@ namespace Eagle_Island
 
 				if (titleFadeIn > 500)
 				{
-					string mode = "";
+					string demoModeName = "";
 					switch (GameState.DemoMode)
 					{
 					case GameState.DemoModes.Normal:
-						mode = "Standard Demo";
+						demoModeName = "Standard Demo";
 						break;
 					case GameState.DemoModes.Challenge:
-						mode = "Challenge Mode";
+						demoModeName = "Challenge Mode";
 						break;
 					case GameState.DemoModes.SpeedRun:
-						mode = "Seeded Speed Run Mode";
+						demoModeName = "Seeded Speed Run Mode";
 						break;
 					}
 					// The arrows around the mode name blink with a 40-frame period.
 					if (titleFadeIn / 20f % 2 > 0.5f)
-						mode = "< " + mode + " >";
+						demoModeName = "< " + demoModeName + " >";
 
-					Graphics.DrawString (sb, Graphics.SfClassified, mode, new Vector2 (216, 180), Graphics.TextAlign.Center, Color.Lerp (Color.Transparent, Color.White, (titleFadeIn - 600) / 50f));
+					Graphics.DrawString (sb, Graphics.SfClassified, demoModeName, new Vector2 (216, 180), Graphics.TextAlign.Center, Color.Lerp (Color.Transparent, Color.White, (titleFadeIn - 600) / 50f));
 					Graphics.DrawString (sb, Graphics.SfClassified, "Copyright 2017 Melsarix", new Vector2 (216, 200), Graphics.TextAlign.Center, Color.Lerp (Color.Transparent, Color.White, (titleFadeIn - 600) / 50f));
 					Graphics.DrawString (sb, Graphics.SfClassified, "melsarix.example/kickstarter", new Vector2 (216, 220), Graphics.TextAlign.Center, Color.Lerp (Color.Transparent, Color.White, (titleFadeIn - 650) / 50f));
 				}
