@@ -167,10 +167,10 @@ namespace Eagle_Island
 		/// </summary>
 		static int PosOfFirstPerk()
 		{
-			int perksOnHud = GameState.Quinn != null ? GameState.Quinn.TotalMaxGems : 1;
+			int gemsOnHud = GameState.Quinn != null ? GameState.Quinn.TotalMaxGems : 1;
 			int maxPerks = GameState.Quinn != null ? GameState.Quinn.MaxPerks : 1;
 			int middleScreen = 216;
-			int hudWidthPerks = 10 * perksOnHud + 76;
+			int hudWidthPerks = 10 * gemsOnHud + 76;
 			int hudPerksMiddle = middleScreen + hudWidthPerks / 2 - 36;
 
 			float sliderPos = maxPerks / 2f;
@@ -226,24 +226,24 @@ namespace Eagle_Island
 
 				if (titleFadeIn > 500)
 				{
-					string mode = "";
+					string demoModeName = "";
 					switch (GameState.DemoMode)
 					{
 					case GameState.DemoModes.Normal:
-						mode = "Standard Demo";
+						demoModeName = "Standard Demo";
 						break;
 					case GameState.DemoModes.Challenge:
-						mode = "Challenge Mode";
+						demoModeName = "Challenge Mode";
 						break;
 					case GameState.DemoModes.SpeedRun:
-						mode = "Seeded Speed Run Mode";
+						demoModeName = "Seeded Speed Run Mode";
 						break;
 					}
 					// The arrows around the mode name blink with a 40-frame period.
 					if (titleFadeIn / 20f % 2 > 0.5f)
-						mode = "< " + mode + " >";
+						demoModeName = "< " + demoModeName + " >";
 
-					Graphics.DrawString (sb, Graphics.SfClassified, mode, new Vector2 (216, 180), Graphics.TextAlign.Center, Color.Lerp (Color.Transparent, Color.White, (titleFadeIn - 600) / 50f));
+					Graphics.DrawString (sb, Graphics.SfClassified, demoModeName, new Vector2 (216, 180), Graphics.TextAlign.Center, Color.Lerp (Color.Transparent, Color.White, (titleFadeIn - 600) / 50f));
 					Graphics.DrawString (sb, Graphics.SfClassified, "Copyright 2017 Melsarix", new Vector2 (216, 200), Graphics.TextAlign.Center, Color.Lerp (Color.Transparent, Color.White, (titleFadeIn - 600) / 50f));
 					Graphics.DrawString (sb, Graphics.SfClassified, "melsarix.example/kickstarter", new Vector2 (216, 220), Graphics.TextAlign.Center, Color.Lerp (Color.Transparent, Color.White, (titleFadeIn - 650) / 50f));
 				}
@@ -315,25 +315,25 @@ namespace Eagle_Island
 
 					// This runs to MaxPerks inclusive, so Perks needs at least MaxPerks+1 entries.
 					// The extra index gets no frame, only its perk if one is set.
-					for (int i2 = 0; i2 < GameState.Quinn.MaxPerks + 1; i2++) {
-						int bounce = GameState.Quinn.Perks [i2] != null ? (int)GameState.Quinn.Perks [i2].BounceDown : 0;
-						var perkOff = new Vector2 (perkStart + i2 * 22, 1);
+					for (int slot = 0; slot < GameState.Quinn.MaxPerks + 1; slot++) {
+						int bounce = GameState.Quinn.Perks [slot] != null ? (int)GameState.Quinn.Perks [slot].BounceDown : 0;
+						var perkOff = new Vector2 (perkStart + slot * 22, 1);
 						var pos = perkOff + new Vector2 (0, rnd.Next (3) + bounce);
 
-						if (i2 == 0)
+						if (slot == 0)
 							sb.Draw (Graphics.Textures ["interface"], new Vector2 (perkStart - 9, bounce / 2), new Rectangle (24, 256, 9, 18), mask);
 
-						if (i2 < GameState.Quinn.MaxPerks) {
+						if (slot < GameState.Quinn.MaxPerks) {
 							sb.Draw (Graphics.Textures ["interface"], pos, new Rectangle (count * 32, 224, 21, 26), mask);
 							// The 1-pixel link between slots follows the average bounce of this
 							// slot and the one before.
-							if (i2 > 0)
+							if (slot > 0)
 								sb.Draw (Graphics.Textures ["interface"], perkOff + new Vector2 (-1, 11 + bounce / 2 + prevBounce / 2), new Rectangle (21, 256, 1, 4), mask);
 						}
 
-						if (i == 0 && GameState.Quinn.Perks [i2] != null) {
-							GameState.Quinn.Perks [i2].SetPos (pos + new Vector2 (11, 12));
-							GameState.Quinn.Perks [i2].Draw (sb, true);
+						if (i == 0 && GameState.Quinn.Perks [slot] != null) {
+							GameState.Quinn.Perks [slot].SetPos (pos + new Vector2 (11, 12));
+							GameState.Quinn.Perks [slot].Draw (sb, true);
 						}
 
 						// Slot frames cycle through three sprite variants.
@@ -343,9 +343,9 @@ namespace Eagle_Island
 
 						prevBounce = bounce;
 					}
-					for (int i2 = 0; i2 < GameState.Quinn.MaxPerks; i2++)
-						if (i == 0 && GameState.Quinn.Perks [i2] != null)
-							GameState.Quinn.Perks [i2].DrawEffect (sb);
+					for (int slot = 0; slot < GameState.Quinn.MaxPerks; slot++)
+						if (i == 0 && GameState.Quinn.Perks [slot] != null)
+							GameState.Quinn.Perks [slot].DrawEffect (sb);
 
 					Pause.Draw (gameTime, sb, i == 0);
 
@@ -440,8 +440,8 @@ namespace Eagle_Island
 			{
 				// Each frame the perk covers a third of the remaining distance to its slot centre,
 				// and to y 45 in GetPerkY.
-				float enabledPerkFirst = PosOfFirstPerk () + 11 + newPerkSlot * 22;
-				return newPerk.Pos.X + (enabledPerkFirst - newPerk.Pos.X) / 3;
+				float slotCenterX = PosOfFirstPerk () + 11 + newPerkSlot * 22;
+				return newPerk.Pos.X + (slotCenterX - newPerk.Pos.X) / 3;
 				
 			}
 			public static float GetPerkY()
@@ -744,14 +744,14 @@ namespace Eagle_Island
 				{
 					// The ring centre is kept at least 48 pixels inside the 432x240 view, then
 					// blended from the player's centre by openLerp, so it grows out of the player.
-					var miscPos = GameState.Quinn.CenterPos;
+					var clampedPos = GameState.Quinn.CenterPos;
 					{
-						if (miscPos.X < Camera.Pos.X + 48) miscPos.X = Camera.Pos.X + 48;
-						if (miscPos.Y < Camera.Pos.Y + 48) miscPos.Y = Camera.Pos.Y + 48;
-						if (miscPos.X > Camera.Pos.X + 432 - 48) miscPos.X = Camera.Pos.X + 432 - 48;
-						if (miscPos.Y > Camera.Pos.Y + 240 - 48) miscPos.Y = Camera.Pos.Y + 240 - 48;
+						if (clampedPos.X < Camera.Pos.X + 48) clampedPos.X = Camera.Pos.X + 48;
+						if (clampedPos.Y < Camera.Pos.Y + 48) clampedPos.Y = Camera.Pos.Y + 48;
+						if (clampedPos.X > Camera.Pos.X + 432 - 48) clampedPos.X = Camera.Pos.X + 432 - 48;
+						if (clampedPos.Y > Camera.Pos.Y + 240 - 48) clampedPos.Y = Camera.Pos.Y + 240 - 48;
 					}
-					var lerpPos = Vector2.Lerp (GameState.Quinn.CenterPos, miscPos, openLerp);
+					var lerpPos = Vector2.Lerp (GameState.Quinn.CenterPos, clampedPos, openLerp);
 
 					box.SetPos (lerpPos + new Vector2 (-4, -40));
 

@@ -38,7 +38,7 @@ namespace Eagle_Island
 
 		public class Axis
 		{
-			private Body b;
+			private Body body;
 
 			private Vector2 pos;
 
@@ -46,7 +46,7 @@ namespace Eagle_Island
 
 			private int height;
 
-			public float Rotate { get { return b.Rotation; } }
+			public float Rotate { get { return body.Rotation; } }
 			public Vector2 Pos { get { return pos; } }
 			/// <summary>
 			/// The far end lies half the height from the centre, at a right angle to the body's
@@ -60,17 +60,17 @@ namespace Eagle_Island
 
 				this.height = height;
 
-				b = BodyFactory.CreateRectangle(room.Physics.world, width, height, density);
-				b.BodyType = BodyType.Dynamic;
-				b.LinearDamping = 0.2f;
-				b.Position = pos;
+				body = BodyFactory.CreateRectangle(room.Physics.world, width, height, density);
+				body.BodyType = BodyType.Dynamic;
+				body.LinearDamping = 0.2f;
+				body.Position = pos;
 
-				joint = JointFactory.CreateRevoluteJoint(room.Physics.world, room.Physics.HiddenBody, b, anchor);
+				joint = JointFactory.CreateRevoluteJoint(room.Physics.world, room.Physics.HiddenBody, body, anchor);
 			}
 
 			public void Push(Vector2 force)
 			{
-				b.ApplyForce(force);
+				body.ApplyForce(force);
 			}
 		}
 
@@ -128,26 +128,26 @@ namespace Eagle_Island
 
 			public void AddEndWeight(int width, int height, float density)
 			{
-				Body b = BodyFactory.CreateRectangle(physics.world, width, height, density);
-				b.BodyType = BodyType.Dynamic;
+				Body weight = BodyFactory.CreateRectangle(physics.world, width, height, density);
+				weight.BodyType = BodyType.Dynamic;
 
-				b.Position = bodies.Last().Position + new Vector2(0, height + 4);
-				b.LinearDamping = 0.2f;
+				weight.Position = bodies.Last().Position + new Vector2(0, height + 4);
+				weight.LinearDamping = 0.2f;
 
 				List<Body> pathBodies = new List<Body>();
 				pathBodies.Add(bodies.Last());
-				pathBodies.Add(b);
+				pathBodies.Add(weight);
 
 				// The weight ignores collisions with every segment so it can't knock against its
 				// own rope.
 				foreach (Body body in bodies)
-					b.IgnoreCollisionWith(body);
+					weight.IgnoreCollisionWith(body);
 
 				PathManager.AttachBodiesWithRevoluteJoint(physics.World, pathBodies, new Vector2(0, -height), Vector2.Zero, false, true);
 
 				// The weight is added to the bodies list but gets no sprite; Update only walks the
 				// sprites, so it isn't drawn.
-				bodies.Add(b);
+				bodies.Add(weight);
 			}
 
 			public void Push(Vector2 force)
