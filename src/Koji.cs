@@ -72,41 +72,41 @@ namespace Eagle_Island
 				sprite1 = new Sprite(new Rectangle(23, 1, 1, 1), true, layer, true);
 				// The anim phase from 0..8 maps to a sine argument, so the two trail edges swing
 				// out up to 11 units on either side of the path, 16 behind the bird.
-				float num = (anim - 0.5f) / 4f * (float)Math.PI;
+				float phase = (anim - 0.5f) / 4f * (float)Math.PI;
 				for (int i = 0; i < 2; i++)
 				{
-					Vector2 vector;
+					Vector2 edgeOffset;
 					if (i == 0)
 					{
-						vector = CMath.SinCosPos(Vector2.Zero, angle + 1.57079637f, (float)Math.Sin((double)num) * 11f);
+						edgeOffset = CMath.SinCosPos(Vector2.Zero, angle + 1.57079637f, (float)Math.Sin((double)phase) * 11f);
 					}
 					else
 					{
-						vector = CMath.SinCosPos(Vector2.Zero, angle - 1.57079637f, (float)Math.Sin((double)num) * 11f);
+						edgeOffset = CMath.SinCosPos(Vector2.Zero, angle - 1.57079637f, (float)Math.Sin((double)phase) * 11f);
 					}
-					vector += CMath.SinCosPos(Vector2.Zero, angle, -16f);
-					Vector2 pos2 = pos + vector;
+					edgeOffset += CMath.SinCosPos(Vector2.Zero, angle, -16f);
+					Vector2 edgePos = pos + edgeOffset;
 					if (lastTrail != null)
 					{
-						Vector2 value = ((i == 0) ? lastTrail.Pos0 : lastTrail.pos1);
+						Vector2 lastEdgePos = ((i == 0) ? lastTrail.Pos0 : lastTrail.pos1);
 						// A gap over 16 from the last segment means a jump, so a zero-length
 						// segment is drawn instead of a long streak.
-						if (Vector2.Distance(value, pos2) > 16f)
+						if (Vector2.Distance(lastEdgePos, edgePos) > 16f)
 						{
-							value = pos2;
+							lastEdgePos = edgePos;
 						}
 						Sprite sprite = ((i == 0) ? sprite0 : sprite1);
-						sprite.SetPos(value);
-						sprite.SetScale(new Vector2(Vector2.Distance(value, pos2), 1f));
-						sprite.SetRotate(CMath.AngleVectors(value, pos2));
+						sprite.SetPos(lastEdgePos);
+						sprite.SetScale(new Vector2(Vector2.Distance(lastEdgePos, edgePos), 1f));
+						sprite.SetRotate(CMath.AngleVectors(lastEdgePos, edgePos));
 					}
 					if (i == 0)
 					{
-						pos0 = pos2;
+						pos0 = edgePos;
 					}
 					if (i == 1)
 					{
-						pos1 = pos2;
+						pos1 = edgePos;
 					}
 				}
 			}
@@ -214,12 +214,12 @@ namespace Eagle_Island
 				CheckHits(room.WorldObjects);
 			}
 
-			private void CheckHits(List<WorldObject> WOs)
+			private void CheckHits(List<WorldObject> worldObjects)
 			{
-				foreach (WorldObject WO in WOs)
+				foreach (WorldObject wo in worldObjects)
 				{
-					CheckHit(WO);
-					CheckHits(WO.Children);
+					CheckHit(wo);
+					CheckHits(wo.Children);
 				}
 			}
 
@@ -296,12 +296,12 @@ namespace Eagle_Island
 				CheckHits(room.WorldObjects);
 			}
 
-			private void CheckHits(List<WorldObject> WOs)
+			private void CheckHits(List<WorldObject> worldObjects)
 			{
-				foreach (WorldObject WO in WOs)
+				foreach (WorldObject wo in worldObjects)
 				{
-					CheckHit(WO);
-					CheckHits(WO.Children);
+					CheckHit(wo);
+					CheckHits(wo.Children);
 				}
 			}
 
@@ -322,12 +322,12 @@ namespace Eagle_Island
 				// Points inside solids are skipped, and over water they use the Fire_F type.
 				for (int i = 0; i < radius * 25; i++)
 				{
-					float value = 0.33f + (float)CMath.Random(3000) / 1000f;
-					Vector2 vector = CMath.SinCosPos(Vector2.Zero, (float)CMath.Random(628) / 100f, MathHelper.SmoothStep(0f, radius, value));
-					if (!room.IsPosSolid(pos + vector))
+					float spread = 0.33f + (float)CMath.Random(3000) / 1000f;
+					Vector2 particleOffset = CMath.SinCosPos(Vector2.Zero, (float)CMath.Random(628) / 100f, MathHelper.SmoothStep(0f, radius, spread));
+					if (!room.IsPosSolid(pos + particleOffset))
 					{
-						ParticleManager.Create(pos + vector, room.IsPosWater(pos + vector) ? Particle.Type.Fire_F : Particle.Type.Fire_A, room);
-						ParticleManager.LaunchCurrent(vector / 100f);
+						ParticleManager.Create(pos + particleOffset, room.IsPosWater(pos + particleOffset) ? Particle.Type.Fire_F : Particle.Type.Fire_A, room);
+						ParticleManager.LaunchCurrent(particleOffset / 100f);
 					}
 				}
 				hasPoopedParticles = true;
@@ -811,15 +811,15 @@ namespace Eagle_Island
 		/// Stops at the first hit, so a thrown bird strikes at most one object per frame, searching
 		/// children depth-first.
 		/// </summary>
-		private bool CheckHits(List<WorldObject> WOs)
+		private bool CheckHits(List<WorldObject> worldObjects)
 		{
-			foreach (WorldObject WO in WOs)
+			foreach (WorldObject wo in worldObjects)
 			{
-				if (CheckHit(WO))
+				if (CheckHit(wo))
 				{
 					return true;
 				}
-				if (CheckHits(WO.Children))
+				if (CheckHits(wo.Children))
 				{
 					return true;
 				}
@@ -872,13 +872,13 @@ namespace Eagle_Island
 							// Charge mode redirects the throw at the nearest enemy within 96 units
 							// that is not already electrified. This is what chains lightning from
 							// target to target.
-							List<WorldObject> list = (from wo in Map.CurrentRoom.WorldObjects
+							List<WorldObject> targets = (from wo in Map.CurrentRoom.WorldObjects
 								where wo.Enemy && !wo.Electricing && Vector2.Distance(pos, wo.Pos) < 96f
 								orderby Vector2.Distance(pos, wo.Pos)
 								select wo).ToList();
-							if (list.Count > 0)
+							if (targets.Count > 0)
 							{
-								velocity = CMath.SinCosPos(Vector2.Zero, CMath.AngleVectors(pos, list.First().Pos), 7f);
+								velocity = CMath.SinCosPos(Vector2.Zero, CMath.AngleVectors(pos, targets.First().Pos), 7f);
 								SetSpriteRotate();
 							}
 							Camera.Shake(4);
@@ -940,19 +940,19 @@ namespace Eagle_Island
 		/// </summary>
 		private void UpdateIdlePos()
 		{
-			int num = -1;
+			int lastInReach = -1;
 			for (int i = 0; i < idlePos.Count; i++)
 			{
 				// Keeps the last matching index, not the first, so a later waypoint within reach
 				// drops the whole stretch before it.
 				if (Vector2.Distance(pos, idlePos[i]) < (float)Math.Min(64, Math.Max(20, 6 * idlePos.Count)))
 				{
-					num = i;
+					lastInReach = i;
 				}
 			}
-			if (num >= 0)
+			if (lastInReach >= 0)
 			{
-				idlePos.RemoveRange(0, num + 1);
+				idlePos.RemoveRange(0, lastInReach + 1);
 			}
 			// Never leave the list empty, because TrackPlayer reads idlePos.First() without a
 			// check.
@@ -993,16 +993,16 @@ namespace Eagle_Island
 		public void Impact(bool feathers)
 		{
 			Audio.Play("bird_hit", this);
-			float num = ((type != AttackType.Fire) ? 1f : 1.5f);
+			float vibrationScale = ((type != AttackType.Fire) ? 1f : 1.5f);
 			if (successfulHit)
 			{
 				GameState.FreezeAction(6);
 				Camera.Shake(2);
-				Input.Vibrate(Input.Vibrates.Both, 250f * num);
+				Input.Vibrate(Input.Vibrates.Both, 250f * vibrationScale);
 			}
 			else
 			{
-				Input.Vibrate(Input.Vibrates.Both, 150f * num);
+				Input.Vibrate(Input.Vibrates.Both, 150f * vibrationScale);
 			}
 			if (feathers)
 			{
@@ -1113,7 +1113,7 @@ namespace Eagle_Island
 		private void Held()
 		{
 			pos = GameState.Quinn.CenterPos;
-			bool flag = GameState.Quinn.Sprite.IsAnimationFrame(1);
+			bool quinnOnFrame1 = GameState.Quinn.Sprite.IsAnimationFrame(1);
 			if (Input.Held(Input.Actions.Up))
 			{
 				if (Input.Held(Input.Actions.Left) && !Input.Held(Input.Actions.Right))
@@ -1169,7 +1169,7 @@ namespace Eagle_Island
 			{
 				facingRight = true;
 				pos += new Vector2(-12f, -5f);
-				if (flag)
+				if (quinnOnFrame1)
 				{
 					pos.X -= 5f;
 				}
@@ -1184,7 +1184,7 @@ namespace Eagle_Island
 				sprite.SetLayer((Graphics.Layer)(facingRight ? 9 : 3));
 			}
 			sprite.SetSpriteEffect(facingRight ? SpriteEffects.None : SpriteEffects.FlipHorizontally);
-			if (flag)
+			if (quinnOnFrame1)
 			{
 				sprite.SetSpriteRectX(48);
 				sprite.SetSpriteRectY(0);
@@ -1203,20 +1203,20 @@ namespace Eagle_Island
 		{
 			// The throw speed multiplier depends on type. Lightning is fastest at 0.8 and Ice
 			// slowest at 0.4.
-			float num = 0.5f;
+			float speedScale = 0.5f;
 			switch (type)
 			{
 			case AttackType.Fire:
-				num = 0.6f;
+				speedScale = 0.6f;
 				break;
 			case AttackType.Ice:
-				num = 0.4f;
+				speedScale = 0.4f;
 				break;
 			case AttackType.Lightning:
-				num = 0.8f;
+				speedScale = 0.8f;
 				break;
 			}
-			velocity = direction * num * Perk.GetBonus(GameState.Quinn.Perks, Perk.Bonuses.Speed);
+			velocity = direction * speedScale * Perk.GetBonus(GameState.Quinn.Perks, Perk.Bonuses.Speed);
 		}
 
 		public void Throw()
@@ -1238,15 +1238,15 @@ namespace Eagle_Island
 			{
 				// Sorting by distance to Quinn and taking Last() targets the pickup farthest from
 				// the player.
-				PickUp obj = (from wo in Room.PickUps
+				PickUp pickUp = (from wo in Room.PickUps
 					orderby Vector2.Distance(GameState.Quinn.Pos, wo.Pos)
 					select wo).Last();
-				Vector2 pos = obj.Pos;
+				Vector2 pickUpPos = pickUp.Pos;
 				// Repaths only after the pathfind timer expires, and only when the path has one
 				// entry left or its end has moved more than 16 units from the pickup.
-				if (timeSincePathfind == 0 && (idlePos.Count == 1 || Vector2.Distance(idlePos.Last(), pos) > 16f))
+				if (timeSincePathfind == 0 && (idlePos.Count == 1 || Vector2.Distance(idlePos.Last(), pickUpPos) > 16f))
 				{
-					PathfindIdealPos(pos);
+					PathfindIdealPos(pickUpPos);
 				}
 				return true;
 			}
@@ -1261,22 +1261,22 @@ namespace Eagle_Island
 			// player.
 			for (int i = 0; i < 100; i++)
 			{
-				Vector2 vector;
+				Vector2 candidate;
 				if (i < 40)
 				{
-					vector = new Vector2(-64 + CMath.Random(128), -32 - CMath.Random(32));
+					candidate = new Vector2(-64 + CMath.Random(128), -32 - CMath.Random(32));
 				}
 				else if (i < 70)
 				{
-					vector = new Vector2(-64 + CMath.Random(128), -CMath.Random(64));
+					candidate = new Vector2(-64 + CMath.Random(128), -CMath.Random(64));
 				}
 				else
 				{
-					vector = new Vector2(-96 + CMath.Random(192), 16 - CMath.Random(96));
+					candidate = new Vector2(-96 + CMath.Random(192), 16 - CMath.Random(96));
 				}
-				if (!room.IsPosSolid(GameState.Quinn.Pos + vector))
+				if (!room.IsPosSolid(GameState.Quinn.Pos + candidate))
 				{
-					offset = vector;
+					offset = candidate;
 					return;
 				}
 			}
@@ -1292,10 +1292,10 @@ namespace Eagle_Island
 		{
 			disableSolidCollisions = true;
 			UpdateIdlePos();
-			bool flag = true;
+			bool followQuinn = true;
 			if (GameState.Quinn.HasPerk(Perk.Names.Satchel))
 			{
-				flag = !FindSeeds();
+				followQuinn = !FindSeeds();
 			}
 			if (facingRight)
 			{
@@ -1308,64 +1308,64 @@ namespace Eagle_Island
 			{
 				turnLerp -= 0.04f;
 			}
-			if (flag)
+			if (followQuinn)
 			{
 				if (CMath.ChanceIn(600))
 				{
 					FindTrackingPos();
 				}
-				int num = 0;
+				int tries = 0;
 				// Keeps re-rolling the offset while the target lies outside the room, capped at
 				// 100 attempts so a player near the edge cannot hang the frame.
 				while (room.IsPosOutside(GameState.Quinn.Pos + offset))
 				{
 					FindTrackingPos();
-					num++;
-					if (num == 100)
+					tries++;
+					if (tries == 100)
 					{
 						break;
 					}
 				}
-				Vector2 vector = GameState.Quinn.Pos + offset;
+				Vector2 target = GameState.Quinn.Pos + offset;
 				// The second clause repeats timeSincePathfind == 0, so it only adds to the first.
 				// In effect a new path is found whenever the 60-frame pathfind timer has run out.
-				if (timeSincePathfind == 0 || (timeSincePathfind == 0 && !room.IsPosOutside(pos) && Vector2.Distance(pos, vector) > 48f && idlePos.Count == 1))
+				if (timeSincePathfind == 0 || (timeSincePathfind == 0 && !room.IsPosOutside(pos) && Vector2.Distance(pos, target) > 48f && idlePos.Count == 1))
 				{
-					PathfindIdealPos(vector);
+					PathfindIdealPos(target);
 				}
 			}
-			float num2 = 0.05f;
-			float num3 = 0.04f;
+			float accelX = 0.05f;
+			float accelY = 0.04f;
 			if (base.Underwater)
 			{
-				num2 /= 2f;
-				num3 /= 2f;
+				accelX /= 2f;
+				accelY /= 2f;
 			}
 			if (pos.X < idlePos.First().X - 16f)
 			{
-				velocity.X += num2;
+				velocity.X += accelX;
 			}
 			else if (pos.X < idlePos.First().X - 6f)
 			{
-				velocity.X += num2 / 2f;
+				velocity.X += accelX / 2f;
 			}
 			else if (pos.X > idlePos.First().X + 16f)
 			{
-				velocity.X -= num2;
+				velocity.X -= accelX;
 			}
 			else if (pos.X > idlePos.First().X + 6f)
 			{
-				velocity.X -= num2 / 2f;
+				velocity.X -= accelX / 2f;
 			}
 			else
 			{
 				if (velocity.X > 0f)
 				{
-					velocity.X -= num2 / 1.5f;
+					velocity.X -= accelX / 1.5f;
 				}
 				if (velocity.X < 0f)
 				{
-					velocity.X += num2 / 1.5f;
+					velocity.X += accelX / 1.5f;
 				}
 			}
 			if (velocity.X < 0f && Map.CurrentRoom.IsPosSolid(pos + new Vector2(-32f, 0f)))
@@ -1387,29 +1387,29 @@ namespace Eagle_Island
 			// falls.
 			if (pos.Y < idlePos.First().Y - 16f)
 			{
-				velocity.Y += num3;
+				velocity.Y += accelY;
 			}
 			else if (pos.Y < idlePos.First().Y - 4f)
 			{
-				velocity.Y += num3 / 2f;
+				velocity.Y += accelY / 2f;
 			}
 			else if (pos.Y > idlePos.First().Y + 16f)
 			{
-				velocity.Y -= num3 / 2f;
+				velocity.Y -= accelY / 2f;
 			}
 			else if (pos.Y > idlePos.First().Y + 4f)
 			{
-				velocity.Y -= num3;
+				velocity.Y -= accelY;
 			}
 			else
 			{
 				if (velocity.Y > 0f)
 				{
-					velocity.Y -= num3 / 2f;
+					velocity.Y -= accelY / 2f;
 				}
 				if (velocity.Y < 0f)
 				{
-					velocity.Y += num3 / 2f;
+					velocity.Y += accelY / 2f;
 				}
 			}
 			if (velocity.Y < 0f && Map.CurrentRoom.IsPosSolid(pos + new Vector2(0f, -16f)))
