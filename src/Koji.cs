@@ -78,17 +78,17 @@ namespace Eagle_Island
 					Vector2 edgeOffset;
 					if (i == 0)
 					{
-						edgeOffset = CMath.SinCosPos(Vector2.Zero, angle + 1.57079637f, (float)Math.Sin((double)phase) * 11f);
+						edgeOffset = CMath.SinCosPos(Vector2.Zero, angle + 1.57079637f, (float)Math.Sin(phase) * 11f);
 					}
 					else
 					{
-						edgeOffset = CMath.SinCosPos(Vector2.Zero, angle - 1.57079637f, (float)Math.Sin((double)phase) * 11f);
+						edgeOffset = CMath.SinCosPos(Vector2.Zero, angle - 1.57079637f, (float)Math.Sin(phase) * 11f);
 					}
 					edgeOffset += CMath.SinCosPos(Vector2.Zero, angle, -16f);
 					Vector2 edgePos = pos + edgeOffset;
 					if (lastTrail != null)
 					{
-						Vector2 lastEdgePos = ((i == 0) ? lastTrail.Pos0 : lastTrail.pos1);
+						Vector2 lastEdgePos = ((i == 0) ? lastTrail.Pos0 : lastTrail.Pos1);
 						// A gap over 16 from the last segment means a jump, so a zero-length
 						// segment is drawn instead of a long streak.
 						if (Vector2.Distance(lastEdgePos, edgePos) > 16f)
@@ -142,9 +142,9 @@ namespace Eagle_Island
 				sprite = new Sprite(new Rectangle(1728, 64 + (int)type * 192, 16, 16), true, Graphics.Layer.Explosions, Graphics.Textures["b"]);
 				if (withVelocity)
 				{
-					velocity = CMath.SinCosPos(Vector2.Zero, (float)CMath.Random(628) / 100f, 0.2f + (float)CMath.Random(100) / 300f);
+					velocity = CMath.SinCosPos(Vector2.Zero, CMath.Random(628) / 100f, 0.2f + CMath.Random(100) / 300f);
 				}
-				anim = (float)CMath.Random(100) / 10f;
+				anim = CMath.Random(100) / 10f;
 				splashType = SplashTypes.None;
 			}
 
@@ -202,9 +202,7 @@ namespace Eagle_Island
 				pos += velocity;
 				velocity.Y += 0.15f;
 				sprite.Update(pos, false);
-				int num = (int)pos.X;
-				int num2 = (int)pos.Y;
-				rect = new Rectangle(num - 4, num2 - 4, 8, 8);
+				rect = new Rectangle((int)pos.X - 4, (int)pos.Y - 4, 8, 8);
 				// The ice shard is removed on touching a solid, but hits are still checked in the
 				// same frame.
 				if (room.IsRectSolid(rect))
@@ -285,7 +283,7 @@ namespace Eagle_Island
 				// Particles burst once at 0.6 of the life and the blast is removed at 1.0, about
 				// 10 frames in all. Hits are checked every frame, so an enemy can be hit more than
 				// once.
-				if (!hasPoopedParticles && (double)life >= 0.6)
+				if (!hasPoopedParticles && life >= 0.6)
 				{
 					CreateParticles();
 				}
@@ -309,7 +307,7 @@ namespace Eagle_Island
 			{
 				// The hit range is 1.5 times the radius. Each hit resets the bird's throw cooldown
 				// to zero.
-				if (wo.Enemy && wo.Collision(pos, (int)((float)radius * 1.5f)) && wo.Hit(this, wo.Pos - pos, 1, AttackType.Fire) == HitType.Hit)
+				if (wo.Enemy && wo.Collision(pos, (int)(radius * 1.5f)) && wo.Hit(this, wo.Pos - pos, 1, AttackType.Fire) == HitType.Hit)
 				{
 					GameState.Chickie.IncreaseCombo(wo);
 					GameState.Chickie.SetThrowCooldown(0);
@@ -322,8 +320,8 @@ namespace Eagle_Island
 				// Points inside solids are skipped, and over water they use the Fire_F type.
 				for (int i = 0; i < radius * 25; i++)
 				{
-					float spread = 0.33f + (float)CMath.Random(3000) / 1000f;
-					Vector2 particleOffset = CMath.SinCosPos(Vector2.Zero, (float)CMath.Random(628) / 100f, MathHelper.SmoothStep(0f, radius, spread));
+					float spread = 0.33f + CMath.Random(3000) / 1000f;
+					Vector2 particleOffset = CMath.SinCosPos(Vector2.Zero, CMath.Random(628) / 100f, MathHelper.SmoothStep(0f, radius, spread));
 					if (!room.IsPosSolid(pos + particleOffset))
 					{
 						ParticleManager.Create(pos + particleOffset, room.IsPosWater(pos + particleOffset) ? Particle.Type.Fire_F : Particle.Type.Fire_A, room);
@@ -800,7 +798,7 @@ namespace Eagle_Island
 				// The timer drains faster as the combo grows: at combo 10 the rate doubles, 0.018
 				// per frame before the perk divisor. Expiry resets the combo, but lastCombo keeps
 				// the last value above zero.
-				comboTimer -= 0.009f / Perk.GetBonus(GameState.Quinn.Perks, Perk.Bonuses.ComboTimer) * (1f + (float)combo / 10f);
+				comboTimer -= 0.009f / Perk.GetBonus(GameState.Quinn.Perks, Perk.Bonuses.ComboTimer) * (1f + combo / 10f);
 				return;
 			}
 			combo = 0;
@@ -945,7 +943,7 @@ namespace Eagle_Island
 			{
 				// Keeps the last matching index, not the first, so a later waypoint within reach
 				// drops the whole stretch before it.
-				if (Vector2.Distance(pos, idlePos[i]) < (float)Math.Min(64, Math.Max(20, 6 * idlePos.Count)))
+				if (Vector2.Distance(pos, idlePos[i]) < Math.Min(64, Math.Max(20, 6 * idlePos.Count)))
 				{
 					lastInReach = i;
 				}
@@ -980,7 +978,7 @@ namespace Eagle_Island
 
 		public void PhoenixTear()
 		{
-			room.AddPickUp(1, global::Eagle_Island.PickUp.Types.HealthTear, pos, false);
+			room.AddPickUp(1, PickUp.Types.HealthTear, pos, false);
 			Audio.Play("bird_tear", this);
 		}
 
@@ -1431,7 +1429,7 @@ namespace Eagle_Island
 			}
 			else
 			{
-				velocity.X = MathHelper.Clamp(velocity.X, 0f - maxSpeed, maxSpeed);
+				velocity.X = MathHelper.Clamp(velocity.X, -maxSpeed, maxSpeed);
 				velocity.Y = MathHelper.Clamp(velocity.Y, -1f, 1.5f);
 			}
 			SetFreeMode();
@@ -1500,7 +1498,7 @@ namespace Eagle_Island
 			// happens at a matching wing pose.
 			if (velocity.Y >= 0f && (Math.Abs(velocity.X) >= maxSpeed * 0.9f || velocity.Y > 1f) && animFly >= 2f && animFly < 3f)
 			{
-				if ((double)velocity.Y > 1.0)
+				if (velocity.Y > 1f)
 				{
 					freeMode = FreeMode.GlidingDown;
 				}
@@ -1509,7 +1507,7 @@ namespace Eagle_Island
 					freeMode = FreeMode.GlidingSide;
 				}
 			}
-			else if ((double)velocity.Y < -1.0)
+			else if (velocity.Y < -1f)
 			{
 				freeMode = FreeMode.FlappingFast;
 			}
