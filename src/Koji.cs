@@ -78,11 +78,11 @@ namespace Eagle_Island
 					Vector2 edgeOffset;
 					if (i == 0)
 					{
-						edgeOffset = CMath.SinCosPos(Vector2.Zero, angle + 1.57079637f, (float)Math.Sin(phase) * 11f);
+						edgeOffset = CMath.SinCosPos(Vector2.Zero, angle + MathHelper.PiOver2, (float)Math.Sin(phase) * 11f);
 					}
 					else
 					{
-						edgeOffset = CMath.SinCosPos(Vector2.Zero, angle - 1.57079637f, (float)Math.Sin(phase) * 11f);
+						edgeOffset = CMath.SinCosPos(Vector2.Zero, angle - MathHelper.PiOver2, (float)Math.Sin(phase) * 11f);
 					}
 					edgeOffset += CMath.SinCosPos(Vector2.Zero, angle, -16f);
 					Vector2 edgePos = pos + edgeOffset;
@@ -1177,9 +1177,9 @@ namespace Eagle_Island
 			facingRight = GameState.Quinn.FacingRight;
 			if (Vector2.Distance(drawPos, GameState.Quinn.Pos) < 32f)
 			{
-				// Raw layer values 9 and 3 draw the held bird in front of or behind Quinn
+				// The Enemies and Scenery layers draw the held bird in front of or behind Quinn
 				// depending on facing.
-				sprite.SetLayer((Graphics.Layer)(facingRight ? 9 : 3));
+				sprite.SetLayer(facingRight ? Graphics.Layer.Enemies : Graphics.Layer.Scenery);
 			}
 			sprite.SetSpriteEffect(facingRight ? SpriteEffects.None : SpriteEffects.FlipHorizontally);
 			if (quinnOnFrame1)
