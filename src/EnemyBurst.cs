@@ -85,7 +85,7 @@ namespace Eagle_Island
             
             if (life < 0.6f)
             {
-                float gS = size / 120f;
+                float smokeSize = size / 120f;
                 // Medium halves and Slow quarters the growth of each puff.
                 float smokeGrow = size / 1500f;
                 if (speed == Speeds.Medium)
@@ -96,10 +96,10 @@ namespace Eagle_Island
                 int area = (int)(size * 0.6f);
                 // The same random offset sets both the spawn point and the velocity, so puffs fly
                 // outward from the centre at 1/20 of their offset per frame.
-                Vector2 setVel = new Vector2(area / -2) + new Vector2(CMath.Random(area), CMath.Random(area));
+                Vector2 offset = new Vector2(area / -2) + new Vector2(CMath.Random(area), CMath.Random(area));
 
-                Smoke smoke = new Smoke(pos + setVel, room, gS, smokeGrow, 0.1f, color);
-                smoke.SetVelocity(setVel / 20f);
+                Smoke smoke = new Smoke(pos + offset, room, smokeSize, smokeGrow, 0.1f, color);
+                smoke.SetVelocity(offset / 20f);
                 room.AddWorldObjectWithDelay(smoke);
                 smokes.Add(smoke);
             }

@@ -44,11 +44,11 @@ namespace Eagle_Island
             {
                 // Example for size 60: start scale 0.5 to 1.0, growth 0.02 per frame, spread over
                 // a 30 px square.
-                float gS = size / 120f;
-                gS += CMath.Random(size) / 120f;
+                float smokeSize = size / 120f;
+                smokeSize += CMath.Random(size) / 120f;
                 float smokeGrow = size / 3000f;
                 int area = (int)(size * 0.5f);
-                Smoke smoke = new Smoke(pos - new Vector2(area / 2) + new Vector2(CMath.Random(area), CMath.Random(area)), room, gS, smokeGrow, 0.1f, color);
+                Smoke smoke = new Smoke(pos - new Vector2(area / 2) + new Vector2(CMath.Random(area), CMath.Random(area)), room, smokeSize, smokeGrow, 0.1f, color);
                 room.AddWorldObjectWithDelay(smoke);
                 smokes.Add(smoke);
             }
