@@ -217,7 +217,7 @@ namespace Eagle_Island
                 {
                     // Particles come from the body centre, so with posIsBase they are raised by
                     // half the height.
-                    ParticleManager.Create(posIsBase ? pos + new Microsoft.Xna.Framework.Vector2(0, height / -2) : pos, Particle.Type.Ice, room, width);
+                    ParticleManager.Create(posIsBase ? pos + new Vector2(0, height / -2) : pos, Particle.Type.Ice, room, width);
                     room.Particles.Last().Launch(4);
                 }
             }
@@ -232,10 +232,10 @@ namespace Eagle_Island
             }
         }
 
-        public float DistanceFrom(Microsoft.Xna.Framework.Vector2 pos, bool includeRadius)
+        public float DistanceFrom(Vector2 pos, bool includeRadius)
         {
             // includeRadius has no effect; this is the plain distance between positions.
-            return Microsoft.Xna.Framework.Vector2.Distance(this.pos, pos);
+            return Vector2.Distance(this.pos, pos);
         }
 
         protected void Electric() { electric = 50; }
@@ -252,9 +252,9 @@ namespace Eagle_Island
             CheckAndSetUnderwater();
             if (underwater && splashWeight > 0)
             {
-                if (CMath.ChanceIn(300) || (Microsoft.Xna.Framework.Vector2.Distance(Microsoft.Xna.Framework.Vector2.Zero, velocity) > 0.2f && CMath.ChanceIn(10)))
+                if (CMath.ChanceIn(300) || (Vector2.Distance(Vector2.Zero, velocity) > 0.2f && CMath.ChanceIn(10)))
                 {
-                    ParticleManager.Create(pos - new Microsoft.Xna.Framework.Vector2(width / 2, height / 4) + new Microsoft.Xna.Framework.Vector2(CMath.Random(width), CMath.Random(height / 4)), Particle.Type.Bubble, room);
+                    ParticleManager.Create(pos - new Vector2(width / 2, height / 4) + new Vector2(CMath.Random(width), CMath.Random(height / 4)), Particle.Type.Bubble, room);
                 }
             }
 
