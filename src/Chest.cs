@@ -131,8 +131,7 @@ namespace Eagle_Island
 				// chest.
 				if (openCount > 600 && contents == Contents.Perk && GameState.Quinn.Chest == this)
 				{
-					Vector2 PerkPos = GameState.Quinn.CenterPos + new Vector2(-16, 6);
-					perk.SetPos(PerkPos);
+					perk.SetPos(GameState.Quinn.CenterPos + new Vector2(-16, 6));
 					perk.Update();
 				}
 			}

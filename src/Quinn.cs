@@ -528,7 +528,7 @@ namespace Eagle_Island {
                         velocity.Y += .005f;
                     } else if (Input.Tap(Input.Actions.Jump, true)) {
                         Jump(2.4f, true);
-                        room.GetTileFromPos(pos + new Vector2(0, 0)).Splash(-5);
+                        room.GetTileFromPos(pos).Splash(-5);
                         velocity.X = 0;
                         // A jump out of the water also clears the underwater flag for this frame,
                         // so the jump branch below doesn't treat the player as still swimming.
@@ -742,7 +742,7 @@ namespace Eagle_Island {
             // pixels beyond, and on success the player enters 4 pixels inside the facing edge of
             // the new room.
             if (pos.X < Map.CurrentRoom.PosX + 4) {
-                if (Map.ChangeRoom(pos + new Vector2(0 - 64, 0))) {
+                if (Map.ChangeRoom(pos + new Vector2(-64, 0))) {
                     pos.X = Map.CurrentRoom.PosX + (Map.CurrentRoom.Width * Map.TilesWide * 16) - 4;
                 }
             } else if (pos.X > Map.CurrentRoom.PosX + Map.CurrentRoom.Width * Map.TilesWide * 16 - 4) {

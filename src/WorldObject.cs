@@ -124,8 +124,8 @@ namespace Eagle_Island
             this.posIsBase = posIsBase;
             // With posIsBase, pos is the bottom centre and the box extends up; otherwise pos is
             // the centre.
-            if (posIsBase) { hitBox = new Rectangle(width / -2, -height, (int)width, (int)height); }
-            else { hitBox = new Rectangle(width / -2, height / -2, (int)width, (int)height); }
+            if (posIsBase) { hitBox = new Rectangle(width / -2, -height, width, height); }
+            else { hitBox = new Rectangle(width / -2, height / -2, width, height); }
             spriteHitBox.SetScale(new Vector2(width, height));
         }
         public void SetHitBox(int x, int y, int w, int h) { hitBox.X = x; hitBox.Y = y; hitBox.Width = w; hitBox.Height = h; }
