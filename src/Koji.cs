@@ -496,7 +496,7 @@ namespace Eagle_Island
 			SetPhysics(0f);
 			SetBounce(0.2f);
 			AllowOutsideRoom();
-			base.CanUseSlopes = false;
+			CanUseSlopes = false;
 			this.pos = pos;
 			drawPos = pos;
 			sprite = new Sprite(new Rectangle(0, 0, 48, 48), true, Graphics.Layer.Enemies, Graphics.Textures[texture]);
@@ -507,7 +507,7 @@ namespace Eagle_Island
 			FindTrackingPos();
 			SetSplashWeight(3f);
 			IgnoreCorners(true);
-			throwCooldown = (maxThrowCooldown = 1);
+			throwCooldown = maxThrowCooldown = 1;
 			idlePos = new List<Vector2>();
 			comboObjects = new List<WorldObject>();
 			lightningChainObjects = new List<WorldObject>();
@@ -707,7 +707,7 @@ namespace Eagle_Island
 				}
 				else
 				{
-					CheckHits(room.WorldObjects.Where((WorldObject wo) => wo.Enemy || wo.Hittable).ToList());
+					CheckHits(room.WorldObjects.Where(wo => wo.Enemy || wo.Hittable).ToList());
 					Scenery.CollisionPush(room, pos, 8, velocity / 60f);
 				}
 				break;
@@ -725,12 +725,12 @@ namespace Eagle_Island
 				if (velocity.X != 0f)
 				{
 					spriteEffect.SetSpriteRectX(48);
-					spriteEffect.SetSpriteEffect((!(velocity.X < 0f)) ? SpriteEffects.None : SpriteEffects.FlipHorizontally);
+					spriteEffect.SetSpriteEffect(velocity.X < 0f ? SpriteEffects.FlipHorizontally : SpriteEffects.None);
 				}
 				else
 				{
 					spriteEffect.SetSpriteRectX(0);
-					spriteEffect.SetSpriteEffect((!(velocity.Y > 0f)) ? SpriteEffects.None : SpriteEffects.FlipVertically);
+					spriteEffect.SetSpriteEffect(velocity.Y > 0f ? SpriteEffects.FlipVertically : SpriteEffects.None);
 				}
 			}
 			if (!room.IsPosSolid(pos))
@@ -741,7 +741,7 @@ namespace Eagle_Island
 			{
 				chemtrail.Update();
 			}
-			chemtrails.RemoveAll((Chemtrail c) => c.Dead);
+			chemtrails.RemoveAll(c => c.Dead);
 		}
 
 		private void SetSpriteRotate()
@@ -753,7 +753,7 @@ namespace Eagle_Island
 				facingRight = false;
 				if (velocity.Y < 0f)
 				{
-					sprite.Rotate = 0f - (float)Math.PI / 2f;
+					sprite.Rotate = -(float)Math.PI / 2f;
 				}
 				else
 				{
@@ -768,7 +768,7 @@ namespace Eagle_Island
 				}
 				else
 				{
-					sprite.Rotate = 0f - (float)Math.PI / 4f;
+					sprite.Rotate = -(float)Math.PI / 4f;
 				}
 				if (facingRight)
 				{
@@ -827,7 +827,7 @@ namespace Eagle_Island
 
 		private bool CheckHit(WorldObject enemy)
 		{
-			Rectangle hitBoxFromPos = base.HitBoxFromPos;
+			Rectangle hitBoxFromPos = HitBoxFromPos;
 			AttackType attackType = AttackType.Normal;
 			switch (type)
 			{
@@ -1193,7 +1193,7 @@ namespace Eagle_Island
 				sprite.SetSpriteRectY(96);
 			}
 			ComeToQuinn(pos, 18f);
-			overlappingSolid = room.IsRectSolid(base.HitBoxFromPos);
+			overlappingSolid = room.IsRectSolid(HitBoxFromPos);
 			sprite.SetPos(drawPos);
 		}
 
@@ -1219,7 +1219,7 @@ namespace Eagle_Island
 
 		public void Throw()
 		{
-			sprite.SetSpriteEffect((!(velocity.X < 0f)) ? SpriteEffects.None : SpriteEffects.FlipHorizontally);
+			sprite.SetSpriteEffect(velocity.X < 0f ? SpriteEffects.FlipHorizontally : SpriteEffects.None);
 			SetThrowCooldown(100);
 			Audio.Play("bird_fly", this);
 			animThrow = 0f;
@@ -1334,7 +1334,7 @@ namespace Eagle_Island
 			}
 			float accelX = 0.05f;
 			float accelY = 0.04f;
-			if (base.Underwater)
+			if (Underwater)
 			{
 				accelX /= 2f;
 				accelY /= 2f;
@@ -1422,7 +1422,7 @@ namespace Eagle_Island
 			{
 				velocity.Y = 0f;
 			}
-			if (base.Underwater)
+			if (Underwater)
 			{
 				velocity.X = MathHelper.Clamp(velocity.X, -0.1f, 0.1f);
 				velocity.Y = MathHelper.Clamp(velocity.Y, -0.05f, 0.075f);
@@ -1549,7 +1549,7 @@ namespace Eagle_Island
 				else
 				{
 					sprite.SetColor(Color.White);
-					sprite.AddToQueue(Graphics.GetDrawMode(base.Flashing, base.FrozenForEffect, base.Electricing));
+					sprite.AddToQueue(Graphics.GetDrawMode(Flashing, FrozenForEffect, Electricing));
 				}
 			}
 			if (light > 0f)
