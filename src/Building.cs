@@ -181,7 +181,7 @@ namespace Eagle_Island
             Map.Room.Tile firstTile = tiles[0];
             int structHeight = CreateHeight();
             // The bottom edge sits on the chosen floor tile's row.
-            Rectangle rect1 = new Rectangle((int)firstTile.X, firstTile.Y - structHeight, CreateWidth(), structHeight);
+            Rectangle rect1 = new Rectangle(firstTile.X, firstTile.Y - structHeight, CreateWidth(), structHeight);
 
             // If the main building doesn't fit, the side buildings are not tried.
             if (CheckValidity(rect1))

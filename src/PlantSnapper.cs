@@ -61,7 +61,7 @@ namespace Eagle_Island
                     {
                     if (CMath.RectangleContains(largeDetectZone, GameState.Quinn.Pos))
                         facingRight = (pos.X < GameState.Quinn.Pos.X);
-                    switch ((Action)action)
+                    switch (action)
                         {
                         case Action.Waiting:
                             {

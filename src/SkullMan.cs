@@ -150,7 +150,7 @@ namespace Eagle_Island
                 {
                 if (!Frozen)
                     {
-                    switch ((Modes)mode)
+                    switch (mode)
                         {
                         case Modes.Normal:
                             {

@@ -56,7 +56,7 @@ namespace Eagle_Island
 
             if (valid)
             {
-                int baseY = (int)room.Section.Theme.BaseY;
+                int baseY = room.Section.Theme.BaseY;
                 sprites = new List<Sprite>();
                 // Middle segments fill rows 1 to height-2; the top lip and the row below it get
                 // their own frames.
