@@ -33,9 +33,9 @@ namespace Eagle_Island
         public override void UpdateUnique()
         {
             Map.Room.Tile frontTile = room.GetTileFromPos(pos + new Vector2((direction ? 4 : -4), 0));
-            // Despite the name, this tile is one tile down in front, the ground under the next
-            // step; walking into a gap or slope turns the dodo back.
-            Map.Room.Tile backTile = room.GetTileFromPos(pos + new Vector2((direction ? 4 : -4), 8));
+            // One tile down in front, the ground under the next step; walking into a gap or slope
+            // turns the dodo back.
+            Map.Room.Tile groundTile = room.GetTileFromPos(pos + new Vector2((direction ? 4 : -4), 8));
             switch (action)
             {
                 case Actions.Strolling:
@@ -44,7 +44,7 @@ namespace Eagle_Island
                     sprite.SetSpriteRectX((int)anim * 16);
                     pos.X += direction ? 0.1f : -0.1f;
                     // Keeps the dodo 16 px inside the left and right edges of the room.
-                    if (pos.X < room.Pos.X + 16 || pos.X > room.TilePosXRight * 16 - 16 || backTile.SpaceOrSlope || frontTile.Solid)
+                    if (pos.X < room.Pos.X + 16 || pos.X > room.TilePosXRight * 16 - 16 || groundTile.SpaceOrSlope || frontTile.Solid)
                     {
                         direction = !direction;
                     }
@@ -61,7 +61,7 @@ namespace Eagle_Island
                     if (anim > 6) anim -= 6;
                     sprite.SetSpriteRectX(112 + (int)anim * 16);
                     pos.X += direction ? 0.75f : -0.75f;
-                    if (pos.X < room.Pos.X + 16 || pos.X > room.TilePosXRight * 16 - 16 || backTile.SpaceOrSlope || frontTile.Solid)
+                    if (pos.X < room.Pos.X + 16 || pos.X > room.TilePosXRight * 16 - 16 || groundTile.SpaceOrSlope || frontTile.Solid)
                     {
                         direction = !direction;
                     }
