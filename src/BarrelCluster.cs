@@ -23,13 +23,13 @@ namespace Eagle_Island
 			sprites = new HashSet<Sprite>();
 
 			//Create a bit everywhere
-			int num = 1 + CMath.Random(5);
-			int timesUp = 0;
+			int barrelCount = 1 + CMath.Random(5);
+			int tries = 0;
 			HashSet<Room.Tile> usedTiles = new HashSet<Room.Tile>();
 
 			// Limited to 100 tries so a crowded area can't loop forever; it may end with fewer
 			// barrels.
-			while (timesUp < 100 && sprites.Count < num)
+			while (tries < 100 && sprites.Count < barrelCount)
 			{
 				Room.Tile t = room.GetTile(tile.TilePos + new Vector2(-6, -6) + new Vector2(CMath.Random(12), CMath.Random(12)));
 				// usedTiles keeps two barrels off the same tile.
@@ -45,7 +45,7 @@ namespace Eagle_Island
 					sprites.Add(s);
 				}
 
-				timesUp++;
+				tries++;
 			}
 		}
 		#endregion
