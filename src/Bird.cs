@@ -85,11 +85,11 @@ namespace Eagle_Island
                         FlyAway();
                     }
                     // A flying bird within 48 pixels can scare neighbours, 1 in 50 per frame each.
-                    foreach (Bird scenery in room.Scenery.Where(s => s.GetType() == typeof(Bird)))
+                    foreach (Bird bird in room.Scenery.Where(s => s.GetType() == typeof(Bird)))
                     {
-                        if (scenery.action == Actions.Flying && CMath.ChanceIn(50))
+                        if (bird.action == Actions.Flying && CMath.ChanceIn(50))
                         {
-                            if (Vector2.Distance(pos, scenery.pos) < 48)
+                            if (Vector2.Distance(pos, bird.pos) < 48)
                             {
                                 FlyAway();
                             }

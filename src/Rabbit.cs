@@ -111,11 +111,11 @@ namespace Eagle_Island
                         {
                             RunAway();
                         }
-                        foreach (Rabbit scenery in room.Scenery.Where(s => s.GetType() == typeof(Rabbit)))
+                        foreach (Rabbit rabbit in room.Scenery.Where(s => s.GetType() == typeof(Rabbit)))
                         {
                             // A digging rabbit within 48 pixels can spook others, 1 in 50 per
                             // frame each.
-                            if (Vector2.Distance(pos, scenery.pos) < 48 && scenery.action == Actions.Digging && CMath.ChanceIn(50))
+                            if (Vector2.Distance(pos, rabbit.pos) < 48 && rabbit.action == Actions.Digging && CMath.ChanceIn(50))
                             {
                                 RunAway();
                             }
