@@ -172,9 +172,9 @@ namespace Eagle_Island
             {
                 if (modeTimer < 240)
                 {
-                    // mt runs from 0 to 1, so the angle swings up to sin(1), about 0.84 rad.
-                    float mt = (modeTimer - 120) / 120f;
-                    angle = (float)Math.Sin(mt);
+                    // progress runs from 0 to 1, so the angle swings up to sin(1), about 0.84 rad.
+                    float progress = (modeTimer - 120) / 120f;
+                    angle = (float)Math.Sin(progress);
                 }
                 else
                 {

@@ -53,7 +53,7 @@ namespace Eagle_Island
                     sprites.Add(s);
                     break;
                 case 1:
-                    int r = CMath.ChanceIn(2) ? 0 : 16;
+                    int rowOffset = CMath.ChanceIn(2) ? 0 : 16;
                     // Each loop has a 2 in 3 chance of adding another segment, so zero segments is
                     // possible and sprites may stay empty.
                     while (!CMath.ChanceIn(3))
@@ -65,7 +65,7 @@ namespace Eagle_Island
                             n--;
                             break;
                         }
-                        Sprite s2 = new Sprite(new Rectangle(32, 1184 + r, 16, 16), true, layer);
+                        Sprite s2 = new Sprite(new Rectangle(32, 1184 + rowOffset, 16, 16), true, layer);
                         // Segment n sits n tiles above the base, centred with the 8-pixel offset.
                         s2.SetPos(this.pos + new Vector2(0, n * -16) + new Vector2(8, 8));
                         s2.SetSpriteEffect(flip);
