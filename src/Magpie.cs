@@ -23,7 +23,7 @@ namespace Eagle_Island
 		int stringWidth;
 		Vector2 bubblePos;
 
-		bool nearMan;
+		bool nearQuinn;
 		bool withCost;
 
 		public Magpie(WorldObject wo, Map.Room room)
@@ -83,7 +83,7 @@ namespace Eagle_Island
 
 			if (Vector2.Distance(GameState.Quinn.Pos, pos) < 80)
 			{
-				nearMan = true;
+				nearQuinn = true;
 				int cost = chest == null ? 0 : chest.GetCost();
 
 				if (withCost)
@@ -132,7 +132,7 @@ namespace Eagle_Island
 			}
 			else
 			{
-				nearMan = false;
+				nearQuinn = false;
 			}
 		}
 
@@ -145,7 +145,7 @@ namespace Eagle_Island
 				sprite.AddToQueue();
 			}
 
-			if ((withCost && nearMan) || (chest != null && chest.InRange()) || (worldObject != null && Vector2.Distance(worldObject.Pos, GameState.Quinn.Pos) < 32))
+			if ((withCost && nearQuinn) || (chest != null && chest.InRange()) || (worldObject != null && Vector2.Distance(worldObject.Pos, GameState.Quinn.Pos) < 32))
 			{
 				foreach (Sprite s in bubbleSprites)
 					s.AddToQueue();
