@@ -60,7 +60,7 @@ namespace Eagle_Island
             {
                 f.Update(room);
             }
-            floaters.RemoveAll(new Predicate<Floater>((Floater f) => { return f.Remove; }));
+            floaters.RemoveAll(f => f.Remove);
         }
 
         protected override void DrawI()
