@@ -642,39 +642,39 @@ namespace Eagle_Island
         /// </summary>
         public static void Warp(WarpPad from)
         {
-            int num = 0;
+            int padIndex = 0;
             for (int i = 0; i < warpPads.Count; i++)
             {
                 if (warpPads[i] == from)
                 {
-                    num = i;
+                    padIndex = i;
                     break;
                 }
             }
-            int inOrder = num + 1;
+            int next = padIndex + 1;
             while (true)
             {
-                if (inOrder == warpPads.Count)
-                    inOrder = 0;
+                if (next == warpPads.Count)
+                    next = 0;
 
-                if (warpPads[inOrder].Activated)
+                if (warpPads[next].Activated)
                 {
-                    num = inOrder;
+                    padIndex = next;
                     break;
                 }
 
-                if (inOrder == num)
+                if (next == padIndex)
                     break;
 
-                inOrder++;
+                next++;
             }
 
             // Quinn is placed 16 pixels right of the pad and 240 pixels above it, while the camera
             // is pinned 32 pixels above the pad.
-            GameState.Quinn.Pos = new Vector2(warpPads[num].Pos.X + 16, warpPads[num].Pos.Y - 240);
-            Camera.ForcePos(warpPads[num].Pos + new Vector2(0f, -32f));
+            GameState.Quinn.Pos = new Vector2(warpPads[padIndex].Pos.X + 16, warpPads[padIndex].Pos.Y - 240);
+            Camera.ForcePos(warpPads[padIndex].Pos + new Vector2(0f, -32f));
             Camera.ForceInRoom();
-            ChangeRoom(warpPads[num].Pos);
+            ChangeRoom(warpPads[padIndex].Pos);
         }
 
         /// <summary>
