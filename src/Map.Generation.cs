@@ -169,7 +169,7 @@ namespace Eagle_Island
 
                 // Assumes worldObjects[0] is the door added above, so nothing may be added to
                 // worldObjects before it on this path.
-                GameState.Quinn.Pos = worldObjects[0].Pos + new Vector2(0, 0);
+                GameState.Quinn.Pos = worldObjects[0].Pos;
 
                 GameState.CreateKoji(startRoom, GameState.Quinn.Pos + new Vector2(0, -32));
             }
@@ -760,8 +760,7 @@ namespace Eagle_Island
 
         public static bool IsCoordinateRoomNearby(int x, int y)
         {
-            bool r = IsCoordinateRoom(x, y);
-            return r;
+            return IsCoordinateRoom(x, y);
         }
 
         public static Room GetAnEventlessRoomNearby(Room room)

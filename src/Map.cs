@@ -436,8 +436,6 @@ namespace Eagle_Island
 
             GameState.BeforeMapGeneration();
 
-            int num = 0;
-
             if (name == "island")
             {
                 foreach (KeyValuePair<string, Island.RoomData> kvp in Island.Rooms)
@@ -448,7 +446,6 @@ namespace Eagle_Island
                     r.AddWorldObjectWithDelay(new NPC(NPC.Names.Ornis, r.Pos + new Vector2(640, 170), r));
 
                     rooms.Add(r);
-                    num++;
 
                     if (location == "IslandForest")
                     {

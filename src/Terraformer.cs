@@ -397,7 +397,6 @@ namespace Eagle_Island
 			// Repeats full passes until no pass changes anything, since removing one tile can
 			// expose a new pillar. Only pass 1 and the background pass set the flag.
 			bool anythingDone = true;
-			anythingDone = true;
 			while (anythingDone)
 			{
 				anythingDone = false;
