@@ -217,55 +217,55 @@ namespace Eagle_Island
 
                 public SurroundingTiles(Tile tile, Tile.SpriteType type)
                 {
-                    Tile x = tile.upTile;
-                    Tile y = tile.downTile;
-                    Tile z = tile.leftTile;
-                    Tile n = tile.rightTile;
+                    Tile upTile = tile.upTile;
+                    Tile downTile = tile.downTile;
+                    Tile leftTile = tile.leftTile;
+                    Tile rightTile = tile.rightTile;
 
                     // Diagonals are reached through the vertical neighbour. If that is null the
                     // diagonal is null too, and so it counts as solid below.
-                    Tile xz = x == null ? null : x.leftTile;
-                    Tile xn = x == null ? null : x.rightTile;
-                    Tile yz = y == null ? null : y.leftTile;
-                    Tile yn = y == null ? null : y.rightTile;
+                    Tile upLeftTile = upTile == null ? null : upTile.leftTile;
+                    Tile upRightTile = upTile == null ? null : upTile.rightTile;
+                    Tile downLeftTile = downTile == null ? null : downTile.leftTile;
+                    Tile downRightTile = downTile == null ? null : downTile.rightTile;
 
                     // Water counts only for a neighbour that exists and is not solid. A missing
                     // neighbour is never water.
-                    waterAbove = x != null && !x.Solid && x.Water;
-                    waterBelow = y != null && !y.Solid && y.Water;
-                    waterLeft = z != null && !z.Solid && z.Water;
-                    waterRight = n != null && !n.Solid && n.Water;
+                    waterAbove = upTile != null && !upTile.Solid && upTile.Water;
+                    waterBelow = downTile != null && !downTile.Solid && downTile.Water;
+                    waterLeft = leftTile != null && !leftTile.Solid && leftTile.Water;
+                    waterRight = rightTile != null && !rightTile.Solid && rightTile.Water;
 
                     switch (type)
                     {
                         case Tile.SpriteType.Primary:
                             // A missing neighbour (room edge) counts as filled, so sprites join
                             // seamlessly at the border.
-                            if (z == null || z.PrimarySolid) left = true;
-                            if (n == null || n.PrimarySolid) right = true;
-                            if (x == null || x.PrimarySolid) above = true;
-                            if (y == null || y.PrimarySolid) below = true;
-                            if (xz == null || xz.PrimarySolid) aboveLeft = true;
-                            if (xn == null || xn.PrimarySolid) aboveRight = true;
-                            if (yz == null || yz.PrimarySolid) belowLeft = true;
-                            if (yn == null || yn.PrimarySolid) belowRight = true;
+                            if (leftTile == null || leftTile.PrimarySolid) left = true;
+                            if (rightTile == null || rightTile.PrimarySolid) right = true;
+                            if (upTile == null || upTile.PrimarySolid) above = true;
+                            if (downTile == null || downTile.PrimarySolid) below = true;
+                            if (upLeftTile == null || upLeftTile.PrimarySolid) aboveLeft = true;
+                            if (upRightTile == null || upRightTile.PrimarySolid) aboveRight = true;
+                            if (downLeftTile == null || downLeftTile.PrimarySolid) belowLeft = true;
+                            if (downRightTile == null || downRightTile.PrimarySolid) belowRight = true;
                             break;
                         case Tile.SpriteType.PrimaryBackground:
-                            if (z == null || z.PrimaryBackground) left = true;
-                            if (n == null || n.PrimaryBackground) right = true;
-                            if (x == null || x.PrimaryBackground) above = true;
-                            if (y == null || y.PrimaryBackground) below = true;
-                            if (xz == null || xz.PrimaryBackground) aboveLeft = true;
-                            if (xn == null || xn.PrimaryBackground) aboveRight = true;
-                            if (yz == null || yz.PrimaryBackground) belowLeft = true;
-                            if (yn == null || yn.PrimaryBackground) belowRight = true;
+                            if (leftTile == null || leftTile.PrimaryBackground) left = true;
+                            if (rightTile == null || rightTile.PrimaryBackground) right = true;
+                            if (upTile == null || upTile.PrimaryBackground) above = true;
+                            if (downTile == null || downTile.PrimaryBackground) below = true;
+                            if (upLeftTile == null || upLeftTile.PrimaryBackground) aboveLeft = true;
+                            if (upRightTile == null || upRightTile.PrimaryBackground) aboveRight = true;
+                            if (downLeftTile == null || downLeftTile.PrimaryBackground) belowLeft = true;
+                            if (downRightTile == null || downRightTile.PrimaryBackground) belowRight = true;
                             break;
                     }
 
                     // Spike flags are set the same way for both sprite types, and a missing tile
                     // never has spikes.
-                    if (yz != null && yz.HasSpikes) belowLeftSpikes = true;
-                    if (yn != null && yn.HasSpikes) belowRightSpikes = true;
+                    if (downLeftTile != null && downLeftTile.HasSpikes) belowLeftSpikes = true;
+                    if (downRightTile != null && downRightTile.HasSpikes) belowRightSpikes = true;
                 }
             }
         }
