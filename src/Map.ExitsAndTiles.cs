@@ -83,12 +83,12 @@ namespace Eagle_Island
 
 						if(wait == 0 && open)
 						{
-							Audio.Play("exit_open", obj);
+							Audio.Play("exit_open", soundSource);
 						}
 
 						if(wait == 0 && !open)
 						{
-							Audio.Play("exit_shut", obj);
+							Audio.Play("exit_shut", soundSource);
 						}
 					}
 					else
@@ -137,7 +137,7 @@ namespace Eagle_Island
 								if(!bouncing)
 								{
 									bouncing = true;
-									Audio.Play("exit_slam", obj);
+									Audio.Play("exit_slam", soundSource);
 									Input.Vibrate(Input.Vibrates.Both, 150);
 								}
 							}
@@ -154,7 +154,7 @@ namespace Eagle_Island
 							if(bounce > MathHelper.Pi)
 							{
 								bounce = MathHelper.Pi;
-								Audio.Play("exit_smallslam", obj);
+								Audio.Play("exit_smallslam", soundSource);
 								Input.Vibrate(Input.Vibrates.Strong, 150);
 							}
 
@@ -212,7 +212,7 @@ namespace Eagle_Island
 								// Opening with a wait of 20 delays the open sound and slide after
 								// the unlock sound.
 								Open(20);
-								Audio.Play("exit_unlock", obj);
+								Audio.Play("exit_unlock", soundSource);
 							}
 						}
 					}

@@ -17,7 +17,7 @@ namespace Eagle_Island
             public partial class Exit
             {
                 //references
-                private BlankObject obj;
+                private BlankObject soundSource;
 
                 //story
                 private AccessType access;
@@ -147,7 +147,7 @@ namespace Eagle_Island
                     bottomSprite.SetPos(new Vector2((onRight ? room.PosXRight - 16 : room.posX), room.posY + ((y + 1) * Map.TilesHigh - baseHeight + 1) * Tile.Size));
                     bottomSprite.SetOrigin(Vector2.Zero);
 
-                    obj = new BlankObject(pos, room);
+                    soundSource = new BlankObject(pos, room);
                     // The unlock box reaches one tile left of pos and three tiles wide, and spans
                     // the passage height plus one extra tile.
                     unlockBox = new Rectangle((int)pos.X - 16, (int)pos.Y + passageHeight * -16, 48, passageHeight * Tile.Size + 16);
@@ -320,11 +320,11 @@ namespace Eagle_Island
             {
                 // First throws if the room has no open non-extra tile; the first match only seeds
                 // the four extremes.
-                Tile edgeTileXX = tiles.First(t => t.Value.Solid == false && t.Value.ExtraAboveTile == false).Value;
-                edgeTileBottom = edgeTileXX;
-                edgeTileTop = edgeTileXX;
-                edgeTileLeft = edgeTileXX;
-                edgeTileRight = edgeTileXX;
+                Tile firstOpenTile = tiles.First(t => t.Value.Solid == false && t.Value.ExtraAboveTile == false).Value;
+                edgeTileBottom = firstOpenTile;
+                edgeTileTop = firstOpenTile;
+                edgeTileLeft = firstOpenTile;
+                edgeTileRight = firstOpenTile;
 
                 foreach (Tile tile in tiles.Values.Where(t => t.Solid == false && t.ExtraAboveTile == false))
                 {
@@ -391,11 +391,11 @@ namespace Eagle_Island
 
                     if (exits.Any(e => e.X == exitX && e.Y == exitY && e.OnRight == onRight) == false)
                     {
-                        int coordXX = coordX + exitX + (onRight ? 1 : -1);
-                        int coordYY = coordY + exitY;
-                        if (IsCoordinateRoom(coordXX, coordYY))
+                        int neighbourX = coordX + exitX + (onRight ? 1 : -1);
+                        int neighbourY = coordY + exitY;
+                        if (IsCoordinateRoom(neighbourX, neighbourY))
                         {
-                            Map.Room room = GetRoomAtCoordinate(coordXX, coordYY);
+                            Map.Room room = GetRoomAtCoordinate(neighbourX, neighbourY);
 
                             bool roomAlreadyHasExitFromThismap = false;
                             foreach (Map.Room.Exit exit in exits)
@@ -416,11 +416,11 @@ namespace Eagle_Island
                                     exits.Add(exit);
                                     // The matching exit in the other room goes on its facing side
                                     // at the same map row, converted to that room's local row.
-                                    room.AddExit((onRight == false) ? room.width - 1 : 0, coordYY - room.coordY, !onRight, exit);
+                                    room.AddExit((onRight == false) ? room.width - 1 : 0, neighbourY - room.coordY, !onRight, exit);
                                 }
                             }
                         }
-                        else if (IsCoordinateRoomNearby(coordXX, coordYY) == false)
+                        else if (IsCoordinateRoomNearby(neighbourX, neighbourY) == false)
                         {
                             Map.Room.Exit exit = new Exit(exitX, exitY, onRight, this, access);
                             if (justTesting == false)
@@ -733,10 +733,10 @@ namespace Eagle_Island
 
                 // The first pass shapes solid tiles and the second the background layer; slopes
                 // and platforms are set only in the first.
-                for (int punch = 0; punch < 2; punch++)
+                for (int pass = 0; pass < 2; pass++)
                 {
                     Map.Room.Tile.SpriteType spriteType;
-                    if (punch == 0)
+                    if (pass == 0)
                         spriteType = Map.Room.Tile.SpriteType.Primary;
                     else
                         spriteType = Map.Room.Tile.SpriteType.PrimaryBackground;
@@ -751,7 +751,7 @@ namespace Eagle_Island
 
                             if (specifics == null || specifics.Contains(tile) || specifics == null)
                             {
-                                if ((punch == 0 && tile.Solid) || (punch == 1 && tile.PrimaryBackground))
+                                if ((pass == 0 && tile.Solid) || (pass == 1 && tile.PrimaryBackground))
                                 {
                                     //assign spritenum
                                     if (spriteType == Map.Room.Tile.SpriteType.Primary)
@@ -914,7 +914,7 @@ namespace Eagle_Island
                                     tile.SetCeiling(false);
                                 }
 
-                                if (punch == 0)
+                                if (pass == 0)
                                 {
                                     if (tile.Solid == false)
                                     {
@@ -955,10 +955,10 @@ namespace Eagle_Island
                     {
                         // Marks passageHeight tiles upward from each exit's base in its edge
                         // column as door pieces.
-                        int minY = TilePosY + (exit.Y + 1) * Map.TilesHigh - exit.BaseHeight;
-                        int maxY = exit.OnRight ? TilePosXRight - 1 : TilePosX;
-                        for (int y = minY; y > minY - exit.PassageHeight; y--)
-                            tiles[new Coord(maxY, y)].SetDoorPiece(true);
+                        int baseY = TilePosY + (exit.Y + 1) * Map.TilesHigh - exit.BaseHeight;
+                        int doorX = exit.OnRight ? TilePosXRight - 1 : TilePosX;
+                        for (int y = baseY; y > baseY - exit.PassageHeight; y--)
+                            tiles[new Coord(doorX, y)].SetDoorPiece(true);
                     }
 
                     SetPositionTypeTiles();
