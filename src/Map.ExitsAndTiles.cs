@@ -267,7 +267,7 @@ namespace Eagle_Island
 					public DestroyableWall(Vector2 pos, Room room, Tile tile) : base(pos + new Vector2(8), room)
 					{
 						this.tile = tile;
-						SetSize((byte) 16, (byte) 16);
+						SetSize(16, 16);
 						SetHittable(true);
 					}
 

@@ -120,8 +120,8 @@ namespace Eagle_Island
 
                     // toX/toY are the map coordinate of the cell just past this exit's side, e.g.
                     // a right exit at x=1 in a room at CoordX 4 points to column 6.
-                    toX = (int)room.CoordX + x + (onRight ? 1 : -1);
-                    toY = (int)room.CoordY + y;
+                    toX = room.CoordX + x + (onRight ? 1 : -1);
+                    toY = room.CoordY + y;
 
                     sprites = new List<Sprite>();
                     // pos sits on the last tile column for a right exit or the first for a left
@@ -335,10 +335,10 @@ namespace Eagle_Island
                         edgeTileRight = tile;
 
                     if (tile.Y < edgeTileTop.Y)
-                        edgeTileTop = tile; ;
+                        edgeTileTop = tile;
 
                     if (tile.Y > edgeTileBottom.Y)
-                        edgeTileBottom = tile; ;
+                        edgeTileBottom = tile;
                 }
 
                 // The center is the midpoint of the open area's bounding box, e.g. left 32 and
@@ -511,7 +511,7 @@ namespace Eagle_Island
                 Rectangle thisRect = new Rectangle(coordX, coordY, width, height);
                 foreach (Map.Room room in rooms)
                 {
-                    Rectangle roomRect = new Rectangle((int)room.coordX, (int)room.coordY, room.width, room.height);
+                    Rectangle roomRect = new Rectangle(room.coordX, room.coordY, room.width, room.height);
                     if (room != this)
                         if (thisRect.Intersects(roomRect))
                             return true;
