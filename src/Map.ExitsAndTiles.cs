@@ -172,9 +172,9 @@ namespace Eagle_Island
 					if(ToRoom != null)
 					{
 						// A theme override on the target room takes precedence over its section theme.
-						Theme section = ToRoom.themeOverride == null ? ToRoom.section.Theme : ToRoom.themeOverride;
+						Theme theme = ToRoom.themeOverride == null ? ToRoom.section.Theme : ToRoom.themeOverride;
 						// The bottom sprite column is chosen by theme Id, 16 pixels per theme.
-						bottomSprite.SetSpriteRectX(section.Id * 16);
+						bottomSprite.SetSpriteRectX(theme.Id * 16);
 					}
 
 					if(room.lockIn)
@@ -779,18 +779,18 @@ namespace Eagle_Island
 						return;
 					}
 
-					Theme section = room.themeOverride == null ? room.section.Theme : room.themeOverride;
+					Theme theme = room.themeOverride == null ? room.section.Theme : room.themeOverride;
 
-					Audio.Play("man_footstep_" + section.FootStepSound, obj, 1f);
+					Audio.Play("man_footstep_" + theme.FootStepSound, obj, 1f);
 				}
 
 				public void FootStepDust(WorldObject obj, Vector2 pos)
 				{
 					if(!water)
 					{
-						Theme section = room.themeOverride == null ? room.section.Theme : room.themeOverride;
+						Theme theme = room.themeOverride == null ? room.section.Theme : room.themeOverride;
 
-						if(section.Name == Theme.ThemeName.Canyon || section.Name == Theme.ThemeName.SkyCanyon)
+						if(theme.Name == Theme.ThemeName.Canyon || theme.Name == Theme.ThemeName.SkyCanyon)
 						{
 							if(!room.hasCeiling)
 							{
