@@ -692,8 +692,8 @@ namespace Eagle_Island
             public Tile FindAGoodTilePos(FromHor fromHor, FromVert fromVert,
                 WidthTest width, bool onGround, int clearHeight)
             {
-                List<Tile> grey;
-                grey = new List<Tile>();
+                List<Tile> candidates;
+                candidates = new List<Tile>();
 
                 if (fromHor == FromHor.Random)
                 {
@@ -779,7 +779,7 @@ namespace Eagle_Island
                                 switch (width)
                                 {
                                     case WidthTest.One:
-                                        grey.Add(testTile);
+                                        candidates.Add(testTile);
                                         break;
 
                                     case WidthTest.Two:
@@ -789,7 +789,7 @@ namespace Eagle_Island
                                             {
                                                 continue;
                                             }
-                                            grey.Add(testTile);
+                                            candidates.Add(testTile);
                                         }
                                         break;
 
@@ -802,7 +802,7 @@ namespace Eagle_Island
                                             {
                                                 continue;
                                             }
-                                            grey.Add(testTile);
+                                            candidates.Add(testTile);
                                         }
                                         break;
 
@@ -819,7 +819,7 @@ namespace Eagle_Island
                                             {
                                                 continue;
                                             }
-                                            grey.Add(testTile);
+                                            candidates.Add(testTile);
                                         }
                                         break;
                                 }
@@ -835,19 +835,19 @@ namespace Eagle_Island
                                     && !testTile.downTile.Solid
                                     && !testTile.down2Tile.Solid)
                                 {
-                                    grey.Add(testTile);
+                                    candidates.Add(testTile);
                                 }
                             }
                         }
                     }
                 }
 
-                if (grey.Count > 0)
+                if (candidates.Count > 0)
                 {
-                    // Columns are scanned outward from the chosen side, so grey is ordered by
-                    // distance from that side, and picking only from its first sixth keeps the
+                    // Columns are scanned outward from the chosen side, so candidates are ordered
+                    // by distance from that side, and picking only from its first sixth keeps the
                     // result near that side.
-                    return grey[RandomR(grey.Count / 6)];
+                    return candidates[RandomR(candidates.Count / 6)];
 
                 }
                 return null;
@@ -1026,16 +1026,16 @@ namespace Eagle_Island
                             }
                         }
 
-                        float ox = 0;
+                        float openness = 0;
                         foreach (Exit exit in exits)
                         {
-                            ox += exit.LerpOpen;
+                            openness += exit.LerpOpen;
                         }
 
                         // Darkness follows how far the exits are open on average. Two exits, one
-                        // half open and one shut, give ox 0.25 and darkness 0.75.
-                        ox /= exits.Count;
-                        darkness = 1 - ox;
+                        // half open and one shut, give openness 0.25 and darkness 0.75.
+                        openness /= exits.Count;
+                        darkness = 1 - openness;
                     }
 
                     if (startRoom)
@@ -1161,12 +1161,12 @@ namespace Eagle_Island
                 }
                 if (tile != null)
                 {
-                    Chest thing = new Chest(tile.Pos, contents, this);
-                    worldObjects.Add(thing);
-                    chests.Add(thing);
+                    Chest chest = new Chest(tile.Pos, contents, this);
+                    worldObjects.Add(chest);
+                    chests.Add(chest);
                     // The chest is registered in three lists. ResetWorldObjects clears the room's
                     // two lists but leaves Map.Chests as it is.
-                    Map.Chests.Add(thing);
+                    Map.Chests.Add(chest);
                     SetEvent(Events.Chest);
                     return true;
                 }
