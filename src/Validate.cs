@@ -247,11 +247,11 @@ namespace Eagle_Island
         private void AddFloater(Vector2 pos, bool right)
         {
             // Single-width rooms use a smaller horizontal spread.
-            int n = room.Width == 1 ? 12 : 20;
+            int spread = room.Width == 1 ? 12 : 20;
 
             // The floater is placed outward from the edge tile, at least 3 tiles lower because Y
             // grows downward, and offset by random amounts.
-            tf.Floater(new Vector2(pos.X + room.RandomR(n) * (right ? 1 : -1), pos.Y + 3 + room.RandomR(4)), true);
+            tf.Floater(new Vector2(pos.X + room.RandomR(spread) * (right ? 1 : -1), pos.Y + 3 + room.RandomR(4)), true);
 
             tf.ClearExits();
         }
@@ -319,11 +319,11 @@ namespace Eagle_Island
         }
 
         /// <summary>
-        /// clearOrTraversal is true for the traversal fill and false for the clear fill.
+        /// traversal is true for the traversal fill and false for the clear fill.
         /// </summary>
-        private void ValidateTile(Map.Room.Tile tile, LinkedList<Map.Room.Tile> tiles, bool canGoUnderwater, bool clearOrTraversal)
+        private void ValidateTile(Map.Room.Tile tile, LinkedList<Map.Room.Tile> tiles, bool canGoUnderwater, bool traversal)
         {
-            if (clearOrTraversal)
+            if (traversal)
             {
                 if (exits.Contains(tile.TilePos))
                 {
@@ -735,7 +735,7 @@ namespace Eagle_Island
                 // height limit. The limit is 5 for i below 4, then 4, 3 and 2, so i=0 covers j
                 // -2..4 and i=6 covers j -5..1. Negative j is above the edge, because Y grows
                 // downward.
-                int iMax = 7, iMaxMax = 5;
+                int iMax = 7, maxJumpHeight = 5;
 
                 for (int i = 0; i < iMax; i++)
                 {
@@ -744,14 +744,14 @@ namespace Eagle_Island
                         break;
                     }
 
-                    int stupidJUMPHeight = iMaxMax;
+                    int jumpHeight = maxJumpHeight;
 
                     if (i >= 4)
                     {
-                        stupidJUMPHeight += 4 - i;
+                        jumpHeight += 4 - i;
                     }
 
-                    for (int j = (-i / 2) - 2; j < stupidJUMPHeight; j++)
+                    for (int j = (-i / 2) - 2; j < jumpHeight; j++)
                     {
                         Vector2 checkVector = tileVector + new Vector2(edgeResult.CheckToRight ? i : -i, j);
 
@@ -814,7 +814,7 @@ namespace Eagle_Island
 
                         // Once a full column is scanned without a hit, later side columns no
                         // longer count as a pit.
-                        if (j == (stupidJUMPHeight - 1))
+                        if (j == (jumpHeight - 1))
                         {
                             notInPit = false;
                         }
