@@ -30,7 +30,7 @@ namespace Eagle_Island
 			// Only rooms without a ceiling clear the top row below; rooms with one already filled
 			// it in CreateCeiling.
 			bool hasBridge = room.ChanceInR(8);
-			bool promptly = false;
+			bool canGoUnderwater = false;
 			hasBridge = false;
 			if (room.Height > 1)
 				hasBridge = false;
@@ -72,7 +72,7 @@ namespace Eagle_Island
 			int attempts = 0;
 			// A Fail from the first round is final: the map is saved and the room is rejected with
 			// no retries.
-			Validate.ValidateResult firstResult = validate.ValidateRoom_Round1(room, promptly);
+			Validate.ValidateResult firstResult = validate.ValidateRoom_Round1(room, canGoUnderwater);
 			if (firstResult == Validate.ValidateResult.Fail)
 			{
 				room.SaveMap(validate);
@@ -95,7 +95,7 @@ namespace Eagle_Island
 			while (validateResult == Validate.ValidateResult.Retry)
 			{
 				DestroyPillars(false);
-				Validate.ValidateResult pillarValidate = validate.ValidateRoom_Round1(room, promptly);
+				Validate.ValidateResult pillarValidate = validate.ValidateRoom_Round1(room, canGoUnderwater);
 				if (pillarValidate == Validate.ValidateResult.Fail)
 				{
 					room.SaveMap(validate);
@@ -567,8 +567,8 @@ namespace Eagle_Island
 
 		private void ExitSteps()
 		{
-			bool leftExited = false;
-			bool rightExited = false;
+			bool exitFound = false;
+			bool exitAbove = false;
 			for (int y = 0; y < room.Height; y++)
 			{
 				Room.Exit exitLeft = room.GetExit(0, y, false);
@@ -576,32 +576,32 @@ namespace Eagle_Island
 
 				// Once any row has had an exit, every lower row also gets an upper step or central
 				// step.
-				if (leftExited)
-					rightExited = true;
+				if (exitFound)
+					exitAbove = true;
 
 				bool anyExit = false;
 
 				if (exitLeft != null)
 				{
-					ExitStep(exitLeft, rightExited);
+					ExitStep(exitLeft, exitAbove);
 					anyExit = true;
-					leftExited = true;
+					exitFound = true;
 				}
 				if (exitRight != null)
 				{
-					ExitStep(exitRight, rightExited);
+					ExitStep(exitRight, exitAbove);
 					anyExit = true;
-					leftExited = true;
+					exitFound = true;
 				}
 				if (!anyExit)
 				{
 					MissingExitStep(y);
 					bool direction = MissingExitStep(y);
 
-					if (rightExited)
+					if (exitAbove)
 						CentralStep(y, !direction, direction);
 				}
-				else if (rightExited)
+				else if (exitAbove)
 					CentralStep(y, exitLeft != null, exitRight != null);
 			}
 		}
@@ -998,11 +998,11 @@ namespace Eagle_Island
 
 		private Vector2 RiseOutOfWay(Vector2 pos)
 		{
-			const int SCAN_HALF_WIDTH = 3;
+			const int SCAN_DEPTH = 3;
 			Vector2 retval = pos;
 			// Lifts the point one tile for each solid or missing tile among it and the two below,
 			// so a ceiling hill starts clear of what is already there.
-			for (int y = 0; y < SCAN_HALF_WIDTH; y++)
+			for (int y = 0; y < SCAN_DEPTH; y++)
 			{
 				if (room.IsTileSolidOrNull(new Coord(pos.X, pos.Y + y)))
 					retval.Y -= 1;
@@ -1136,11 +1136,11 @@ namespace Eagle_Island
 		}
 		private void Floater()
 		{
-			int attemptSpace = 0;
+			int alreadySolid = 0;
 
-			int attempts = 4 + room.RandomR(5);
-			// attempts is both the row count (4 to 8) and the base for width, which is at least 5.
-			int width = room.RandomR(attempts) + (attempts / 3);
+			int rows = 4 + room.RandomR(5);
+			// rows is both the row count (4 to 8) and the base for width, which is at least 5.
+			int width = room.RandomR(rows) + (rows / 3);
 			if (width < 5)
 				width = 5;
 
@@ -1163,7 +1163,7 @@ namespace Eagle_Island
 			int slope = 0;
 			bool widthShrinking = false;
 
-			for (int i = 0; i < attempts; i++)
+			for (int i = 0; i < rows; i++)
 			{
 				for (int k = (int)startPos.X; k < (int)startPos.X + width; k++)
 				{
@@ -1176,7 +1176,7 @@ namespace Eagle_Island
 								// Counts tiles that were already solid. Fewer than 3 means the
 								// floater stands free, so a background shaft is drawn from it.
 								if (tile.PrimarySolid)
-									attemptSpace++;
+									alreadySolid++;
 
 								tile.SetPrimarySolid(Map.Room.Tile.CreationMethod.Floater);
 							}
@@ -1204,7 +1204,7 @@ namespace Eagle_Island
 				}
 			}
 
-			if (attemptSpace < 3)
+			if (alreadySolid < 3)
 			{
 				int curCenter = centerX;
 				bool up = true;
