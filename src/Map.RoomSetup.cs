@@ -531,79 +531,79 @@ namespace Eagle_Island {
 											mapY = 100;
 										}
 									}
-									Vector2 leftSourcePos = Vector2.Zero + new Vector2(i * 16, j * 9);
-									Vector2 rightSourcePos = new Vector2(8, 0) + new Vector2(i * 16, j * 9);
-									Vector2 leftSourcePosShadow = new Vector2(0, 4) + new Vector2(i * 16, j * 9);
-									Vector2 rightSourcePosShadow = new Vector2(8, 4) + new Vector2(i * 16, j * 9);
-									Rectangle destRectLeft = new Rectangle(mapX + shadowRect, mapY, 8, 4);
-									Rectangle destRectRight = new Rectangle(mapX + 8 + shadowRect, mapY, 8, 4);
-									Rectangle destRectLeftShadow = new Rectangle(mapX + shadowRect, 4 + mapY, 8, 5);
-									Rectangle destRectRightShadow = new Rectangle(mapX + 8 + shadowRect, 4 + mapY, 8, 5);
+									Vector2 leftDestPos = Vector2.Zero + new Vector2(i * 16, j * 9);
+									Vector2 rightDestPos = new Vector2(8, 0) + new Vector2(i * 16, j * 9);
+									Vector2 leftDestPosShadow = new Vector2(0, 4) + new Vector2(i * 16, j * 9);
+									Vector2 rightDestPosShadow = new Vector2(8, 4) + new Vector2(i * 16, j * 9);
+									Rectangle sourceRectLeft = new Rectangle(mapX + shadowRect, mapY, 8, 4);
+									Rectangle sourceRectRight = new Rectangle(mapX + 8 + shadowRect, mapY, 8, 4);
+									Rectangle sourceRectLeftShadow = new Rectangle(mapX + shadowRect, 4 + mapY, 8, 5);
+									Rectangle sourceRectRightShadow = new Rectangle(mapX + 8 + shadowRect, 4 + mapY, 8, 5);
 									if (i == 0) {
-										bool destRectsMatch = false;
+										bool sourceRectsMatch = false;
 										if (j == 0 && !HasCeiling) {
 											if (r == 0) {
-												destRectLeft.X = 32;
-												destRectRight.X = 40;
+												sourceRectLeft.X = 32;
+												sourceRectRight.X = 40;
 											} else {
-												destRectLeft.X = 80;
-												destRectRight.X = 88;
+												sourceRectLeft.X = 80;
+												sourceRectRight.X = 88;
 											}
-											destRectsMatch = true;
+											sourceRectsMatch = true;
 										}
 										// A side exit shortens the wall piece by one row and moves
 										// its shadow down two, but only on the outline pass.
 										if (HasExit(0, j, false)) {
 											if (r == 0) {
-												destRectLeft.Height = 3;
-												destRectLeftShadow.Y += 2;
-												destRectLeftShadow.Height = 3;
-												leftSourcePosShadow.Y += 2;
+												sourceRectLeft.Height = 3;
+												sourceRectLeftShadow.Y += 2;
+												sourceRectLeftShadow.Height = 3;
+												leftDestPosShadow.Y += 2;
 											}
 										} else {
-											if (!destRectsMatch) {
-												destRectLeft.X += 16;
+											if (!sourceRectsMatch) {
+												sourceRectLeft.X += 16;
 											}
-											destRectLeftShadow.X += 16;
+											sourceRectLeftShadow.X += 16;
 										}
 									}
 									if (i == width - 1) {
-										bool destRectsMatch = false;
+										bool sourceRectsMatch = false;
 										if (j == 0 && !HasCeiling) {
 											if (r == 0) {
-												destRectLeft.X = 32;
-												destRectRight.X = 40;
+												sourceRectLeft.X = 32;
+												sourceRectRight.X = 40;
 											} else {
-												destRectLeft.X = 80;
-												destRectRight.X = 88;
+												sourceRectLeft.X = 80;
+												sourceRectRight.X = 88;
 											}
-											destRectsMatch = true;
+											sourceRectsMatch = true;
 										}
 										if (HasExit(i, j, true)) {
 											if (r == 0) {
-												destRectRight.Height = 3;
-												destRectRightShadow.Y += 2;
-												destRectRightShadow.Height = 3;
-												rightSourcePosShadow.Y += 2;
+												sourceRectRight.Height = 3;
+												sourceRectRightShadow.Y += 2;
+												sourceRectRightShadow.Height = 3;
+												rightDestPosShadow.Y += 2;
 											}
 										} else {
-											if (!destRectsMatch) {
-												destRectRight.X += 16;
+											if (!sourceRectsMatch) {
+												sourceRectRight.X += 16;
 											}
-											destRectRightShadow.X += 16;
+											sourceRectRightShadow.X += 16;
 										}
 									}
 									if (leftWallTop != 0) {
-										sb.Draw(Graphics.Textures["interface"], leftSourcePos, destRectLeft, Color.White);
+										sb.Draw(Graphics.Textures["interface"], leftDestPos, sourceRectLeft, Color.White);
 									}
 									if (leftWallBottom) {
-										sb.Draw(Graphics.Textures["interface"], rightSourcePos, destRectRight, Color.White);
+										sb.Draw(Graphics.Textures["interface"], rightDestPos, sourceRectRight, Color.White);
 									}
 									if (rightWallTop) {
-										sb.Draw(Graphics.Textures["interface"], leftSourcePosShadow, destRectLeftShadow, Color.White);
+										sb.Draw(Graphics.Textures["interface"], leftDestPosShadow, sourceRectLeftShadow, Color.White);
 									}
 									if (rightWallBottom) {
-										sb.Draw(Graphics.Textures["interface"], rightSourcePosShadow, destRectRightShadow, Color.White);
+										sb.Draw(Graphics.Textures["interface"], rightDestPosShadow, sourceRectRightShadow, Color.White);
 									}
 								}
 							}
