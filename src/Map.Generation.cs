@@ -151,10 +151,10 @@ namespace Eagle_Island
                 {
                     startRoom.Carve(canGoUnderwater);
                     warpPads.Clear();
-                    Room.Tile tileTohuddleIn = startRoom.FindAGoodTilePos(Room.FromHor.Random, Room.FromVert.Random, Room.WidthTest.Four, true, 4);
-                    if (tileTohuddleIn != null)
+                    Room.Tile tileToHuddleIn = startRoom.FindAGoodTilePos(Room.FromHor.Random, Room.FromVert.Random, Room.WidthTest.Four, true, 4);
+                    if (tileToHuddleIn != null)
                     {
-                        worldObjects.Add(new Door(tileTohuddleIn.Pos + new Vector2(0, 16), startRoom, Door.Destination.IslandForest));
+                        worldObjects.Add(new Door(tileToHuddleIn.Pos + new Vector2(0, 16), startRoom, Door.Destination.IslandForest));
                         wait = false;
                     }
                 }
@@ -228,7 +228,7 @@ namespace Eagle_Island
 
             GameState.AfterStartGenerated();
 
-            int carvedComlexity = 0;
+            int carvedComplexity = 0;
 
             // Most complex rooms are carved first, so the slowest threads start earliest.
             List<Room> roomsToCarve = rooms.Where(r => !r.StartRoom).OrderBy(r => r.Complexity).ToList().Reverse<Room>().ToList();
@@ -256,7 +256,7 @@ namespace Eagle_Island
                 {
                     strings.Add((e.OnRight ? "R" : "L") + ":" + e.Y + ":" + e.BaseHeight);
                 }
-                carvedComlexity += room.Complexity * room.Complexity;
+                carvedComplexity += room.Complexity * room.Complexity;
                 // One thread is taken per room. The sets are the same size, so this never runs
                 // out.
                 Thread threadToCarveWith = threadsToCarveWith.First();
