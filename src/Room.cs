@@ -663,8 +663,8 @@ namespace Eagle_Island
                 int roomWidth = (width - 1) * TilesWide * Tile.Size;
                 if (pos.X < posX)
                     pos.X = posX;
-                if (pos.X > posX + roomWidth - (backdrop.Width - Tile.Size * 27))
-                    pos.X = posX + roomWidth - (backdrop.Width - Tile.Size * 27);
+                if (pos.X > posX + roomWidth - (backdrop.Width - Tile.Size * TilesWide))
+                    pos.X = posX + roomWidth - (backdrop.Width - Tile.Size * TilesWide);
                 return pos;
             }
 
