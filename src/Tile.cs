@@ -170,7 +170,7 @@ namespace Eagle_Island
                 /// <summary>
                 /// True if any direct neighbour is open.
                 /// </summary>
-                public bool AtLEastOneAdjacentSpace { get { return (!left || !right || !above || !below); } }
+                public bool AtLeastOneAdjacentSpace { get { return (!left || !right || !above || !below); } }
                 public bool AtLeastOneDiagonalSpace { get { return (!aboveLeft || !aboveRight || !belowLeft || !belowRight); } }
                 public bool AllAdjacentTiles { get { return (left && right && above && below); } }
                 public bool AllAdjacentClear { get { return (!left && !right && !above && !below); } }
