@@ -75,39 +75,39 @@ namespace Eagle_Island
                         // some different
                         // some are added in the air with gravity
 
-                        var pQuery = WorldObject.FindSuitableLocation(this, 
+                        var location = WorldObject.FindSuitableLocation(this, 
                         Theme.EnemyTypes.GetPositionTypes(combination));
 
                         // Vector2.Zero means no suitable spot was found. That enemy is skipped, so
                         // fewer than number may appear.
-                        if (pQuery != Vector2.Zero)
+                        if (location != Vector2.Zero)
                         {
                             // add the enemy
                             switch (combination)
                             {
                                 case Theme.EnemyTypes.Names.Mushroom:
-                                   worldObjects.Add(new Mushroom(pQuery + new Vector2(8, -16), this));
+                                   worldObjects.Add(new Mushroom(location + new Vector2(8, -16), this));
                                     break;
                                 case Theme.EnemyTypes.Names.Snapper:
-                                    worldObjects.Add(new PlantSnapper(pQuery + new Vector2(8, -16), this));
+                                    worldObjects.Add(new PlantSnapper(location + new Vector2(8, -16), this));
                                    
                                     break;
                                 case Theme.EnemyTypes.Names.StompBear:
-                                    worldObjects.Add(new StompBear(pQuery + new Vector2(8, 0), this));
+                                    worldObjects.Add(new StompBear(location + new Vector2(8, 0), this));
                                     break;
                                 case Theme.EnemyTypes.Names.ForestFlyer:
-                                    worldObjects.Add(new ForestFlyer(pQuery + new Vector2(8, 8), this));
+                                    worldObjects.Add(new ForestFlyer(location + new Vector2(8, 8), this));
                                     break;
                                 case Theme.EnemyTypes.Names.ForestJumper:
-                                    worldObjects.Add(new FlyingSquirrel(pQuery + new Vector2(24, 8), this));
+                                    worldObjects.Add(new FlyingSquirrel(location + new Vector2(24, 8), this));
                                     break;
                                 case Theme.EnemyTypes.Names.MoleTrio:
-                                    worldObjects.Add(new MoleTrio(pQuery + new Vector2(8, 0), this));
+                                    worldObjects.Add(new MoleTrio(location + new Vector2(8, 0), this));
                                     // A mole trio always turns the room into a lock-in encounter.
                                     SetLockin(true);
                                     break;
                                 case Theme.EnemyTypes.Names.CeilingCrab:
-                                    worldObjects.Add(new CeilingCrab(pQuery + new Vector2(8, 32), this));
+                                    worldObjects.Add(new CeilingCrab(location + new Vector2(8, 32), this));
                                     break;
                             }
 
