@@ -75,39 +75,39 @@ namespace Eagle_Island
                         // some different
                         // some are added in the air with gravity
 
-                        var pQuery = WorldObject.FindSuitableLocation(this, 
+                        var location = WorldObject.FindSuitableLocation(this, 
                         Theme.EnemyTypes.GetPositionTypes(combination));
 
                         // Vector2.Zero means no suitable spot was found. That enemy is skipped, so
                         // fewer than number may appear.
-                        if (pQuery != Vector2.Zero)
+                        if (location != Vector2.Zero)
                         {
                             // add the enemy
                             switch (combination)
                             {
                                 case Theme.EnemyTypes.Names.Mushroom:
-                                   worldObjects.Add(new Mushroom(pQuery + new Vector2(8, -16), this));
+                                   worldObjects.Add(new Mushroom(location + new Vector2(8, -16), this));
                                     break;
                                 case Theme.EnemyTypes.Names.Snapper:
-                                    worldObjects.Add(new PlantSnapper(pQuery + new Vector2(8, -16), this));
+                                    worldObjects.Add(new PlantSnapper(location + new Vector2(8, -16), this));
                                    
                                     break;
                                 case Theme.EnemyTypes.Names.StompBear:
-                                    worldObjects.Add(new StompBear(pQuery + new Vector2(8, 0), this));
+                                    worldObjects.Add(new StompBear(location + new Vector2(8, 0), this));
                                     break;
                                 case Theme.EnemyTypes.Names.ForestFlyer:
-                                    worldObjects.Add(new ForestFlyer(pQuery + new Vector2(8, 8), this));
+                                    worldObjects.Add(new ForestFlyer(location + new Vector2(8, 8), this));
                                     break;
                                 case Theme.EnemyTypes.Names.ForestJumper:
-                                    worldObjects.Add(new FlyingSquirrel(pQuery + new Vector2(24, 8), this));
+                                    worldObjects.Add(new FlyingSquirrel(location + new Vector2(24, 8), this));
                                     break;
                                 case Theme.EnemyTypes.Names.MoleTrio:
-                                    worldObjects.Add(new MoleTrio(pQuery + new Vector2(8, 0), this));
+                                    worldObjects.Add(new MoleTrio(location + new Vector2(8, 0), this));
                                     // A mole trio always turns the room into a lock-in encounter.
                                     SetLockin(true);
                                     break;
                                 case Theme.EnemyTypes.Names.CeilingCrab:
-                                    worldObjects.Add(new CeilingCrab(pQuery + new Vector2(8, 32), this));
+                                    worldObjects.Add(new CeilingCrab(location + new Vector2(8, 32), this));
                                     break;
                             }
 
@@ -692,8 +692,8 @@ namespace Eagle_Island
             public Tile FindAGoodTilePos(FromHor fromHor, FromVert fromVert,
                 WidthTest width, bool onGround, int clearHeight)
             {
-                List<Tile> grey;
-                grey = new List<Tile>();
+                List<Tile> candidates;
+                candidates = new List<Tile>();
 
                 if (fromHor == FromHor.Random)
                 {
@@ -779,7 +779,7 @@ namespace Eagle_Island
                                 switch (width)
                                 {
                                     case WidthTest.One:
-                                        grey.Add(testTile);
+                                        candidates.Add(testTile);
                                         break;
 
                                     case WidthTest.Two:
@@ -789,7 +789,7 @@ namespace Eagle_Island
                                             {
                                                 continue;
                                             }
-                                            grey.Add(testTile);
+                                            candidates.Add(testTile);
                                         }
                                         break;
 
@@ -802,7 +802,7 @@ namespace Eagle_Island
                                             {
                                                 continue;
                                             }
-                                            grey.Add(testTile);
+                                            candidates.Add(testTile);
                                         }
                                         break;
 
@@ -819,7 +819,7 @@ namespace Eagle_Island
                                             {
                                                 continue;
                                             }
-                                            grey.Add(testTile);
+                                            candidates.Add(testTile);
                                         }
                                         break;
                                 }
@@ -835,19 +835,19 @@ namespace Eagle_Island
                                     && !testTile.downTile.Solid
                                     && !testTile.down2Tile.Solid)
                                 {
-                                    grey.Add(testTile);
+                                    candidates.Add(testTile);
                                 }
                             }
                         }
                     }
                 }
 
-                if (grey.Count > 0)
+                if (candidates.Count > 0)
                 {
-                    // Columns are scanned outward from the chosen side, so grey is ordered by
-                    // distance from that side, and picking only from its first sixth keeps the
+                    // Columns are scanned outward from the chosen side, so candidates are ordered
+                    // by distance from that side, and picking only from its first sixth keeps the
                     // result near that side.
-                    return grey[RandomR(grey.Count / 6)];
+                    return candidates[RandomR(candidates.Count / 6)];
 
                 }
                 return null;
@@ -1026,16 +1026,16 @@ namespace Eagle_Island
                             }
                         }
 
-                        float ox = 0;
+                        float openness = 0;
                         foreach (Exit exit in exits)
                         {
-                            ox += exit.LerpOpen;
+                            openness += exit.LerpOpen;
                         }
 
                         // Darkness follows how far the exits are open on average. Two exits, one
-                        // half open and one shut, give ox 0.25 and darkness 0.75.
-                        ox /= exits.Count;
-                        darkness = 1 - ox;
+                        // half open and one shut, give openness 0.25 and darkness 0.75.
+                        openness /= exits.Count;
+                        darkness = 1 - openness;
                     }
 
                     if (startRoom)
@@ -1161,12 +1161,12 @@ namespace Eagle_Island
                 }
                 if (tile != null)
                 {
-                    Chest thing = new Chest(tile.Pos, contents, this);
-                    worldObjects.Add(thing);
-                    chests.Add(thing);
+                    Chest chest = new Chest(tile.Pos, contents, this);
+                    worldObjects.Add(chest);
+                    chests.Add(chest);
                     // The chest is registered in three lists. ResetWorldObjects clears the room's
                     // two lists but leaves Map.Chests as it is.
-                    Map.Chests.Add(thing);
+                    Map.Chests.Add(chest);
                     SetEvent(Events.Chest);
                     return true;
                 }

@@ -83,12 +83,12 @@ namespace Eagle_Island
 
 						if(wait == 0 && open)
 						{
-							Audio.Play("exit_open", obj);
+							Audio.Play("exit_open", soundSource);
 						}
 
 						if(wait == 0 && !open)
 						{
-							Audio.Play("exit_shut", obj);
+							Audio.Play("exit_shut", soundSource);
 						}
 					}
 					else
@@ -137,7 +137,7 @@ namespace Eagle_Island
 								if(!bouncing)
 								{
 									bouncing = true;
-									Audio.Play("exit_slam", obj);
+									Audio.Play("exit_slam", soundSource);
 									Input.Vibrate(Input.Vibrates.Both, 150);
 								}
 							}
@@ -154,7 +154,7 @@ namespace Eagle_Island
 							if(bounce > MathHelper.Pi)
 							{
 								bounce = MathHelper.Pi;
-								Audio.Play("exit_smallslam", obj);
+								Audio.Play("exit_smallslam", soundSource);
 								Input.Vibrate(Input.Vibrates.Strong, 150);
 							}
 
@@ -172,9 +172,9 @@ namespace Eagle_Island
 					if(ToRoom != null)
 					{
 						// A theme override on the target room takes precedence over its section theme.
-						Theme section = ToRoom.themeOverride == null ? ToRoom.section.Theme : ToRoom.themeOverride;
+						Theme theme = ToRoom.themeOverride == null ? ToRoom.section.Theme : ToRoom.themeOverride;
 						// The bottom sprite column is chosen by theme Id, 16 pixels per theme.
-						bottomSprite.SetSpriteRectX(section.Id * 16);
+						bottomSprite.SetSpriteRectX(theme.Id * 16);
 					}
 
 					if(room.lockIn)
@@ -212,7 +212,7 @@ namespace Eagle_Island
 								// Opening with a wait of 20 delays the open sound and slide after
 								// the unlock sound.
 								Open(20);
-								Audio.Play("exit_unlock", obj);
+								Audio.Play("exit_unlock", soundSource);
 							}
 						}
 					}
@@ -267,7 +267,7 @@ namespace Eagle_Island
 					public DestroyableWall(Vector2 pos, Room room, Tile tile) : base(pos + new Vector2(8), room)
 					{
 						this.tile = tile;
-						SetSize((byte) 16, (byte) 16);
+						SetSize(16, 16);
 						SetHittable(true);
 					}
 
@@ -779,18 +779,18 @@ namespace Eagle_Island
 						return;
 					}
 
-					Theme section = room.themeOverride == null ? room.section.Theme : room.themeOverride;
+					Theme theme = room.themeOverride == null ? room.section.Theme : room.themeOverride;
 
-					Audio.Play("man_footstep_" + section.FootStepSound, obj, 1f);
+					Audio.Play("man_footstep_" + theme.FootStepSound, obj, 1f);
 				}
 
 				public void FootStepDust(WorldObject obj, Vector2 pos)
 				{
 					if(!water)
 					{
-						Theme section = room.themeOverride == null ? room.section.Theme : room.themeOverride;
+						Theme theme = room.themeOverride == null ? room.section.Theme : room.themeOverride;
 
-						if(section.Name == Theme.ThemeName.Canyon || section.Name == Theme.ThemeName.SkyCanyon)
+						if(theme.Name == Theme.ThemeName.Canyon || theme.Name == Theme.ThemeName.SkyCanyon)
 						{
 							if(!room.hasCeiling)
 							{
