@@ -11,7 +11,7 @@ namespace Eagle_Island
     {
         GraphicsDeviceManager graphics;
 
-        private bool createdWindow;
+        private bool firstMapReady;
 
         public EagleIsland()
         {
@@ -66,9 +66,9 @@ namespace Eagle_Island
             Map.UpdateFade();
             Interface.Update();
 
-            // The first frames build the starting map. createdWindow is set only on a later frame,
+            // The first frames build the starting map. firstMapReady is set only on a later frame,
             // once Map.Ready is true, so gameplay never runs before the map exists.
-            if (createdWindow)
+            if (firstMapReady)
             {
                 if (Map.StartRoomReady && Map.CurrentRoom != null)
                 {
@@ -123,7 +123,7 @@ namespace Eagle_Island
             }
             else
             {
-                createdWindow = true;
+                firstMapReady = true;
             }
 
             base.Update(gameTime);
