@@ -495,10 +495,10 @@ namespace Eagle_Island {
 							int mapX = r == 0 ? 0 : 48;
 							for (int i = 0; i < width; i++) {
 								for (int j = 0; j < height; j++) {
-									int leftWallTop = 1;
-									bool leftWallBottom = true;
-									bool rightWallBottom = true;
-									bool rightWallTop = true;
+									int drawLeft = 1;
+									bool drawRight = true;
+									bool drawRightShadow = true;
+									bool drawLeftShadow = true;
 									int mapY = 0;
 									int shadowRect = 0;
 									// mapY picks a source row by room shape and the cell's place
@@ -593,16 +593,16 @@ namespace Eagle_Island {
 											sourceRectRightShadow.X += 16;
 										}
 									}
-									if (leftWallTop != 0) {
+									if (drawLeft != 0) {
 										sb.Draw(Graphics.Textures["interface"], leftDestPos, sourceRectLeft, Color.White);
 									}
-									if (leftWallBottom) {
+									if (drawRight) {
 										sb.Draw(Graphics.Textures["interface"], rightDestPos, sourceRectRight, Color.White);
 									}
-									if (rightWallTop) {
+									if (drawLeftShadow) {
 										sb.Draw(Graphics.Textures["interface"], leftDestPosShadow, sourceRectLeftShadow, Color.White);
 									}
-									if (rightWallBottom) {
+									if (drawRightShadow) {
 										sb.Draw(Graphics.Textures["interface"], rightDestPosShadow, sourceRectRightShadow, Color.White);
 									}
 								}
