@@ -540,9 +540,8 @@ namespace Eagle_Island
 
 				public void CreateGrass(int count)
 				{
-					// Grass grows only in the theme whose name is the enum default; every other
-					// theme returns early.
-					if((room.themeOverride == null ? room.section.Theme.Name : room.themeOverride.Name) != default(Theme.ThemeName))
+					// Grass grows only in the Glade theme; every other theme returns early.
+					if((room.themeOverride == null ? room.section.Theme.Name : room.themeOverride.Name) != Theme.ThemeName.Glade)
 					{
 						return;
 					}

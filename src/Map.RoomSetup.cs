@@ -531,7 +531,7 @@ namespace Eagle_Island {
 											mapY = 100;
 										}
 									}
-									Vector2 leftDestPos = Vector2.Zero + new Vector2(i * 16, j * 9);
+									Vector2 leftDestPos = new Vector2(i * 16, j * 9);
 									Vector2 rightDestPos = new Vector2(8, 0) + new Vector2(i * 16, j * 9);
 									Vector2 leftDestPosShadow = new Vector2(0, 4) + new Vector2(i * 16, j * 9);
 									Vector2 rightDestPosShadow = new Vector2(8, 4) + new Vector2(i * 16, j * 9);
