@@ -728,7 +728,7 @@ namespace Eagle_Island
 					// The electric offset jumps by 50 every 5 frames, and the flash flag switches
 					// between on and off every 5 frames.
 					effectFlash.Parameters["electricOffset"].SetValue((int)(GameState.CountFrames / 5) * 50);
-					effectFlash.Parameters["electricFlash"].SetValue(((int)((float)GameState.CountFrames / 5f) % 2) == 0 ? 0 : 1);
+					effectFlash.Parameters["electricFlash"].SetValue(((int)(GameState.CountFrames / 5f) % 2) == 0 ? 0 : 1);
 				}
                 effectFlash.CurrentTechnique.Passes[0].Apply();
             }

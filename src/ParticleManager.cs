@@ -301,14 +301,14 @@ namespace Eagle_Island
                                 // Embers last about 67 to 100 frames, because lifeSpeed is
                                 // 0.01..0.02499 and life grows to 1. Other types but PixelFade have
                                 // lifeSpeed 0 and end only through collisions or bounds.
-                                lifeSpeed = 0.01f + (float)(CMath.Random(1500)) / 100000f;
+                                lifeSpeed = 0.01f + CMath.Random(1500) / 100000f;
                                 turnsToBubbleUnderwater = true;
                                 break;
 
                             case Type.PixelFade:
                                 sprite.SetBaseSpriteRect(new Rectangle(21, 0, 2, 2));
                                 // Fades from white to its colour over the same span as an ember.
-                                lifeSpeed = 0.01f + (float)(CMath.Random(1500)) / 100000f;
+                                lifeSpeed = 0.01f + CMath.Random(1500) / 100000f;
                                 break;
 
                             default:
@@ -342,8 +342,8 @@ namespace Eagle_Island
         {
             // The launch angle spreads by up to 0.7 radians either side of baseAngle. Speed is
             // 0.2..0.2999 times power.
-            float rand = (float)(-700 + CMath.Random(1400)) / 1000f;
-            velocity = CMath.SinCosPos(Vector2.Zero, baseAngle + rand, (0.2f + ((float)CMath.Random(1000) / 10000f)) * power);
+            float rand = (-700 + CMath.Random(1400)) / 1000f;
+            velocity = CMath.SinCosPos(Vector2.Zero, baseAngle + rand, (0.2f + (CMath.Random(1000) / 10000f)) * power);
         }
 
         public void Launch(Vector2 velocity)
@@ -354,7 +354,7 @@ namespace Eagle_Island
         public void LaunchCircle(float power)
         {
             // Any direction from 0 to 6.27 radians, with speed 0.02..0.119 times power.
-            velocity = CMath.SinCosPos(Vector2.Zero, CMath.Random(628) / 100f, (0.02f + ((float)CMath.Random(100) / 1000f)) * power);
+            velocity = CMath.SinCosPos(Vector2.Zero, CMath.Random(628) / 100f, (0.02f + (CMath.Random(100) / 1000f)) * power);
         }
 
         public void Scatter(int radius)
